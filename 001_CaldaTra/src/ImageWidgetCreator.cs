@@ -1,0 +1,58 @@
+using System;
+using System.IO;
+using System.Text.RegularExpressions;
+using TallComponents.PDF;
+using TallComponents.PDF.Annotations.Widgets;
+using TallComponents.PDF.Forms.Fields;
+
+namespace CaldaTra;
+
+/// <summary>
+/// Image fields travel as PNG data URLs.
+/// </summary>
+public class ImageWidgetCreator : WidgetCreator
+{
+    public override BaseWidget Create(Page page, Widget widget)
+    {
+        var tcTextField = (widget.Field as ImageField)!;
+        string data = null;
+        if (tcTextField.ImageValue != null)
+        {
+            var memoryStream = new MemoryStream();
+            // The image is always re-encoded as PNG, whatever its stored format.
+            tcTextField.ImageValue.Save(memoryStream, Bitmap.FileFormat.Png, 90);
+            var arr = memoryStream.ToArray();
+            data = "data:image/png;base64," + Convert.ToBase64String(arr);
+        }
+
+        var field = new ImageWidget
+        {
+            Name = tcTextField.FullName,
+            ImageData = data,
+            Tooltip = tcTextField.ToolTip,
+            Visuals = new BaseVisualSettings()
+        };
+        PopulateVisualSettings(field, page, widget);
+        return field;
+    }
+
+    public override bool Update(Field field, XfaWidgetProperty property)
+    {
+        var data = Regex.Replace(property.Value, "data:image/[a-z]*;base64,", "");
+        var array = Convert.FromBase64String(data);
+        var memoryStream = new MemoryStream();
+        memoryStream.Write(array, 0, array.Length);
+
+        var imageField = (field as ImageField)!;
+        imageField.EmbedImageData = true;
+
+        var image = new Bitmap(memoryStream);
+        // This is a reference comparison on a freshly built bitmap, so the field is in practice
+        // always replaced.
+        if (image == imageField.ImageValue)
+            return false;
+
+        imageField.ImageValue = image;
+        return true;
+    }
+}
