@@ -8,7 +8,6 @@ using TallComponents.PDF;
 using TallComponents.PDF.Annotations;
 using TallComponents.PDF.Annotations.Markups;
 using TallComponents.PDF.Colors;
-using TallComponents.PDF.Fields;
 using TallComponents.PDF.Shapes;
 
 public abstract partial class AnnotationCreator<TCAnnotationType, AnnotationType> : AnnotationCreator
@@ -464,7 +463,7 @@ internal static class Helpers
     /// <summary>
     /// Flips each vertex from bottom-up to top-down Y: page height 800 and vertex Y 750 give 50.
     /// </summary>
-    public static List<Position> ConvertVertices(Vertex[] tcVertices, Page tcPage)
+    public static List<Position> ConvertVertices(this Vertex[] tcVertices, Page tcPage)
     {
         var vertices = new List<Position>();
         foreach (var vertex in tcVertices) {
@@ -476,7 +475,7 @@ internal static class Helpers
         return vertices;
     }
 
-    public static OpenShapeAnnotation.OpenShapeAnnotationTypes.LineEndStyle ConvertLineEndStyle(TallComponents.PDF.Annotations.Markups.LineEndStyle tcLineEndStyle)
+    public static OpenShapeAnnotation.OpenShapeAnnotationTypes.LineEndStyle ConvertLineEndStyle(this TallComponents.PDF.Annotations.Markups.LineEndStyle tcLineEndStyle)
         => tcLineEndStyle switch {
             TallComponents.PDF.Annotations.Markups.LineEndStyle.Unknown => OpenShapeAnnotation.OpenShapeAnnotationTypes.LineEndStyle.Unknown,
             TallComponents.PDF.Annotations.Markups.LineEndStyle.Square => OpenShapeAnnotation.OpenShapeAnnotationTypes.LineEndStyle.Square,
@@ -492,7 +491,7 @@ internal static class Helpers
             _ => Converters.LogUnknownAndReturnDefault(tcLineEndStyle, OpenShapeAnnotation.OpenShapeAnnotationTypes.LineEndStyle.Unknown)
         };
 
-    public static ClosedShapeAnnotation.ClosedShapeAnnotationTypes.BorderEffect ConvertBorderEffect(TallComponents.PDF.Annotations.Markups.BorderEffect tcBorderEffect)
+    public static ClosedShapeAnnotation.ClosedShapeAnnotationTypes.BorderEffect ConvertBorderEffect(this TallComponents.PDF.Annotations.Markups.BorderEffect tcBorderEffect)
         => tcBorderEffect switch {
             TallComponents.PDF.Annotations.Markups.BorderEffect.NoEffect => ClosedShapeAnnotation.ClosedShapeAnnotationTypes.BorderEffect.NoEffect,
             TallComponents.PDF.Annotations.Markups.BorderEffect.Cloudy => ClosedShapeAnnotation.ClosedShapeAnnotationTypes.BorderEffect.Cloudy,

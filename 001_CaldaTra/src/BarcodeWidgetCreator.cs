@@ -1,7 +1,6 @@
 using System;
 using TallComponents.PDF;
 using TallComponents.PDF.Annotations.Widgets;
-using TallComponents.PDF.Drawing;
 using TallComponents.PDF.Forms.Fields;
 using TallComponents.PDF.Forms.Fields.Barcodes;
 

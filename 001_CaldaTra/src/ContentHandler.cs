@@ -4,9 +4,8 @@ using System.Linq;
 using Serilog;
 using TC = TallComponents.PDF;
 using TCAnn = TallComponents.PDF.Annotations;
-using TCColl = TallComponents.PDF.Collections;
 using TCCol = TallComponents.PDF.Colors;
-using ChangeCollections;
+using static CaldaTra.ChangeCollections;
 using static ChangeDetection.ChangeDetection;
 using System.Diagnostics;
 

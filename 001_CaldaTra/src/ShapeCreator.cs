@@ -54,9 +54,9 @@ namespace CaldaTra
                 tcParent != null;
                 tcParent = tcParent.Parent)
             {
-                if (tcParent is ContentShape)
+                if (tcParent is TallComponents.PDF.Shapes.ContentShape)
                 {
-                    transform = transform.Append((tcParent as ContentShape).Transform.AsMatrixTransform);
+                    transform = transform.Append((tcParent as TallComponents.PDF.Shapes.ContentShape).Transform.AsMatrixTransform);
                 }
             }
 

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using TC = TallComponents.PDF;
 using TCJsScript = TallComponents.PDF.JavaScript.Scripting;
-using TCRen = TallComponents.PDF.Rendering;
 using TCAnn = TallComponents.PDF.Annotations;
 using Serilog;
 

@@ -8,7 +8,7 @@ using TallComponents.PDF.Annotations.Widgets;
 using System.Collections.Generic;
 using TallComponents.PDF.Shapes.Annotations;
 using System.Diagnostics;
-using ChangeCollections;
+using static CaldaTra.ChangeCollections;
 using TallComponents.PDF.JavaScript.Scripting;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -794,7 +794,7 @@ namespace CaldaTra
             WidgetCreator creator = GetCreator(field);
             ChangeState changeState = ChangeState.Uncertain;
             IList<SignatureDetails> signatureDetailsList = null;
-            if (property.Event == XfaWidgetEvent.none)
+            if (property.Event == XfaWidgetEvent.update)
             {
                 bool didUpdate = true;
                 // If widget is a signature
@@ -952,7 +952,7 @@ namespace CaldaTra
                 // Signature widgets are turned into shapes from their normal appearance, shifted
                 // to the widget's position. Their IDs are prefixed with the field's full name so
                 // they cannot clash with page shapes.
-                if (widget is SignatureWidget)
+                if (widget is TallComponents.PDF.Annotations.Widgets.SignatureWidget)
                 {
                     ShapeCollection appearancePreview = widget.CreateShapes(UserState.Normal);
                     if (appearancePreview != null)

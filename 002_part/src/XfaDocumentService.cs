@@ -108,7 +108,7 @@ public class XfaDocumentService : IDocumentService
         Serilog.Log.Error("Document failed to open");
         // The error is shown through the document's own message box path, which raises
         // MessageBoxToBeOpened, before the client is told the open failed.
-        api.ShowMessage("The file cannot be opened.", "Error", MessageType.MESSAGE_CANCELLABLE);
+        api.ShowMessage("The file cannot be opened.", "Error", MessageType.Error);
         _xfaHubContext.Clients.Client(connectionId).SendAsync("ReceiveFailedToOpen");
     }
 
@@ -241,10 +241,10 @@ public class XfaDocumentService : IDocumentService
         // matching type. Any format not listed is sent as plain text.
         var dataProt = args.Format switch
         {
-            DocumentSubmission.DataFormat.XML => "data:application/xml;base64,",
-            DocumentSubmission.DataFormat.XDP => "data:application/vnd.adobe.xdp+xml;base64,",
-            DocumentSubmission.DataFormat.PDF => "data:application/pdf;base64,",
-            DocumentSubmission.DataFormat.FDF => "data:application/x-www-form-urlencoded;base64,",
+            DocumentSubmission.DataFormat.Xml => "data:application/xml;base64,",
+            DocumentSubmission.DataFormat.Xdp => "data:application/vnd.adobe.xdp+xml;base64,",
+            DocumentSubmission.DataFormat.Pdf => "data:application/pdf;base64,",
+            DocumentSubmission.DataFormat.UrlEncoded => "data:application/x-www-form-urlencoded;base64,",
             _ => "data:text/plain;base64,"
         };
         var message = new EmailSubmissionMessage()

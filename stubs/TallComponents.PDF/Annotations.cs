@@ -1,0 +1,519 @@
+// Stand-in for the TallComponents.PDF library (see Document.cs): annotations, form widgets,
+// colours, actions and destinations, as far as CaldaTra calls them.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using PdfSharp.Pdf;
+using TallComponents.PDF.Actions;
+using TallComponents.PDF.Colors;
+using TallComponents.PDF.Forms.Fields;
+using TallComponents.PDF.Shapes;
+
+namespace TallComponents.PDF.Annotations
+{
+    public enum BorderStyle
+    {
+        Solid,
+        Dashed,
+        Beveled,
+        Inset,
+        Underline
+    }
+
+    public enum UserState
+    {
+        Normal,
+        Rollover,
+        Down
+    }
+
+    /// <summary>
+    /// An annotation dictionary. The rectangle is kept in PDF units, y growing upwards.
+    /// </summary>
+    public abstract class Annotation : PdfWrapper
+    {
+        private static readonly string[] styleNames = { "S", "D", "B", "I", "U" };
+
+        public Page Page { get; internal set; }
+
+        private PdfRectangle Rect
+        {
+            get => Dict.Elements.GetRectangle("/Rect");
+            set => Dict.Elements.SetRectangle("/Rect", value);
+        }
+
+        private static PdfRectangle Box(double left, double bottom, double right, double top)
+            => new PdfRectangle(new PdfSharp.Drawing.XPoint(left, bottom), new PdfSharp.Drawing.XPoint(right, top));
+
+        public double Left
+        {
+            get => Rect.X1;
+            set => Rect = Box(value, Bottom, value + Width, Top);
+        }
+
+        public double Bottom
+        {
+            get => Rect.Y1;
+            set => Rect = Box(Left, value, Left + Width, value + Height);
+        }
+
+        public double Top => Rect.Y2;
+
+        public double Width
+        {
+            get => Rect.Width;
+            set => Rect = Box(Left, Bottom, Left + value, Top);
+        }
+
+        public double Height
+        {
+            get => Rect.Height;
+            set => Rect = Box(Left, Bottom, Left + Width, Bottom + value);
+        }
+
+        public virtual DeviceColor BorderColor
+        {
+            get => DeviceColor.FromArray(Get("/C") as PdfArray);
+            set => Dict.Elements["/C"] = value?.ToArray();
+        }
+
+        private PdfDictionary BorderDictionary => Get("/BS") as PdfDictionary;
+
+        public BorderStyle BorderStyle
+        {
+            get => (BorderStyle)Math.Max(0, Array.IndexOf(styleNames, BorderDictionary?.Elements.GetName("/S").TrimStart('/')));
+            set => EnsureBorderDictionary().Elements.SetName("/S", "/" + styleNames[(int)value]);
+        }
+
+        public double BorderWidth
+        {
+            get => BorderDictionary?.Elements.ContainsKey("/W") == true ? BorderDictionary.Elements.GetReal("/W") : 1;
+            set => EnsureBorderDictionary().Elements.SetReal("/W", value);
+        }
+
+        private PdfDictionary EnsureBorderDictionary()
+        {
+            if (BorderDictionary == null) Dict.Elements["/BS"] = new PdfDictionary();
+            return BorderDictionary;
+        }
+
+        private bool GetFlag(int flag) => (Dict.Elements.GetInteger("/F") & flag) != 0;
+
+        private void SetFlag(int flag, bool on)
+            => Dict.Elements.SetInteger("/F", on ? Dict.Elements.GetInteger("/F") | flag : Dict.Elements.GetInteger("/F") & ~flag);
+
+        public bool Invisible { get => GetFlag(1); set => SetFlag(1, value); }
+        public bool Print { get => GetFlag(4); set => SetFlag(4, value); }
+        public bool NoRotate { get => GetFlag(16); set => SetFlag(16, value); }
+        public bool Locked { get => GetFlag(128); set => SetFlag(128, value); }
+
+        /// <summary>
+        /// The appearance of the given state as shapes; null when the annotation has no
+        /// appearance for it. Reading appearance streams is not supported yet.
+        /// </summary>
+        public ShapeCollection CreateShapes(UserState state)
+        {
+            var appearance = (Get("/AP") as PdfDictionary)?.Elements;
+            string key = state switch { UserState.Rollover => "/R", UserState.Down => "/D", _ => "/N" };
+            if (appearance == null || !appearance.ContainsKey(key))
+            {
+                return null;
+            }
+            throw new NotSupportedException("Appearance streams are not read as shapes yet.");
+        }
+    }
+
+    public class Link : Annotation
+    {
+        public IEnumerable<PdfAction> MouseUpActions => throw new NotSupportedException();
+    }
+}
+
+namespace TallComponents.PDF.Annotations.Markups
+{
+    public abstract class Markup : Annotation
+    {
+        public string Author { get; set; }
+        public string Contents { get; set; }
+        public string Subject { get; set; }
+        public string Text { get; set; }
+        public DateTime CreationDate { get; set; }
+        public double Opacity { get; set; } = 1;
+        public Popup Popup { get; set; }
+        public Markup InReplyTo { get; internal set; }
+        public IList<Markup> Replies { get; } = new List<Markup>();
+    }
+
+    public class Popup : Annotation
+    {
+        public bool Open { get; set; }
+        public Markup Markup { get; internal set; }
+    }
+
+    public enum MigrationState { None, Confirmed, NotConfirmed }
+    public enum ReviewState { None, Accepted, Completed, Cancelled, Rejected }
+    public enum StateModel { None, Review, Marked, Migration }
+    public enum LineEndStyle { Unknown, Square, Circle, Diamond, OpenArrow, ClosedArrow, None, Butt, ReverseOpenArrow, ReverseClosedArrow, Slash }
+    public enum BorderEffect { NoEffect, Cloudy }
+    public enum TextMarkupAppearance { Highlight, Underline, StrikeOut, Squiggly }
+
+    public enum StampAppearance
+    {
+        Approved, AsIs, Completed, Confidential, Departmental, Draft, Experimental, Expired, Final, ForComment,
+        ForPublicRelease, NotApproved, NotForPublicRelease, Sold, TopSecret, Unknown, Void
+    }
+
+    public class Note : Markup
+    {
+        public string IconName { get; set; }
+        public bool Marked { get; set; }
+        public MigrationState MigrationState { get; set; }
+        public ReviewState ReviewState { get; set; }
+        public StateModel StateModel { get; set; }
+    }
+
+    public class TextMarkup : Markup
+    {
+        public TextMarkupAppearance Appearance { get; set; }
+    }
+
+    public class FreeText : Markup
+    {
+        public double FontSize { get; set; }
+        public DeviceColor InteriorColor { get; set; }
+        public DeviceColor TextColor { get; set; }
+        public Orientation Orientation { get; set; }
+    }
+
+    public class Line : Markup
+    {
+        public double StartX { get; set; }
+        public double StartY { get; set; }
+        public double EndX { get; set; }
+        public double EndY { get; set; }
+        public double LineWidth { get; set; }
+        public double LeaderLine { get; set; }
+        public double LeaderLineExtension { get; set; }
+        public DeviceColor InteriorColor { get; set; }
+        public LineEndStyle StartStyle { get; set; }
+        public LineEndStyle EndStyle { get; set; }
+        public bool HasCaption { get; set; }
+    }
+
+    public class Vertex
+    {
+        public double X { get; set; }
+        public double Y { get; set; }
+    }
+
+    public class Polyline : Markup
+    {
+        public DeviceColor InteriorColor { get; set; }
+        public LineEndStyle StartStyle { get; set; }
+        public LineEndStyle EndStyle { get; set; }
+        public Vertex[] Vertices { get; set; } = Array.Empty<Vertex>();
+    }
+
+    public class Polygon : Markup
+    {
+        public DeviceColor InteriorColor { get; set; }
+        public BorderEffect BorderEffect { get; set; }
+        public double BorderEffectIntensity { get; set; }
+        public Vertex[] Vertices { get; set; } = Array.Empty<Vertex>();
+    }
+
+    public class Square : Markup
+    {
+        public DeviceColor InteriorColor { get; set; }
+        public BorderEffect BorderEffect { get; set; }
+        public double BorderEffectIntensity { get; set; }
+    }
+
+    public class Circle : Markup
+    {
+        public DeviceColor InteriorColor { get; set; }
+        public BorderEffect BorderEffect { get; set; }
+        public double BorderEffectIntensity { get; set; }
+    }
+
+    public class Stamp : Markup
+    {
+        public Stamp(string name) { Name = name; }
+        public Stamp(StampAppearance appearance) { Appearance = appearance; }
+        public string Name { get; }
+        public StampAppearance Appearance { get; }
+    }
+
+    public class UnknownMarkup : Markup
+    {
+        public string Name { get; internal set; }
+    }
+}
+
+namespace TallComponents.PDF.Annotations.Widgets
+{
+    public enum HorizontalAlignment
+    {
+        Left,
+        Center,
+        Right,
+        Justify
+    }
+
+    public enum CheckMarkAppearance
+    {
+        Check,
+        Circle,
+        Cross,
+        Diamond,
+        Square,
+        Star
+    }
+
+    /// <summary>
+    /// A form field's widget annotation. Text style comes from the default appearance string
+    /// (/DA), looked up on the widget, its field and the form, colours from the appearance
+    /// characteristics (/MK).
+    /// </summary>
+    public class Widget : Annotation
+    {
+        internal Widget(Field field, PdfDictionary dict)
+        {
+            Field = field;
+            Dict = dict;
+        }
+
+        public Field Field { get; }
+
+        private PdfDictionary Characteristics => Get("/MK") as PdfDictionary;
+
+        internal string[] DefaultAppearance
+            => ((Dict.Elements.GetString("/DA") is { Length: > 0 } da ? da : Field.Inherited("/DA") as string) ?? Field.Document.Pdf.AcroForm?.Elements.GetString("/DA") ?? "")
+                .Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+
+        private int OperatorIndex(params string[] operators)
+            => Array.FindLastIndex(DefaultAppearance, token => operators.Contains(token));
+
+        public double FontSize
+        {
+            get
+            {
+                var da = DefaultAppearance;
+                int tf = Array.LastIndexOf(da, "Tf");
+                return tf >= 1 ? double.Parse(da[tf - 1], CultureInfo.InvariantCulture) : 0;
+            }
+        }
+
+        public Fonts.Font Font
+        {
+            get
+            {
+                var da = DefaultAppearance;
+                int tf = Array.LastIndexOf(da, "Tf");
+                string resource = tf >= 2 ? da[tf - 2] : "/Helv";
+                var fonts = (Field.Document.Pdf.AcroForm?.Elements.GetDictionary("/DR"))?.Elements.GetDictionary("/Font");
+                string baseFont = fonts?.Elements.GetDictionary(resource)?.Elements.GetName("/BaseFont");
+                return new Fonts.Font(string.IsNullOrEmpty(baseFont) ? resource.TrimStart('/') : baseFont.TrimStart('/'));
+            }
+        }
+
+        public DeviceColor TextColor
+        {
+            get
+            {
+                var da = DefaultAppearance;
+                int op = OperatorIndex("g", "rg", "k");
+                if (op < 0) return null;
+                int count = da[op] switch { "g" => 1, "rg" => 3, _ => 4 };
+                return DeviceColor.FromComponents(da.Skip(op - count).Take(count).Select(t => double.Parse(t, CultureInfo.InvariantCulture)).ToArray());
+            }
+        }
+
+        public DeviceColor BackgroundColor => DeviceColor.FromArray(Characteristics?.Elements.GetArray("/BG"));
+
+        public override DeviceColor BorderColor
+        {
+            get => DeviceColor.FromArray(Characteristics?.Elements.GetArray("/BC"));
+            set => throw new NotSupportedException();
+        }
+
+        public HorizontalAlignment HorizontalAlignment
+            => (HorizontalAlignment)(Dict.Elements.ContainsKey("/Q") ? Dict.Elements.GetInteger("/Q") : Field.Inherited("/Q") is int q ? q : 0);
+
+        public Orientation Orientation => (Orientation)(((Characteristics?.Elements.GetInteger("/R") ?? 0) / 90 % 4 + 4) % 4);
+
+        /// <summary>
+        /// The names of the appearance states other than Off, such as a check box's on state.
+        /// </summary>
+        internal IEnumerable<string> OnStates
+            => ((Get("/AP") as PdfDictionary)?.Elements.GetDictionary("/N")?.Elements.Keys ?? Enumerable.Empty<string>())
+                .Select(key => key.Substring(1)).Where(key => key != "Off");
+
+        internal string Caption => Characteristics?.Elements.GetString("/CA");
+    }
+
+    public class CheckBoxWidget : Widget
+    {
+        internal CheckBoxWidget(Field field, PdfDictionary dict) : base(field, dict) { }
+
+        public CheckMarkAppearance CheckMarkAppearance => Caption switch
+        {
+            "l" => CheckMarkAppearance.Circle,
+            "8" => CheckMarkAppearance.Cross,
+            "u" => CheckMarkAppearance.Diamond,
+            "n" => CheckMarkAppearance.Square,
+            "H" => CheckMarkAppearance.Star,
+            _ => CheckMarkAppearance.Check
+        };
+    }
+
+    public class RadioButtonWidget : CheckBoxWidget
+    {
+        internal RadioButtonWidget(Field field, PdfDictionary dict) : base(field, dict) { }
+
+        public RadioButtonOption Option => new RadioButtonOption(OnStates.FirstOrDefault());
+    }
+
+    public class PushButtonWidget : Widget
+    {
+        internal PushButtonWidget(Field field, PdfDictionary dict) : base(field, dict) { }
+
+        public string Label => Caption;
+    }
+
+    public class SignatureWidget : Widget
+    {
+        internal SignatureWidget(Field field, PdfDictionary dict) : base(field, dict) { }
+
+        public DigitalSignatures.SignatureAppearance SignedAppearance
+        {
+            set => throw new NotSupportedException();
+        }
+    }
+}
+
+namespace TallComponents.PDF
+{
+    public enum Orientation
+    {
+        Rotate0,
+        Rotate90,
+        Rotate180,
+        Rotate270
+    }
+}
+
+namespace TallComponents.PDF.Fonts
+{
+    public class Font
+    {
+        internal Font(string name)
+        {
+            Name = name;
+        }
+
+        public string Name { get; }
+
+        /// <summary>
+        /// The name without a subset tag or style suffix, "ABCDEF+Arial-BoldMT" gives "Arial".
+        /// </summary>
+        public string FamilyName => Name.Substring(Name.IndexOf('+') + 1).Split('-', ',')[0] switch
+        {
+            "Helv" => "Helvetica",
+            "TiRo" => "Times-Roman",
+            "Cour" => "Courier",
+            "ZaDb" => "ZapfDingbats",
+            var family => family
+        };
+
+        public bool Bold => Name.Contains("Bold");
+        public bool Italic => Name.Contains("Italic") || Name.Contains("Oblique");
+        public double BaselineOffset => throw new NotSupportedException();
+    }
+}
+
+namespace TallComponents.PDF.Colors
+{
+    public abstract class DeviceColor
+    {
+        public abstract System.Drawing.Color Convert();
+
+        internal static DeviceColor FromArray(PdfArray array)
+            => array == null ? null : FromComponents(array.Elements.Select(e => e is PdfInteger i ? i.Value : ((PdfReal)e).Value).ToArray());
+
+        /// <summary>
+        /// Gray, RGB or CMYK components between 0 and 1; no components means no colour.
+        /// </summary>
+        internal static DeviceColor FromComponents(double[] c)
+        {
+            static byte Byte(double v) => (byte)Math.Round(Math.Clamp(v, 0, 1) * 255);
+            return c.Length switch
+            {
+                1 => new RgbColor(Byte(c[0]), Byte(c[0]), Byte(c[0])),
+                3 => new RgbColor(Byte(c[0]), Byte(c[1]), Byte(c[2])),
+                4 => new RgbColor(Byte((1 - c[0]) * (1 - c[3])), Byte((1 - c[1]) * (1 - c[3])), Byte((1 - c[2]) * (1 - c[3]))),
+                _ => null
+            };
+        }
+
+        internal PdfArray ToArray()
+        {
+            var color = Convert();
+            return new PdfArray(null, new PdfReal(color.R / 255.0), new PdfReal(color.G / 255.0), new PdfReal(color.B / 255.0));
+        }
+    }
+
+    public class RgbColor : DeviceColor
+    {
+        public RgbColor(byte red, byte green, byte blue, byte alpha = 255)
+        {
+            Color = System.Drawing.Color.FromArgb(alpha, red, green, blue);
+        }
+
+        private System.Drawing.Color Color { get; }
+
+        public override System.Drawing.Color Convert() => Color;
+    }
+}
+
+namespace TallComponents.PDF.Actions
+{
+    public abstract class PdfAction { }
+
+    public class UriAction : PdfAction
+    {
+        public string Uri { get; internal set; }
+    }
+
+    public class LaunchAction : PdfAction
+    {
+        public string Path { get; internal set; }
+    }
+
+    public class GoToAction : PdfAction
+    {
+        public Navigation.Destination Destination { get; internal set; }
+    }
+
+    public enum SubmitFormat
+    {
+        Fdf,
+        Xfdf,
+        Html,
+        Pdf,
+        XmlData,
+        Xdp
+    }
+}
+
+namespace TallComponents.PDF.Navigation
+{
+    public abstract class Destination { }
+
+    public class InternalDestination : Destination
+    {
+        public Page Page { get; internal set; }
+    }
+}

@@ -1,0 +1,283 @@
+// Stand-in for the TallComponents.PDF library, which no registry here serves. It holds only the
+// members that CaldaTra calls, written from those callers, and hands reading and writing PDF
+// files to PDFsharp. Members that no job has reached yet throw NotSupportedException.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using PdfSharp.Pdf;
+using PdfSharp.Pdf.Advanced;
+using PdfSharp.Pdf.IO;
+using TallComponents.PDF.Annotations;
+using TallComponents.PDF.Annotations.Markups;
+using TallComponents.PDF.Annotations.Widgets;
+using TallComponents.PDF.Forms.Fields;
+using TallComponents.PDF.Shapes;
+
+namespace TallComponents
+{
+    public class ApplicationException : Exception
+    {
+        public ApplicationException(string message) : base(message) { }
+    }
+}
+
+namespace TallComponents.PDF
+{
+    /// <summary>
+    /// A PDF document held by PDFsharp. PDFsharp can save a document only once, so every write
+    /// saves, reopens the written bytes and points the wrappers at the reopened objects, which keep
+    /// their object numbers.
+    /// </summary>
+    public class Document
+    {
+        internal PdfDocument Pdf;
+        internal readonly List<PdfWrapper> Wrappers = new();
+        public PageCollection Pages { get; }
+        public FieldCollection Fields { get; }
+
+        public Document(Stream stream)
+        {
+            Pdf = PdfReader.Open(stream, PdfDocumentOpenMode.Modify);
+            Fields = new FieldCollection(this);
+            Pages = new PageCollection(this);
+        }
+
+        public bool IsXfa => Pdf.AcroForm?.Elements.ContainsKey("/XFA") == true;
+
+        public void Write(Stream stream)
+        {
+            var buffer = new MemoryStream();
+            Pdf.Save(buffer, false);
+            buffer.Position = 0;
+            buffer.CopyTo(stream);
+            buffer.Position = 0;
+            Pdf = PdfReader.Open(buffer, PdfDocumentOpenMode.Modify);
+            foreach (var wrapper in Wrappers)
+            {
+                wrapper.Dict = Resolve(wrapper.Dict);
+            }
+            for (int i = 0; i < Pages.Count; i++)
+            {
+                Pages[i].Pdf = Pdf.Pages[i];
+            }
+        }
+
+        public void Write(Stream stream, WriteOptions options) => throw new NotSupportedException();
+
+        /// <summary>
+        /// Draws every widget's value into its page and removes the form.
+        /// </summary>
+        public void Flatten()
+        {
+            foreach (var page in Pages)
+            {
+                page.Flatten();
+            }
+            Pdf.Internals.Catalog.Elements.Remove("/AcroForm");
+        }
+
+        public Forms.Data.FormData Export(Actions.SubmitFormat format, bool includeEmpty) => throw new NotSupportedException();
+
+        private PdfDictionary Resolve(PdfDictionary dict)
+            => dict.Reference == null ? dict : (PdfDictionary)Pdf.Internals.GetObject(dict.Reference.ObjectID);
+
+        internal PdfDictionary Register(PdfDictionary dict)
+        {
+            if (dict.Reference == null)
+            {
+                Pdf.Internals.AddObject(dict);
+            }
+            return dict;
+        }
+    }
+
+    /// <summary>
+    /// Base of every object that stands for a PDF dictionary.
+    /// </summary>
+    public abstract class PdfWrapper
+    {
+        internal PdfDictionary Dict;
+
+        internal static object Deref(PdfItem item) => item is PdfReference reference ? reference.Value : item;
+
+        internal PdfItem Get(string key) => Deref(Dict.Elements[key]) as PdfItem;
+
+        internal string GetText(string key) => Get(key) switch
+        {
+            PdfString s => s.Value,
+            PdfName n => n.Value.Substring(1),
+            _ => null
+        };
+
+        internal void SetText(string key, string value)
+        {
+            if (value == null) Dict.Elements.Remove(key);
+            else Dict.Elements[key] = new PdfString(value, value.All(c => c < 128) ? PdfStringEncoding.PDFDocEncoding : PdfStringEncoding.Unicode);
+        }
+
+        internal double GetNumber(string key, double fallback) => Get(key) switch
+        {
+            PdfInteger i => i.Value,
+            PdfReal r => r.Value,
+            _ => fallback
+        };
+    }
+
+    public class PageCollection : IEnumerable<Page>
+    {
+        private readonly List<Page> pages;
+
+        internal PageCollection(Document document)
+        {
+            pages = Enumerable.Range(0, document.Pdf.PageCount).Select(i => new Page(document, i)).ToList();
+        }
+
+        public int Count => pages.Count;
+        public Page this[int index] => pages[index];
+        public IEnumerator<Page> GetEnumerator() => pages.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public class Page
+    {
+        internal PdfPage Pdf;
+        internal readonly Document Document;
+        private readonly List<Widget> widgets = new();
+
+        internal Page(Document document, int index)
+        {
+            Document = document;
+            Pdf = document.Pdf.Pages[index];
+            Index = index;
+            Markups = new MarkupCollection(this);
+            Links = new LinkCollection(this);
+            var annots = Pdf.Elements.GetArray("/Annots");
+            if (annots == null) return;
+            foreach (var item in annots.Elements)
+            {
+                if (PdfWrapper.Deref(item) is not PdfDictionary dict) continue;
+                if (document.Fields.WidgetOf(dict) is Widget widget)
+                {
+                    widget.Page = this;
+                    widgets.Add(widget);
+                }
+                else if (dict.Elements.GetName("/Subtype") != "/Popup")
+                {
+                    throw new NotSupportedException("Annotations other than form widgets are not supported yet.");
+                }
+            }
+        }
+
+        /// <summary>
+        /// Appends the widgets' values to the page content in the standard Helvetica and
+        /// ZapfDingbats fonts, one line of text per line of the value, and drops the widgets.
+        /// </summary>
+        internal void Flatten()
+        {
+            var content = new System.Text.StringBuilder();
+            foreach (var widget in widgets)
+            {
+                var (text, dingbats) = widget.Field.DisplayText(widget);
+                double size = widget.FontSize > 0 ? widget.FontSize : 10;
+                var lines = (text ?? "").Split('\n');
+                for (int i = 0; i < lines.Length && text != null; i++)
+                {
+                    double y = lines.Length == 1 ? widget.Bottom + (widget.Height - size) / 2 + size * 0.22 : widget.Top - 2 - size * (i + 1);
+                    content.Append(System.FormattableString.Invariant($"BT /{(dingbats ? "CaldaTraZaDb" : "CaldaTraHelv")} {size} Tf {widget.Left + 2} {y} Td ("))
+                        .Append(Escape(lines[i])).Append(") Tj ET\n");
+                }
+            }
+            var fonts = Pdf.Resources.Elements.GetDictionary("/Font") ?? new PdfDictionary(Document.Pdf);
+            Pdf.Resources.Elements["/Font"] = fonts;
+            fonts.Elements["/CaldaTraHelv"] = StandardFont("Helvetica");
+            fonts.Elements["/CaldaTraZaDb"] = StandardFont("ZapfDingbats");
+            Pdf.Contents.AppendContent().CreateStream(System.Text.Encoding.Latin1.GetBytes(content.ToString()));
+            var annots = Pdf.Elements.GetArray("/Annots");
+            foreach (var item in annots.Elements.ToList().Where(item => Document.Fields.WidgetOf(PdfWrapper.Deref(item) as PdfDictionary) != null))
+            {
+                annots.Elements.Remove(item);
+            }
+            widgets.Clear();
+        }
+
+        private PdfDictionary StandardFont(string name)
+            => new PdfDictionary(Document.Pdf)
+            {
+                Elements = { ["/Type"] = new PdfName("/Font"), ["/Subtype"] = new PdfName("/Type1"), ["/BaseFont"] = new PdfName("/" + name), ["/Encoding"] = new PdfName("/WinAnsiEncoding") }
+            };
+
+        private static string Escape(string text)
+            => new string(text.Select(c => c > 255 ? '?' : c).ToArray()).Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)").Replace("\r", "");
+
+        public int Index { get; }
+        public double Width => Pdf.MediaBox.Width;
+        public double Height => Pdf.MediaBox.Height;
+        public IEnumerable<Widget> Widgets => widgets;
+        public MarkupCollection Markups { get; }
+        public LinkCollection Links { get; }
+        public ShapeCollection Overlay => throw new NotSupportedException();
+
+        /// <summary>
+        /// The page content as shapes. Reading content streams is not supported yet, so only a
+        /// page without content gives its (empty) shapes.
+        /// </summary>
+        public ShapeCollection CreateShapes()
+        {
+            var contents = Pdf.Contents;
+            if (contents.Elements.Count > 0 && contents.Elements.Cast<PdfItem>().Any(c => (PdfWrapper.Deref(c) as PdfDictionary)?.Stream?.Length > 0))
+            {
+                throw new NotSupportedException("Page content is not read as shapes yet.");
+            }
+            return new ShapeCollection();
+        }
+    }
+
+    public class MarkupCollection : IEnumerable<Markup>
+    {
+        private readonly List<Markup> markups = new();
+        internal MarkupCollection(Page page) { }
+        public void Add(Markup markup) => throw new NotSupportedException();
+        public void Remove(Markup markup) => throw new NotSupportedException();
+        public IEnumerator<Markup> GetEnumerator() => markups.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public class LinkCollection : IEnumerable<Link>
+    {
+        private readonly List<Link> links = new();
+        internal LinkCollection(Page page) { }
+        public void Remove(Link link) => throw new NotSupportedException();
+        public IEnumerator<Link> GetEnumerator() => links.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public class EmbeddedFile
+    {
+        public string FileName => throw new NotSupportedException();
+        public void Write(Stream stream) => throw new NotSupportedException();
+    }
+
+    public class WriteOptions
+    {
+        public bool KeepOpen { get; set; } = true;
+        public XfaOptions Xfa { get; } = new XfaOptions();
+    }
+
+    public class XfaOptions
+    {
+        public XfaWriteOptions XfaWriteOptions { get; set; }
+    }
+
+    public class XfaWriteOptions
+    {
+        public XfaDocumentMode DocumentMode { get; set; }
+    }
+
+    public enum XfaDocumentMode
+    {
+        Dynamic,
+        Static
+    }
+}

@@ -1,0 +1,327 @@
+// Stand-in for the TallComponents.PDF library (see Document.cs): shapes, transforms, brushes,
+// bitmaps, form scripting and digital signatures, as far as CaldaTra calls them.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Security.Cryptography.X509Certificates;
+using TallComponents.PDF.Brushes;
+using TallComponents.PDF.Colors;
+using TallComponents.PDF.Transforms;
+
+namespace TallComponents.PDF
+{
+    public class Bitmap : IDisposable
+    {
+        public Bitmap(Stream stream) => throw new NotSupportedException();
+        public void Save(Stream stream, FileFormat format, int quality) => throw new NotSupportedException();
+        public void Dispose() { }
+
+        public enum FileFormat
+        {
+            Png,
+            Jpeg
+        }
+    }
+}
+
+namespace TallComponents.PDF.Shapes
+{
+    public enum BlendMode { Inherit, Normal, Multiply, Screen, Overlay, Darken, Lighten, ColorDodge, ColorBurn, HardLight, SoftLight, Difference, Exclusion }
+    public enum FillRule { EvenOdd, Winding }
+
+    public abstract class Shape
+    {
+        public ShapeCollection Parent { get; internal set; }
+    }
+
+    public class Pen
+    {
+        public DeviceColor Color { get; internal set; }
+        public double Width { get; internal set; } = 1;
+        public double Opacity { get; internal set; } = 255;
+    }
+
+    public abstract class ContentShape : Shape
+    {
+        public Brush Brush { get; internal set; }
+        public Pen Pen { get; internal set; }
+        public BlendMode BlendMode { get; internal set; }
+        public Transform Transform { get; set; } = new MatrixTransform();
+    }
+
+    public class ShapeCollection : ContentShape, IEnumerable<Shape>
+    {
+        private readonly List<Shape> shapes = new();
+        public double Width { get; internal set; }
+        public double Height { get; internal set; }
+
+        internal void Add(Shape shape)
+        {
+            shape.Parent = this;
+            shapes.Add(shape);
+        }
+
+        public void Remove(Shape shape)
+        {
+            shapes.Remove(shape);
+        }
+
+        public IEnumerator<Shape> GetEnumerator() => shapes.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public class TextShape : ContentShape
+    {
+        public double MeasuredWidth { get; internal set; }
+        public double MeasuredHeight { get; internal set; }
+        public double FontSize { get; internal set; }
+        public Fonts.Font Font { get; internal set; }
+        public string Text { get; internal set; }
+        public bool Underline { get; internal set; }
+    }
+
+    public class ImageShape : ContentShape
+    {
+        public double Width { get; internal set; }
+        public double Height { get; internal set; }
+        public Bitmap CreateBitmap() => throw new NotSupportedException();
+    }
+
+    public class ArcShape : ContentShape
+    {
+        public double StartX { get; internal set; }
+        public double StartY { get; internal set; }
+        public double RadiusX { get; internal set; }
+        public double RadiusY { get; internal set; }
+        public double Sweep { get; internal set; }
+        public double EndX { get; internal set; }
+        public double EndY { get; internal set; }
+    }
+
+    public class RectangleShape : ContentShape
+    {
+        public double X { get; internal set; }
+        public double Y { get; internal set; }
+        public double Width { get; internal set; }
+        public double Height { get; internal set; }
+    }
+
+    public class LineShape : ContentShape
+    {
+        public double StartX { get; internal set; }
+        public double StartY { get; internal set; }
+        public double EndX { get; internal set; }
+        public double EndY { get; internal set; }
+    }
+
+    public class BezierShape : ContentShape
+    {
+        public double X0 { get; internal set; }
+        public double Y0 { get; internal set; }
+        public double X1 { get; internal set; }
+        public double Y1 { get; internal set; }
+        public double X2 { get; internal set; }
+        public double Y2 { get; internal set; }
+        public double X3 { get; internal set; }
+        public double Y3 { get; internal set; }
+    }
+
+    public class FreeHandShape : ContentShape
+    {
+        public FreeHandPathCollection Paths { get; } = new();
+        public FillRule FillRule { get; internal set; }
+    }
+
+    public class FreeHandPathCollection : List<FreeHandPath> { }
+
+    public class FreeHandPath
+    {
+        public List<FreeHandSegment> Segments { get; } = new();
+        public bool Closed { get; internal set; }
+    }
+
+    public abstract class FreeHandSegment { }
+
+    public class FreeHandStartSegment : FreeHandSegment
+    {
+        public double X { get; internal set; }
+        public double Y { get; internal set; }
+    }
+
+    public class FreeHandLineSegment : FreeHandSegment
+    {
+        public double X1 { get; internal set; }
+        public double Y1 { get; internal set; }
+    }
+
+    public class FreeHandRectangleSegment : FreeHandSegment
+    {
+        public double X { get; internal set; }
+        public double Y { get; internal set; }
+        public double Width { get; internal set; }
+        public double Height { get; internal set; }
+    }
+
+    public class FreeHandBezierSegment : FreeHandSegment
+    {
+        public double X1 { get; internal set; }
+        public double Y1 { get; internal set; }
+        public double X2 { get; internal set; }
+        public double Y2 { get; internal set; }
+        public double X3 { get; internal set; }
+        public double Y3 { get; internal set; }
+    }
+}
+
+namespace TallComponents.PDF.Shapes.Annotations
+{
+    public class AnnotationShape : Shape
+    {
+        public PDF.Annotations.Annotation Annotation { get; internal set; }
+    }
+}
+
+namespace TallComponents.PDF.Brushes
+{
+    public abstract class Brush { }
+
+    public class SolidBrush : Brush
+    {
+        public DeviceColor Color { get; internal set; }
+        public double Opacity { get; internal set; } = 255;
+    }
+}
+
+namespace TallComponents.PDF.Transforms
+{
+    public enum MatrixOrder
+    {
+        Default,
+        Prepend,
+        Append
+    }
+
+    public abstract class Transform
+    {
+        public abstract MatrixTransform AsMatrixTransform { get; }
+    }
+
+    /// <summary>
+    /// The PDF matrix [a b c d e f]: a point (x, y) goes to (a x + c y + e, b x + d y + f).
+    /// </summary>
+    public class MatrixTransform : Transform
+    {
+        public MatrixTransform() : this(1, 0, 0, 1, 0, 0) { }
+
+        public MatrixTransform(double scaleX, double shearY, double shearX, double scaleY, double offsetX, double offsetY)
+        {
+            ScaleX = scaleX;
+            ShearY = shearY;
+            ShearX = shearX;
+            ScaleY = scaleY;
+            OffsetX = offsetX;
+            OffsetY = offsetY;
+        }
+
+        public double ScaleX { get; private set; }
+        public double ShearY { get; private set; }
+        public double ShearX { get; private set; }
+        public double ScaleY { get; private set; }
+        public double OffsetX { get; private set; }
+        public double OffsetY { get; private set; }
+
+        public override MatrixTransform AsMatrixTransform => this;
+
+        /// <summary>
+        /// This transform followed by the other one.
+        /// </summary>
+        public MatrixTransform Append(MatrixTransform other)
+            => new MatrixTransform(
+                ScaleX * other.ScaleX + ShearY * other.ShearX,
+                ScaleX * other.ShearY + ShearY * other.ScaleY,
+                ShearX * other.ScaleX + ScaleY * other.ShearX,
+                ShearX * other.ShearY + ScaleY * other.ScaleY,
+                OffsetX * other.ScaleX + OffsetY * other.ShearX + other.OffsetX,
+                OffsetX * other.ShearY + OffsetY * other.ScaleY + other.OffsetY);
+
+        private void Prepend(MatrixTransform other)
+        {
+            var result = other.Append(this);
+            (ScaleX, ShearY, ShearX, ScaleY, OffsetX, OffsetY) = (result.ScaleX, result.ShearY, result.ShearX, result.ScaleY, result.OffsetX, result.OffsetY);
+        }
+
+        public void Translate(double x, double y) => Prepend(new MatrixTransform(1, 0, 0, 1, x, y));
+        public void Scale(double x, double y) => Prepend(new MatrixTransform(x, 0, 0, y, 0, 0));
+        public void Shear(double x, double y, MatrixOrder order) => Prepend(new MatrixTransform(1, y, x, 1, 0, 0));
+    }
+}
+
+namespace TallComponents.PDF.JavaScript.Scripting
+{
+    public enum AlertResult { Ok, Cancel, No, Yes }
+    public enum AlertIcon { Error, Warning, Question, Status }
+    public enum AlertButtons { Ok, OkCancel, YesNo, YesNoCancel }
+
+    public abstract class JavaScriptFactory
+    {
+        protected abstract XFAHost CreateXFAHost();
+        protected abstract Doc CreateDoc(Document document);
+    }
+
+    public abstract class XFAHost
+    {
+        protected abstract void PageUp();
+        protected abstract void PageDown();
+        protected abstract void SetFocus(string somExpression);
+        protected abstract AlertResult MessageBox(string message, string title, AlertIcon icon, AlertButtons buttons);
+    }
+
+    public class Doc
+    {
+        protected Doc(Document document) { }
+
+        protected virtual bool ImportDataObject(string name, string path, string cryptFilter) => throw new NotSupportedException();
+        protected virtual void ExportDataObject(EmbeddedFile embeddedFile, bool allowAuthorization, int launchType) => throw new NotSupportedException();
+    }
+}
+
+namespace TallComponents.PDF.DigitalSignatures
+{
+    [Flags]
+    public enum DisplaySettings
+    {
+        Name = 1,
+        DistinguishedName = 2,
+        Labels = 4,
+        Location = 8,
+        Reason = 16,
+        Date = 32
+    }
+
+    public enum SignatureAppearanceStyle
+    {
+        Graphic,
+        Name,
+        Description
+    }
+
+    public class SignatureAppearance
+    {
+        public SignatureAppearanceStyle Style { get; set; }
+        public DisplaySettings DisplaySettings { get; set; }
+    }
+
+    public abstract class SignatureHandler { }
+
+    public class StandardSignatureHandler : SignatureHandler
+    {
+        public static SignatureHandler Create(X509Chain chain) => throw new NotSupportedException();
+        public static SignatureHandler Create(Pkcs12Store store) => throw new NotSupportedException();
+    }
+
+    public class Pkcs12Store
+    {
+        public Pkcs12Store(Stream stream, string password) => throw new NotSupportedException();
+    }
+}
