@@ -149,6 +149,7 @@ public class HubTests
         Assert.Contains("(hello) Tj", content);
         Assert.Contains("(Alpha) Tj", content);
         Assert.Contains("(Go) Tj", content);
+        Assert.Contains("(X) Tj", content);
 
         await viewer.Send("UpdateDocument", "text", "after", false, "update");
         Assert.Equal("after", (string)viewer.Next("ReceiveUpdated")["pages"][0]["widgets"]["updated"].Single()["value"]);

@@ -158,3 +158,22 @@ public class SignatureProfileTests
         Assert.Equal(("CN=Jane Doe", certificate.SerialNumber), ((string)signature["certDetails"]["subject"], (string)signature["certDetails"]["serialNumber"]));
     }
 }
+
+public class AnnotationJsonTests
+{
+    [Fact]
+    public void AnAnnotationSentToTheViewer_IsReadBackAsItsOwnKind()
+    {
+        BaseAnnotation sent = new TextAnnotation
+        {
+            UID = "7", Author = "Jane", Icon = TextAnnotation.TextAnnotationTypes.Icon.Key, BorderColor = "#FF000080",
+            Position = new Position(1, 2), Dimensions = new Dimensions(3, 4), ReplyIDs = new(new[] { "8" }),
+            CustomAppearance = new(new BaseShape[] { new FreeHandShape { UID = "FHS0", Paths = new[] { "M 0 0 L 1 1" }, Transformation = new TwoDTransformation { TranslateX = 5 } } })
+        };
+        var settings = new Newtonsoft.Json.JsonSerializerSettings { Converters = { new Serialization.LowerCaseFirstLetterEnumConverter() } };
+        string json = Newtonsoft.Json.JsonConvert.SerializeObject(sent, settings);
+        Assert.Contains("\"type\":\"text\"", json);
+        Assert.Contains("\"icon\":\"key\"", json);
+        Assert.Equal(sent, Newtonsoft.Json.JsonConvert.DeserializeObject<BaseAnnotation>(json, settings));
+    }
+}

@@ -171,42 +171,39 @@ namespace TallComponents.PDF
         }
 
         /// <summary>
-        /// Appends the widgets' values to the page content in the standard Helvetica and
-        /// ZapfDingbats fonts, one line of text per line of the value, and drops the widgets.
+        /// Appends the widgets' values to the page content in the standard Helvetica font, one line
+        /// of text per line of the value, and drops the widgets.
         /// </summary>
         internal void Flatten()
         {
             var content = new System.Text.StringBuilder();
             foreach (var widget in widgets)
             {
-                var (text, dingbats) = widget.Field.DisplayText(widget);
+                string text = widget.Field.DisplayText(widget);
+                if (text == null) continue;
                 double size = widget.FontSize > 0 ? widget.FontSize : 10;
-                var lines = (text ?? "").Split('\n');
-                for (int i = 0; i < lines.Length && text != null; i++)
+                var lines = text.Split('\n');
+                for (int i = 0; i < lines.Length; i++)
                 {
                     double y = lines.Length == 1 ? widget.Bottom + (widget.Height - size) / 2 + size * 0.22 : widget.Top - 2 - size * (i + 1);
-                    content.Append(System.FormattableString.Invariant($"BT /{(dingbats ? "CaldaTraZaDb" : "CaldaTraHelv")} {size} Tf {widget.Left + 2} {y} Td ("))
+                    content.Append(System.FormattableString.Invariant($"BT /CaldaTraHelv {size} Tf {widget.Left + 2} {y} Td ("))
                         .Append(Escape(lines[i])).Append(") Tj ET\n");
                 }
             }
             var fonts = Pdf.Resources.Elements.GetDictionary("/Font") ?? new PdfDictionary(Document.Pdf);
             Pdf.Resources.Elements["/Font"] = fonts;
-            fonts.Elements["/CaldaTraHelv"] = StandardFont("Helvetica");
-            fonts.Elements["/CaldaTraZaDb"] = StandardFont("ZapfDingbats");
-            Pdf.Contents.AppendContent().CreateStream(System.Text.Encoding.Latin1.GetBytes(content.ToString()));
-            var annots = Pdf.Elements.GetArray("/Annots");
-            foreach (var item in annots.Elements.ToList().Where(item => Document.Fields.WidgetOf(PdfWrapper.Deref(item) as PdfDictionary) != null))
+            fonts.Elements["/CaldaTraHelv"] = new PdfDictionary(Document.Pdf)
             {
-                annots.Elements.Remove(item);
+                Elements = { ["/Type"] = new PdfName("/Font"), ["/Subtype"] = new PdfName("/Type1"), ["/BaseFont"] = new PdfName("/Helvetica"), ["/Encoding"] = new PdfName("/WinAnsiEncoding") }
+            };
+            Pdf.Contents.AppendContent().CreateStream(System.Text.Encoding.Latin1.GetBytes(content.ToString()));
+            var annots = Pdf.Elements.GetArray("/Annots")?.Elements;
+            foreach (var item in (annots?.ToList() ?? new List<PdfItem>()).Where(item => Document.Fields.WidgetOf(PdfWrapper.Deref(item) as PdfDictionary) != null))
+            {
+                annots.Remove(item);
             }
             widgets.Clear();
         }
-
-        private PdfDictionary StandardFont(string name)
-            => new PdfDictionary(Document.Pdf)
-            {
-                Elements = { ["/Type"] = new PdfName("/Font"), ["/Subtype"] = new PdfName("/Type1"), ["/BaseFont"] = new PdfName("/" + name), ["/Encoding"] = new PdfName("/WinAnsiEncoding") }
-            };
 
         private static string Escape(string text)
             => new string(text.Select(c => c > 255 ? '?' : c).ToArray()).Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)").Replace("\r", "");

@@ -125,10 +125,9 @@ namespace TallComponents.PDF.Forms.Fields
         internal virtual Widget CreateWidget(PdfDictionary dict) => new Widget(this, dict);
 
         /// <summary>
-        /// What a flattened widget shows: text, and whether it is in ZapfDingbats; no text for
-        /// nothing.
+        /// The text a flattened widget shows; null for nothing.
         /// </summary>
-        internal virtual (string Text, bool Dingbats) DisplayText(Widget widget) => (null, false);
+        internal virtual string DisplayText(Widget widget) => null;
 
         /// <summary>
         /// A value of the field or, when it has none, of its nearest ancestor: names and strings
@@ -196,7 +195,7 @@ namespace TallComponents.PDF.Forms.Fields
 
     public class TextField : ValueField
     {
-        internal override (string Text, bool Dingbats) DisplayText(Widget widget) => (Value, false);
+        internal override string DisplayText(Widget widget) => Value;
 
         public string FormattedValue => Value;
         public bool Multiline => (Flags & 1 << 12) != 0;
@@ -207,7 +206,7 @@ namespace TallComponents.PDF.Forms.Fields
 
     public class PasswordField : ValueField
     {
-        internal override (string Text, bool Dingbats) DisplayText(Widget widget) => (new string('*', Value?.Length ?? 0), false);
+        internal override string DisplayText(Widget widget) => new string('*', Value?.Length ?? 0);
     }
 
     /// <summary>
@@ -238,8 +237,8 @@ namespace TallComponents.PDF.Forms.Fields
     {
         internal override Widget CreateWidget(PdfDictionary dict) => new CheckBoxWidget(this, dict);
 
-        internal override (string Text, bool Dingbats) DisplayText(Widget widget)
-            => (widget.OnStates.Contains(Value) ? "4" : null, true);
+        internal override string DisplayText(Widget widget)
+            => widget.OnStates.Contains(Value) ? "X" : null;
 
         public string OnValue => Widgets.SelectMany(w => w.OnStates).FirstOrDefault() ?? "Yes";
         public string OffValue => "Off";
@@ -315,7 +314,7 @@ namespace TallComponents.PDF.Forms.Fields
 
     public class DropDownListField : ChoiceField
     {
-        internal override (string Text, bool Dingbats) DisplayText(Widget widget) => (DropDownListValue?.DisplayName ?? Value, false);
+        internal override string DisplayText(Widget widget) => DropDownListValue?.DisplayName ?? Value;
 
         public bool AllowTextEntry => (Flags & 1 << 18) != 0;
 
@@ -328,7 +327,7 @@ namespace TallComponents.PDF.Forms.Fields
 
     public class ListBoxField : ChoiceField
     {
-        internal override (string Text, bool Dingbats) DisplayText(Widget widget) => (string.Join("\n", ListBoxValue.Select(o => o.DisplayName)), false);
+        internal override string DisplayText(Widget widget) => string.Join("\n", ListBoxValue.Select(o => o.DisplayName));
 
         public ListOption[] ListBoxValue
         {
@@ -345,7 +344,7 @@ namespace TallComponents.PDF.Forms.Fields
 
     public class PushButtonField : Field
     {
-        internal override (string Text, bool Dingbats) DisplayText(Widget widget) => (((PushButtonWidget)widget).Label, false);
+        internal override string DisplayText(Widget widget) => ((PushButtonWidget)widget).Label;
 
         internal override Widget CreateWidget(PdfDictionary dict) => new PushButtonWidget(this, dict);
     }

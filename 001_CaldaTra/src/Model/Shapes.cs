@@ -1,11 +1,19 @@
+using JsonSubTypes;
 using Newtonsoft.Json;
 
 namespace CaldaTra
 {
     /// <summary>
     /// A drawn shape as the viewer places it; UIDs follow the shape's place in the page's shape
-    /// tree.
+    /// tree. Annotations come back from the viewer with their appearance shapes, so "type" is
+    /// read too.
     /// </summary>
+    [JsonConverter(typeof(JsonSubtypes), "type")]
+    [JsonSubtypes.KnownSubType(typeof(ArcShape), "arc")]
+    [JsonSubtypes.KnownSubType(typeof(TextShape), "text")]
+    [JsonSubtypes.KnownSubType(typeof(ImageShape), "image")]
+    [JsonSubtypes.KnownSubType(typeof(FreeHandShape), "freeHand")]
+    [JsonSubtypes.KnownSubType(typeof(LinkShape), "link")]
     public abstract record BaseShape
     {
         [JsonProperty("type")]
