@@ -54,7 +54,7 @@ namespace CaldaTra
         /// </summary>
         public bool LoadBinary(byte[] data, bool reload)
         {
-            document = new Document(new MemoryStream(data));
+            document = new Document(new MemoryStream(data), password);
             DocumentLoaded?.Invoke(this, new DocumentLoadedEventArgs());
             return true;
         }

@@ -37,9 +37,15 @@ namespace TallComponents.PDF
         public PageCollection Pages { get; }
         public FieldCollection Fields { get; }
 
-        public Document(Stream stream)
+        private readonly string password;
+
+        /// <summary>
+        /// Reads a document; the password opens an encrypted one.
+        /// </summary>
+        public Document(Stream stream, string password = null)
         {
-            Pdf = PdfReader.Open(stream, PdfDocumentOpenMode.Modify);
+            this.password = password;
+            Pdf = PdfReader.Open(stream, password, PdfDocumentOpenMode.Modify);
             Fields = new FieldCollection(this);
             Pages = new PageCollection(this);
         }
@@ -53,7 +59,7 @@ namespace TallComponents.PDF
             buffer.Position = 0;
             buffer.CopyTo(stream);
             buffer.Position = 0;
-            Pdf = PdfReader.Open(buffer, PdfDocumentOpenMode.Modify);
+            Pdf = PdfReader.Open(buffer, password, PdfDocumentOpenMode.Modify);
             foreach (var wrapper in Wrappers)
             {
                 wrapper.Dict = Resolve(wrapper.Dict);
@@ -79,6 +85,39 @@ namespace TallComponents.PDF
         }
 
         public Forms.Data.FormData Export(Actions.SubmitFormat format, bool includeEmpty) => throw new NotSupportedException();
+
+        /// <summary>
+        /// The file stored under a name in the document's /EmbeddedFiles name tree, or null.
+        /// </summary>
+        internal EmbeddedFile GetEmbeddedFile(string name)
+        {
+            var tree = Pdf.Internals.Catalog.Elements.GetDictionary("/Names")?.Elements.GetDictionary("/EmbeddedFiles");
+            var stack = new Stack<PdfDictionary>();
+            if (tree != null) stack.Push(tree);
+            while (stack.Count > 0)
+            {
+                var node = stack.Pop();
+                var names = node.Elements.GetArray("/Names")?.Elements;
+                for (int i = 0; names != null && i + 1 < names.Count; i += 2)
+                {
+                    if (((PdfString)PdfWrapper.Deref(names[i])).Value == name)
+                    {
+                        return new EmbeddedFile((PdfDictionary)PdfWrapper.Deref(names[i + 1]));
+                    }
+                }
+                foreach (var kid in node.Elements.GetArray("/Kids")?.Elements ?? Enumerable.Empty<PdfItem>())
+                {
+                    stack.Push((PdfDictionary)PdfWrapper.Deref(kid));
+                }
+            }
+            return null;
+        }
+
+        internal void AddEmbeddedFile(string name, string path)
+        {
+            using var stream = File.OpenRead(path);
+            Pdf.AddEmbeddedFile(name, stream);
+        }
 
         private PdfDictionary Resolve(PdfDictionary dict)
             => dict.Reference == null ? dict : (PdfDictionary)Pdf.Internals.GetObject(dict.Reference.ObjectID);
@@ -163,7 +202,7 @@ namespace TallComponents.PDF
                     widget.Page = this;
                     widgets.Add(widget);
                 }
-                else if (dict.Elements.GetName("/Subtype") != "/Popup")
+                else if (dict.Elements.GetName("/Subtype") is not ("/Popup" or "/Widget"))
                 {
                     throw new NotSupportedException("Annotations other than form widgets are not supported yet.");
                 }
@@ -250,10 +289,24 @@ namespace TallComponents.PDF
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public class EmbeddedFile
+    /// <summary>
+    /// A file specification with its embedded file stream.
+    /// </summary>
+    public class EmbeddedFile : PdfWrapper
     {
-        public string FileName => throw new NotSupportedException();
-        public void Write(Stream stream) => throw new NotSupportedException();
+        internal EmbeddedFile(PdfDictionary fileSpecification)
+        {
+            Dict = fileSpecification;
+        }
+
+        public string FileName => GetText("/UF") ?? GetText("/F");
+
+        public void Write(Stream stream)
+        {
+            var file = (Get("/EF") as PdfDictionary)?.Elements.GetDictionary("/F");
+            var data = file.Stream.UnfilteredValue;
+            stream.Write(data, 0, data.Length);
+        }
     }
 
     public class WriteOptions

@@ -279,9 +279,22 @@ namespace TallComponents.PDF.JavaScript.Scripting
 
     public class Doc
     {
-        protected Doc(Document document) { }
+        private readonly Document document;
 
-        protected virtual bool ImportDataObject(string name, string path, string cryptFilter) => throw new NotSupportedException();
+        protected Doc(Document document)
+        {
+            this.document = document;
+        }
+
+        /// <summary>
+        /// Embeds the file at the path under the name; a missing file throws.
+        /// </summary>
+        protected virtual bool ImportDataObject(string name, string path, string cryptFilter)
+        {
+            document.AddEmbeddedFile(name, path);
+            return true;
+        }
+
         protected virtual void ExportDataObject(EmbeddedFile embeddedFile, bool allowAuthorization, int launchType) => throw new NotSupportedException();
     }
 }
