@@ -120,6 +120,8 @@ public class HubTests
         viewer.Next("ReceiveUpdated");
         await viewer.Send("UpdateDocument", "radio", "b", false, "update");
         viewer.Next("ReceiveUpdated");
+        await viewer.Send("UpdateDocument", "check", "true", false, "update");
+        viewer.Next("ReceiveUpdated");
 
         await viewer.Send(method);
         var fetched = viewer.Next("ReceiveFetched");
@@ -127,6 +129,7 @@ public class HubTests
         var fields = Fields(fetched);
         Assert.Equal("saved", fields["text"].Elements.GetString("/V"));
         Assert.Equal("/b", fields["radio"].Elements.GetName("/V"));
+        Assert.Equal(("/Yes", "/Yes"), (fields["check"].Elements.GetName("/V"), fields["check"].Elements.GetName("/AS")));
         Assert.True(Pdf(fetched).AcroForm.Elements.GetBoolean("/NeedAppearances"));
     }
 

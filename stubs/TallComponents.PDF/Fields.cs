@@ -82,7 +82,7 @@ namespace TallComponents.PDF.Forms.Fields
                 var widget = field.CreateWidget(widgetDict);
                 field.Widgets.Add(widget);
                 widgets[widgetDict] = widget;
-                if (widgetDict != dict) document.Wrappers.Add(widget);
+                document.Wrappers.Add(widget);
             }
         }
 
