@@ -121,15 +121,6 @@ namespace TallComponents.PDF
 
         private PdfDictionary Resolve(PdfDictionary dict)
             => dict.Reference == null ? dict : (PdfDictionary)Pdf.Internals.GetObject(dict.Reference.ObjectID);
-
-        internal PdfDictionary Register(PdfDictionary dict)
-        {
-            if (dict.Reference == null)
-            {
-                Pdf.Internals.AddObject(dict);
-            }
-            return dict;
-        }
     }
 
     /// <summary>
@@ -150,18 +141,11 @@ namespace TallComponents.PDF
             _ => null
         };
 
-        internal void SetText(string key, string value)
-        {
-            if (value == null) Dict.Elements.Remove(key);
-            else Dict.Elements[key] = new PdfString(value, value.All(c => c < 128) ? PdfStringEncoding.PDFDocEncoding : PdfStringEncoding.Unicode);
-        }
-
-        internal double GetNumber(string key, double fallback) => Get(key) switch
-        {
-            PdfInteger i => i.Value,
-            PdfReal r => r.Value,
-            _ => fallback
-        };
+        /// <summary>
+        /// A PDF text string, in PDFDocEncoding where the text allows it.
+        /// </summary>
+        internal static PdfString Text(string value)
+            => new PdfString(value, value.All(c => c < 128) ? PdfStringEncoding.PDFDocEncoding : PdfStringEncoding.Unicode);
     }
 
     public class PageCollection : IEnumerable<Page>

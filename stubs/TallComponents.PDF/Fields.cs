@@ -189,7 +189,7 @@ namespace TallComponents.PDF.Forms.Fields
         public virtual string Value
         {
             get => Inherited("/V") as string;
-            set => StoreValue(value == null ? null : new PdfString(value, value.All(c => c < 128) ? PdfStringEncoding.PDFDocEncoding : PdfStringEncoding.Unicode));
+            set => StoreValue(value == null ? null : Text(value));
         }
     }
 
@@ -307,7 +307,7 @@ namespace TallComponents.PDF.Forms.Fields
         {
             var names = selection.Select(o => o.ExportName).ToList();
             var options = Options.Select(o => o.ExportName).ToList();
-            StoreValue(names.Count == 1 ? new PdfString(names[0]) : names.Count == 0 ? null : new PdfArray(null, names.Select(n => (PdfItem)new PdfString(n)).ToArray()));
+            StoreValue(names.Count == 1 ? Text(names[0]) : names.Count == 0 ? null : new PdfArray(null, names.Select(n => (PdfItem)Text(n)).ToArray()));
             Dict.Elements["/I"] = new PdfArray(null, names.Select(n => (PdfItem)new PdfInteger(options.IndexOf(n))).OrderBy(i => ((PdfInteger)i).Value).ToArray());
         }
     }
