@@ -36,7 +36,7 @@ namespace ChangeDetection
                     Added = shapes.Added.Concat(shapes.Updated).ToList(),
                     Removed = shapes.Removed.Concat(shapes.Updated.Select(s => oldPage.Shapes.Added.First(o => o.UID == s.UID))).ToList()
                 };
-                if (!DocumentDifference.IsEmptyWithUpdates(page.Widgets) || !DocumentDifference.IsEmpty(page.Shapes) || !DocumentDifference.IsEmptyWithUpdates(page.Annotations))
+                if (!new DocumentDifference { Pages = { page } }.IsEmpty())
                 {
                     difference.Pages.Add(page);
                 }
