@@ -114,7 +114,7 @@ public class SvgPathBuilderTests
 
         builder.Clear();
         builder.Rectangle(0, 0, 2, 1);
-        Assert.Equal("M 0 0 L 2 0 L 2 1 L 0 1 Z", builder.ToString(new TwoDTransformation()));
+        Assert.Equal("M 0 0 L 2 0 L 2 1 L 0 1", builder.ToString(new TwoDTransformation()));
     }
 }
 

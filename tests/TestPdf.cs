@@ -78,6 +78,93 @@ public static class TestPdf
         Field("button", "/Btn", 1 << 16, 550, ("/MK", new PdfDictionary(doc) { Elements = { ["/CA"] = new PdfString("Go") } }));
         Field("signature", "/Sig", 0, 520);
 
+        return Save(doc);
+    }
+
+    /// <summary>
+    /// One A4 page that draws a filled and stroked triangle, a rectangle, a line of
+    /// Helvetica-Bold text, a 4x3 JPEG, an image no decoder reads and a form XObject (a
+    /// triangle, scaled by its matrix), and a signature field whose appearance is a line.
+    /// </summary>
+    public static byte[] Content()
+    {
+        var doc = new PdfDocument();
+        var page = doc.AddPage();
+        PdfArray Numbers(params double[] values) => new PdfArray(doc, System.Array.ConvertAll(values, v => (PdfItem)new PdfReal(v)));
+        PdfDictionary Stream(byte[] data, params (string Key, PdfItem Value)[] entries)
+        {
+            var dict = new PdfDictionary(doc);
+            foreach (var (key, value) in entries) dict.Elements[key] = value;
+            dict.CreateStream(data);
+            doc.Internals.AddObject(dict);
+            return dict;
+        }
+        byte[] Text(string content) => System.Text.Encoding.Latin1.GetBytes(content);
+        var form = Stream(Text("0 0 1 rg 10 10 m 30 10 l 20 30 l h f"), ("/Subtype", new PdfName("/Form")), ("/BBox", Numbers(0, 0, 50, 50)), ("/Matrix", Numbers(2, 0, 0, 2, 0, 0)));
+        (string, PdfItem)[] Image(string filter) => new (string, PdfItem)[] { ("/Subtype", new PdfName("/Image")), ("/Width", new PdfInteger(4)), ("/Height", new PdfInteger(3)),
+            ("/ColorSpace", new PdfName("/DeviceRGB")), ("/BitsPerComponent", new PdfInteger(8)), ("/Filter", new PdfName(filter)) };
+        var jpeg = Stream(Picture(4, 3, SkiaSharp.SKEncodedImageFormat.Jpeg), Image("/DCTDecode"));
+        var unreadable = Stream(new byte[] { 1, 2, 3 }, Image("/JBIG2Decode"));
+        var font = new PdfDictionary(doc) { Elements = { ["/Type"] = new PdfName("/Font"), ["/Subtype"] = new PdfName("/Type1"), ["/BaseFont"] = new PdfName("/Helvetica-Bold") } };
+        page.Resources.Elements["/Font"] = new PdfDictionary(doc) { Elements = { ["/F1"] = font } };
+        page.Resources.Elements["/XObject"] = new PdfDictionary(doc) { Elements = { ["/Fm1"] = form.Reference, ["/Im1"] = jpeg.Reference, ["/Im2"] = unreadable.Reference } };
+        page.Elements["/Contents"] = Stream(Text(
+            "q 1 0 0 rg 0 0 1 RG 2 w 100 700 m 200 700 l 150 780 l h B Q 0 1 0 rg 300 700 100 50 re f "
+            + "BT /F1 12 Tf 100 600 Td (Hello) Tj ET q 40 0 0 30 100 500 cm /Im1 Do Q q /Im2 Do Q q 1 0 0 1 300 400 cm /Fm1 Do Q")).Reference;
+
+        var appearance = Stream(Text("0 0 1 RG 0 0 m 200 20 l S"), ("/Subtype", new PdfName("/Form")), ("/BBox", Numbers(0, 0, 200, 20)));
+        var signature = new PdfDictionary(doc)
+        {
+            Elements = { ["/Type"] = new PdfName("/Annot"), ["/Subtype"] = new PdfName("/Widget"), ["/FT"] = new PdfName("/Sig"), ["/T"] = new PdfString("sig"),
+                ["/Rect"] = Numbers(72, 100, 272, 120), ["/AP"] = new PdfDictionary(doc) { Elements = { ["/N"] = appearance.Reference } } }
+        };
+        doc.Internals.AddObject(signature);
+        page.Elements["/Annots"] = new PdfArray(doc, signature.Reference);
+        var acroForm = new PdfDictionary(doc) { Elements = { ["/Fields"] = new PdfArray(doc, signature.Reference) } };
+        doc.Internals.Catalog.Elements["/AcroForm"] = acroForm;
+        return Save(doc);
+    }
+
+    /// <summary>
+    /// A picture of one colour, encoded.
+    /// </summary>
+    public static byte[] Picture(int width, int height, SkiaSharp.SKEncodedImageFormat format)
+    {
+        using var bitmap = new SkiaSharp.SKBitmap(width, height);
+        bitmap.Erase(SkiaSharp.SKColors.Red);
+        using var data = bitmap.Encode(format, 90);
+        return data.ToArray();
+    }
+
+    /// <summary>
+    /// An XFA form of one A4 page whose template draws, in the page subform at (10pt, 20pt),
+    /// a bold text, a rectangle, a line, a half arc, a 2x2 PNG and a rich text with a link.
+    /// </summary>
+    public static byte[] XfaDraws()
+    {
+        string Draw(string name, double y, double w, double h, string value, string font = "")
+            => $"<draw name='{name}' x='0pt' y='{y}pt' w='{w}pt' h='{h}pt'>{font}<value>{value}</value></draw>";
+        var template = "<template xmlns='http://www.xfa.org/schema/xfa-template/3.3/'><subform name='form1'>"
+            + "<pageSet><pageArea name='Page1'><contentArea w='210mm' h='297mm'/></pageArea></pageSet><subform name='page1' x='10pt' y='20pt'>"
+            + Draw("title", 0, 200, 20, "<text>Title</text>", "<font typeface='Helvetica' size='12pt' weight='bold'/>")
+            + Draw("box", 40, 100, 50, "<rectangle><edge thickness='2pt'><color value='0,0,255'/></edge><fill><color value='255,0,0'/></fill></rectangle>")
+            + Draw("rule", 100, 100, 0, "<line/>")
+            + Draw("arc", 120, 40, 40, "<arc startAngle='0' sweepAngle='180'/>")
+            + Draw("picture", 200, 40, 30, "<image contentType='image/png'>" + System.Convert.ToBase64String(Picture(2, 2, SkiaSharp.SKEncodedImageFormat.Png)) + "</image>")
+            + Draw("link", 300, 200, 20, "<exData contentType='text/html'><body xmlns='http://www.w3.org/1999/xhtml'><p>See <a href='https://example.org/'>the site</a></p></body></exData>")
+            + "</subform></subform></template>";
+        var doc = new PdfDocument();
+        doc.AddPage();
+        var packet = new PdfDictionary(doc);
+        packet.CreateStream(System.Text.Encoding.UTF8.GetBytes(template));
+        doc.Internals.AddObject(packet);
+        var acroForm = new PdfDictionary(doc) { Elements = { ["/Fields"] = new PdfArray(doc), ["/XFA"] = new PdfArray(doc, new PdfString("template"), packet.Reference) } };
+        doc.Internals.Catalog.Elements["/AcroForm"] = acroForm;
+        return Save(doc);
+    }
+
+    private static byte[] Save(PdfDocument doc)
+    {
         var stream = new MemoryStream();
         doc.Save(stream, false);
         return stream.ToArray();

@@ -57,9 +57,9 @@ namespace CaldaTra
 
         protected override BaseShape CreateSpecific(SpatialContext spatialContext, ExtractedShapeData shapeData)
         {
-            // A subclass may return null (image encode failure), and the brush and pen calls would
-            // then be made on a null shape.
+            // A subclass may return null (image encode failure); then there is no shape.
             var shape = CreateContentShapeSpecific(spatialContext, shapeData);
+            if (shape == null) return null;
             var tcShape = shapeData.shape as TallComponents.PDF.Shapes.ContentShape;
 
             CreateBrush(tcShape, shape);

@@ -33,11 +33,12 @@ namespace CaldaTra
     {
         /// <summary>
         /// Dimensions and UID are always set here after CreateSpecific, overwriting anything a
-        /// subclass set.
+        /// subclass set. A null from CreateSpecific gives null.
         /// </summary>
         public BaseShape Create(SpatialContext spatialContext, ExtractedShapeData shapeData)
         {
             BaseShape shape = CreateSpecific(spatialContext, shapeData);
+            if (shape == null) return null;
             shape.Dimensions = GetDimensions(shapeData.shape);
             shape.UID = shapeData.id;
             return shape;

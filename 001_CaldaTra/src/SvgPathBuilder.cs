@@ -22,8 +22,8 @@ namespace SvgPath
             => commands.Add(('A', new[] { radiusX, radiusY, largeArc ? 1 : 0, x, y }));
 
         /// <summary>
-        /// A closed rectangle from its corner (x, y), drawn as four lines so that skewing keeps its
-        /// shape.
+        /// A rectangle from its corner (x, y), drawn as four lines so that skewing keeps its shape;
+        /// the caller closes it.
         /// </summary>
         public void Rectangle(double x, double y, double width, double height)
         {
@@ -31,7 +31,6 @@ namespace SvgPath
             LineTo(x + width, y);
             LineTo(x + width, y + height);
             LineTo(x, y + height);
-            Close();
         }
 
         public void BezierCurve(double x1, double y1, double x2, double y2, double x3, double y3)

@@ -110,24 +110,62 @@ namespace TallComponents.PDF.Annotations
         public bool Locked { get => GetFlag(128); set => SetFlag(128, value); }
 
         /// <summary>
-        /// The appearance of the given state as shapes; null when the annotation has no
-        /// appearance for it. Reading appearance streams is not supported yet.
+        /// The appearance of the given state as shapes (for a check box, of its current /AS
+        /// state); null when the annotation has no appearance for it.
         /// </summary>
         public ShapeCollection CreateShapes(UserState state)
         {
-            var appearance = (Get("/AP") as PdfDictionary)?.Elements;
             string key = state switch { UserState.Rollover => "/R", UserState.Down => "/D", _ => "/N" };
-            if (appearance == null || !appearance.ContainsKey(key))
+            var appearance = PdfWrapper.Deref((Get("/AP") as PdfDictionary)?.Elements[key]) as PdfDictionary;
+            if (appearance?.Stream == null && Dict.Elements.GetName("/AS") is { Length: > 0 } onState)
             {
-                return null;
+                appearance = appearance?.Elements.GetDictionary(onState);
             }
-            throw new NotSupportedException("Appearance streams are not read as shapes yet.");
+            return appearance?.Stream == null ? null : ContentParser.ReadForm(appearance);
         }
     }
 
     public class Link : Annotation
     {
-        public IEnumerable<PdfAction> MouseUpActions => throw new NotSupportedException();
+        internal Link(PdfDictionary dict)
+        {
+            Dict = dict;
+        }
+
+        /// <summary>
+        /// The link's action (/A): a URI, a launch or a go-to whose destination is a page of this
+        /// document (otherwise its destination is null).
+        /// </summary>
+        public IEnumerable<PdfAction> MouseUpActions
+        {
+            get
+            {
+                var action = Get("/A") as PdfDictionary;
+                var wrapper = new ActionWrapper(action);
+                switch (action?.Elements.GetName("/S"))
+                {
+                    case "/URI":
+                        yield return new UriAction { Uri = wrapper.GetText("/URI") };
+                        break;
+                    case "/Launch":
+                        yield return new LaunchAction { Path = wrapper.GetText("/F") ?? (wrapper.Get("/F") as PdfDictionary)?.Elements.GetString("/F") };
+                        break;
+                    case "/GoTo":
+                        var target = (wrapper.Get("/D") as PdfArray)?.Elements.FirstOrDefault() as PdfSharp.Pdf.Advanced.PdfReference;
+                        var page = Page?.Document.Pages.FirstOrDefault(p => target != null && p.Pdf.Reference == target);
+                        yield return new GoToAction { Destination = page == null ? null : new Navigation.InternalDestination { Page = page } };
+                        break;
+                }
+            }
+        }
+
+        private class ActionWrapper : PdfWrapper
+        {
+            public ActionWrapper(PdfDictionary action)
+            {
+                Dict = action;
+            }
+        }
     }
 }
 
@@ -430,7 +468,12 @@ namespace TallComponents.PDF.Fonts
 
         public bool Bold => Name.Contains("Bold");
         public bool Italic => Name.Contains("Italic") || Name.Contains("Oblique");
-        public double BaselineOffset => throw new NotSupportedException();
+
+        /// <summary>
+        /// The distance from the bottom of a line of text to its baseline, as a fraction of the
+        /// font size.
+        /// </summary>
+        public double BaselineOffset { get; internal set; }
     }
 }
 

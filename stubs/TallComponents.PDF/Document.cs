@@ -237,21 +237,17 @@ namespace TallComponents.PDF
         public IEnumerable<Widget> Widgets => widgets;
         public MarkupCollection Markups { get; }
         public LinkCollection Links { get; }
-        public ShapeCollection Overlay => throw new NotSupportedException();
+        private ShapeCollection overlay;
 
         /// <summary>
-        /// The page content as shapes. Reading content streams is not supported yet, so only a
-        /// page without content gives its (empty) shapes.
+        /// What the XFA form shows on this page, laid out once.
         /// </summary>
-        public ShapeCollection CreateShapes()
-        {
-            var contents = Pdf.Contents;
-            if (contents.Elements.Count > 0 && contents.Elements.Cast<PdfItem>().Any(c => (PdfWrapper.Deref(c) as PdfDictionary)?.Stream?.Length > 0))
-            {
-                throw new NotSupportedException("Page content is not read as shapes yet.");
-            }
-            return new ShapeCollection();
-        }
+        public ShapeCollection Overlay => overlay ??= Xfa.Overlay(this);
+
+        /// <summary>
+        /// The page content as shapes.
+        /// </summary>
+        public ShapeCollection CreateShapes() => ContentParser.ReadPage(Pdf);
     }
 
     public class MarkupCollection : IEnumerable<Markup>

@@ -1,9 +1,12 @@
 // Stand-in for the TallComponents.PDF library (see Document.cs): shapes, transforms, brushes,
-// bitmaps, form scripting and digital signatures, as far as CaldaTra calls them.
+// bitmaps (through SkiaSharp), form scripting and digital signatures, as far as CaldaTra calls them.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using PdfSharp.Pdf;
+using SkiaSharp;
 using System.Security.Cryptography.X509Certificates;
 using TallComponents.PDF.Brushes;
 using TallComponents.PDF.Colors;
@@ -11,11 +14,59 @@ using TallComponents.PDF.Transforms;
 
 namespace TallComponents.PDF
 {
+    /// <summary>
+    /// A decoded picture, held as a SkiaSharp bitmap.
+    /// </summary>
     public class Bitmap : IDisposable
     {
-        public Bitmap(Stream stream) => throw new NotSupportedException();
-        public void Save(Stream stream, FileFormat format, int quality) => throw new NotSupportedException();
-        public void Dispose() { }
+        private readonly SKBitmap bitmap;
+
+        private Bitmap(SKBitmap bitmap)
+        {
+            this.bitmap = bitmap ?? throw new ArgumentException("The data is not a picture.");
+        }
+
+        public Bitmap(Stream stream) : this(SKBitmap.Decode(stream)) { }
+
+        /// <summary>
+        /// An image XObject: a JPEG as stored, or 8-bit gray or RGB samples.
+        /// </summary>
+        internal static Bitmap FromImage(PdfDictionary image)
+        {
+            var filter = PdfWrapper.Deref(image.Elements["/Filter"]);
+            var filters = filter is PdfArray array ? array.Elements.Select(f => PdfWrapper.Deref(f).ToString()).ToArray() : new[] { filter?.ToString() };
+            if (filters.Length == 1 && filters[0] == "/DCTDecode")
+            {
+                return new Bitmap(SKBitmap.Decode(image.Stream.Value));
+            }
+            int width = image.Elements.GetInteger("/Width"), height = image.Elements.GetInteger("/Height");
+            var colorSpace = PdfWrapper.Deref(image.Elements["/ColorSpace"]);
+            int components = colorSpace switch
+            {
+                PdfName { Value: "/DeviceGray" } => 1,
+                PdfName { Value: "/DeviceRGB" } => 3,
+                PdfArray { Elements.Count: 2 } iccBased when iccBased.Elements[0].ToString() == "/ICCBased"
+                    => (PdfWrapper.Deref(iccBased.Elements[1]) as PdfDictionary)?.Elements.GetInteger("/N") ?? 0,
+                _ => 0
+            };
+            var samples = image.Stream?.UnfilteredValue;
+            if (image.Elements.GetInteger("/BitsPerComponent") != 8 || components is not (1 or 3) || samples == null || samples.Length < width * height * components)
+            {
+                throw new NotSupportedException("Only JPEG images and 8-bit gray or RGB samples are decoded.");
+            }
+            var pixels = new SKColor[width * height];
+            for (int i = 0; i < pixels.Length; i++)
+            {
+                int at = i * components;
+                pixels[i] = components == 1 ? new SKColor(samples[at], samples[at], samples[at]) : new SKColor(samples[at], samples[at + 1], samples[at + 2]);
+            }
+            return new Bitmap(new SKBitmap(width, height, SKColorType.Rgba8888, SKAlphaType.Opaque) { Pixels = pixels });
+        }
+
+        public void Save(Stream stream, FileFormat format, int quality)
+            => bitmap.Encode(stream, format == FileFormat.Png ? SKEncodedImageFormat.Png : SKEncodedImageFormat.Jpeg, quality);
+
+        public void Dispose() => bitmap.Dispose();
 
         public enum FileFormat
         {
@@ -81,11 +132,21 @@ namespace TallComponents.PDF.Shapes
         public bool Underline { get; internal set; }
     }
 
+    /// <summary>
+    /// A picture of Width by Height pixels, drawn on the unit square scaled to that size.
+    /// </summary>
     public class ImageShape : ContentShape
     {
+        private readonly Func<Bitmap> source;
+
+        internal ImageShape(Func<Bitmap> source)
+        {
+            this.source = source;
+        }
+
         public double Width { get; internal set; }
         public double Height { get; internal set; }
-        public Bitmap CreateBitmap() => throw new NotSupportedException();
+        public Bitmap CreateBitmap() => source();
     }
 
     public class ArcShape : ContentShape
