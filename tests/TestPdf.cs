@@ -163,6 +163,57 @@ public static class TestPdf
         return Save(doc);
     }
 
+    /// <summary>
+    /// Two A4 pages; the first holds one annotation of each kind: a reviewed note with a popup
+    /// and a reply, free text, line, square (with an appearance stream), circle, polygon,
+    /// polyline, highlight, stamp, ink (a markup without its own class) and links to a URI, to
+    /// the second page and to a file.
+    /// </summary>
+    public static byte[] Annotations()
+    {
+        var doc = new PdfDocument();
+        var page = doc.AddPage();
+        var second = doc.AddPage();
+        var annots = new PdfArray(doc);
+        page.Elements["/Annots"] = annots;
+        PdfArray Numbers(params double[] values) => new PdfArray(doc, System.Array.ConvertAll(values, v => (PdfItem)new PdfReal(v)));
+        PdfDictionary Annot(string subtype, double left, double top, params (string Key, PdfItem Value)[] entries)
+        {
+            var dict = new PdfDictionary(doc);
+            dict.Elements["/Type"] = new PdfName("/Annot");
+            dict.Elements["/Subtype"] = new PdfName(subtype);
+            dict.Elements["/Rect"] = Numbers(left, top - 40, left + 60, top);
+            foreach (var (key, value) in entries) dict.Elements[key] = value;
+            doc.Internals.AddObject(dict);
+            annots.Elements.Add(dict.Reference);
+            return dict;
+        }
+        PdfDictionary Action(string type, string key, PdfItem value) => new PdfDictionary(doc) { Elements = { ["/S"] = new PdfName(type), [key] = value } };
+
+        var note = Annot("/Text", 50, 800, ("/T", new PdfString("Ann")), ("/Contents", new PdfString("A note")), ("/Subj", new PdfString("Review")), ("/Name", new PdfName("/Comment")),
+            ("/StateModel", new PdfString("Review")), ("/State", new PdfString("Accepted")), ("/C", Numbers(1, 1, 0)), ("/CA", new PdfReal(0.5)));
+        var popup = Annot("/Popup", 120, 800, ("/Parent", note.Reference), ("/Open", new PdfBoolean(true)));
+        note.Elements["/Popup"] = popup.Reference;
+        Annot("/Text", 50, 740, ("/IRT", note.Reference), ("/T", new PdfString("Bob")), ("/Contents", new PdfString("Agreed")));
+        Annot("/FreeText", 50, 680, ("/DA", new PdfString("/Helv 14 Tf 1 0 0 rg")), ("/IC", Numbers(0, 0, 1)), ("/Contents", new PdfString("Free")));
+        Annot("/Line", 50, 620, ("/L", Numbers(50, 600, 110, 580)), ("/LE", new PdfArray(doc, new PdfName("/OpenArrow"), new PdfName("/Circle"))), ("/IC", Numbers(0, 1, 0)));
+        var appearance = new PdfDictionary(doc) { Elements = { ["/Subtype"] = new PdfName("/Form"), ["/BBox"] = Numbers(0, 0, 60, 40) } };
+        appearance.CreateStream(System.Text.Encoding.Latin1.GetBytes("1 0 0 RG 0 0 60 40 re S"));
+        doc.Internals.AddObject(appearance);
+        Annot("/Square", 50, 560, ("/IC", Numbers(1, 0, 0)), ("/BE", new PdfDictionary(doc) { Elements = { ["/S"] = new PdfName("/C"), ["/I"] = new PdfInteger(1) } }),
+            ("/AP", new PdfDictionary(doc) { Elements = { ["/N"] = appearance.Reference } }));
+        Annot("/Circle", 50, 500);
+        Annot("/Polygon", 50, 440, ("/Vertices", Numbers(50, 400, 110, 400, 80, 440)));
+        Annot("/PolyLine", 50, 380, ("/Vertices", Numbers(50, 340, 110, 380)), ("/LE", new PdfArray(doc, new PdfName("/None"), new PdfName("/ClosedArrow"))));
+        Annot("/Highlight", 50, 320, ("/QuadPoints", Numbers(50, 320, 110, 320, 50, 280, 110, 280)));
+        Annot("/Stamp", 50, 260, ("/Name", new PdfName("/Approved")));
+        Annot("/Ink", 50, 200, ("/InkList", new PdfArray(doc, Numbers(50, 180, 100, 190))));
+        Annot("/Link", 300, 800, ("/A", Action("/URI", "/URI", new PdfString("https://example.org/"))));
+        Annot("/Link", 300, 740, ("/A", Action("/GoTo", "/D", new PdfArray(doc, second.Reference, new PdfName("/Fit")))));
+        Annot("/Link", 300, 680, ("/A", Action("/Launch", "/F", new PdfString("readme.txt"))));
+        return Save(doc);
+    }
+
     private static byte[] Save(PdfDocument doc)
     {
         var stream = new MemoryStream();

@@ -80,7 +80,8 @@ namespace CaldaTra
                         {
                             int addedID, removedID;
                             // The variable names are crossed: addedID holds the removed (original)
-                            // id and removedID holds the added id, so MapID receives old then new.
+                            // id and removedID holds the added id, so MapID receives new then old
+                            // and the new object keeps the original id.
                             if (!Int32.TryParse(originalUid, out addedID)
                                 || !Int32.TryParse(added.UID, out removedID))
                             {
@@ -92,7 +93,7 @@ namespace CaldaTra
                             // Removed entries that matched now carry the added UID, so this one
                             // key filters both lists below.
                             alreadyMappedIDs.Add(added.UID);
-                            annotationIDMap.MapID(addedID, removedID);
+                            annotationIDMap.MapID(removedID, addedID);
                         }
                         else
                         {

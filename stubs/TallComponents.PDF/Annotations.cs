@@ -36,6 +36,43 @@ namespace TallComponents.PDF.Annotations
     {
         private static readonly string[] styleNames = { "S", "D", "B", "I", "U" };
 
+        internal Annotation() { }
+
+        internal Annotation(PdfDictionary dict)
+        {
+            Dict = dict;
+        }
+
+        /// <summary>
+        /// A new annotation of the subtype, not yet on a page.
+        /// </summary>
+        internal Annotation(string subtype)
+        {
+            Dict = new PdfDictionary { Elements = { ["/Type"] = new PdfName("/Annot"), ["/Subtype"] = new PdfName(subtype) } };
+        }
+
+        /// <summary>
+        /// The wrapper of an annotation dictionary read from a page: markups by their kind (any
+        /// markup subtype without its own class as UnknownMarkup), popups and links. Other
+        /// annotations that are not markups give null.
+        /// </summary>
+        internal static Annotation Read(PdfDictionary dict) => dict.Elements.GetName("/Subtype") switch
+        {
+            "/Popup" => new Markups.Popup(dict),
+            "/Link" => new Link(dict),
+            "/Text" => new Markups.Note(dict),
+            "/FreeText" => new Markups.FreeText(dict),
+            "/Line" => new Markups.Line(dict),
+            "/Square" => new Markups.Square(dict),
+            "/Circle" => new Markups.Circle(dict),
+            "/Polygon" => new Markups.Polygon(dict),
+            "/PolyLine" => new Markups.Polyline(dict),
+            "/Highlight" or "/Underline" or "/StrikeOut" or "/Squiggly" => new Markups.TextMarkup(dict),
+            "/Stamp" => new Markups.Stamp(dict),
+            "/Widget" or "/Movie" or "/Screen" or "/PrinterMark" or "/TrapNet" or "/Watermark" or "/3D" or "/RichMedia" => null,
+            _ => new Markups.UnknownMarkup(dict)
+        };
+
         public Page Page { get; internal set; }
 
         private PdfRectangle Rect
@@ -76,7 +113,7 @@ namespace TallComponents.PDF.Annotations
         public virtual DeviceColor BorderColor
         {
             get => DeviceColor.FromArray(Get("/C") as PdfArray);
-            set => Dict.Elements["/C"] = value?.ToArray();
+            set => Set("/C", value?.ToArray());
         }
 
         private PdfDictionary BorderDictionary => Get("/BS") as PdfDictionary;
@@ -127,10 +164,7 @@ namespace TallComponents.PDF.Annotations
 
     public class Link : Annotation
     {
-        internal Link(PdfDictionary dict)
-        {
-            Dict = dict;
-        }
+        internal Link(PdfDictionary dict) : base(dict) { }
 
         /// <summary>
         /// The link's action (/A): a URI, a launch or a go-to whose destination is a page of this
@@ -141,152 +175,28 @@ namespace TallComponents.PDF.Annotations
             get
             {
                 var action = Get("/A") as PdfDictionary;
-                var wrapper = new ActionWrapper(action);
+                string Text(string key) => action.Elements.GetValue(key) switch
+                {
+                    PdfString s => s.Value,
+                    PdfDictionary file => file.Elements.GetString("/F"),
+                    _ => null
+                };
                 switch (action?.Elements.GetName("/S"))
                 {
                     case "/URI":
-                        yield return new UriAction { Uri = wrapper.GetText("/URI") };
+                        yield return new UriAction { Uri = Text("/URI") };
                         break;
                     case "/Launch":
-                        yield return new LaunchAction { Path = wrapper.GetText("/F") ?? (wrapper.Get("/F") as PdfDictionary)?.Elements.GetString("/F") };
+                        yield return new LaunchAction { Path = Text("/F") };
                         break;
                     case "/GoTo":
-                        var target = (wrapper.Get("/D") as PdfArray)?.Elements.FirstOrDefault() as PdfSharp.Pdf.Advanced.PdfReference;
+                        var target = (Deref(action.Elements["/D"]) as PdfArray)?.Elements.FirstOrDefault() as PdfSharp.Pdf.Advanced.PdfReference;
                         var page = Page?.Document.Pages.FirstOrDefault(p => target != null && p.Pdf.Reference == target);
                         yield return new GoToAction { Destination = page == null ? null : new Navigation.InternalDestination { Page = page } };
                         break;
                 }
             }
         }
-
-        private class ActionWrapper : PdfWrapper
-        {
-            public ActionWrapper(PdfDictionary action)
-            {
-                Dict = action;
-            }
-        }
-    }
-}
-
-namespace TallComponents.PDF.Annotations.Markups
-{
-    public abstract class Markup : Annotation
-    {
-        public string Author { get; set; }
-        public string Contents { get; set; }
-        public string Subject { get; set; }
-        public string Text { get; set; }
-        public DateTime CreationDate { get; set; }
-        public double Opacity { get; set; } = 1;
-        public Popup Popup { get; set; }
-        public Markup InReplyTo { get; internal set; }
-        public IList<Markup> Replies { get; } = new List<Markup>();
-    }
-
-    public class Popup : Annotation
-    {
-        public bool Open { get; set; }
-        public Markup Markup { get; internal set; }
-    }
-
-    public enum MigrationState { None, Confirmed, NotConfirmed }
-    public enum ReviewState { None, Accepted, Completed, Cancelled, Rejected }
-    public enum StateModel { None, Review, Marked, Migration }
-    public enum LineEndStyle { Unknown, Square, Circle, Diamond, OpenArrow, ClosedArrow, None, Butt, ReverseOpenArrow, ReverseClosedArrow, Slash }
-    public enum BorderEffect { NoEffect, Cloudy }
-    public enum TextMarkupAppearance { Highlight, Underline, StrikeOut, Squiggly }
-
-    public enum StampAppearance
-    {
-        Approved, AsIs, Completed, Confidential, Departmental, Draft, Experimental, Expired, Final, ForComment,
-        ForPublicRelease, NotApproved, NotForPublicRelease, Sold, TopSecret, Unknown, Void
-    }
-
-    public class Note : Markup
-    {
-        public string IconName { get; set; }
-        public bool Marked { get; set; }
-        public MigrationState MigrationState { get; set; }
-        public ReviewState ReviewState { get; set; }
-        public StateModel StateModel { get; set; }
-    }
-
-    public class TextMarkup : Markup
-    {
-        public TextMarkupAppearance Appearance { get; set; }
-    }
-
-    public class FreeText : Markup
-    {
-        public double FontSize { get; set; }
-        public DeviceColor InteriorColor { get; set; }
-        public DeviceColor TextColor { get; set; }
-        public Orientation Orientation { get; set; }
-    }
-
-    public class Line : Markup
-    {
-        public double StartX { get; set; }
-        public double StartY { get; set; }
-        public double EndX { get; set; }
-        public double EndY { get; set; }
-        public double LineWidth { get; set; }
-        public double LeaderLine { get; set; }
-        public double LeaderLineExtension { get; set; }
-        public DeviceColor InteriorColor { get; set; }
-        public LineEndStyle StartStyle { get; set; }
-        public LineEndStyle EndStyle { get; set; }
-        public bool HasCaption { get; set; }
-    }
-
-    public class Vertex
-    {
-        public double X { get; set; }
-        public double Y { get; set; }
-    }
-
-    public class Polyline : Markup
-    {
-        public DeviceColor InteriorColor { get; set; }
-        public LineEndStyle StartStyle { get; set; }
-        public LineEndStyle EndStyle { get; set; }
-        public Vertex[] Vertices { get; set; } = Array.Empty<Vertex>();
-    }
-
-    public class Polygon : Markup
-    {
-        public DeviceColor InteriorColor { get; set; }
-        public BorderEffect BorderEffect { get; set; }
-        public double BorderEffectIntensity { get; set; }
-        public Vertex[] Vertices { get; set; } = Array.Empty<Vertex>();
-    }
-
-    public class Square : Markup
-    {
-        public DeviceColor InteriorColor { get; set; }
-        public BorderEffect BorderEffect { get; set; }
-        public double BorderEffectIntensity { get; set; }
-    }
-
-    public class Circle : Markup
-    {
-        public DeviceColor InteriorColor { get; set; }
-        public BorderEffect BorderEffect { get; set; }
-        public double BorderEffectIntensity { get; set; }
-    }
-
-    public class Stamp : Markup
-    {
-        public Stamp(string name) { Name = name; }
-        public Stamp(StampAppearance appearance) { Appearance = appearance; }
-        public string Name { get; }
-        public StampAppearance Appearance { get; }
-    }
-
-    public class UnknownMarkup : Markup
-    {
-        public string Name { get; internal set; }
     }
 }
 
@@ -328,7 +238,7 @@ namespace TallComponents.PDF.Annotations.Widgets
         private PdfDictionary Characteristics => Get("/MK") as PdfDictionary;
 
         internal string[] DefaultAppearance
-            => ((Dict.Elements.GetString("/DA") is { Length: > 0 } da ? da : Field.Inherited("/DA") as string) ?? Field.Document.Pdf.AcroForm?.Elements.GetString("/DA") ?? "")
+            => ((Dict.Elements.GetString("/DA") is { Length: > 0 } da ? da : Field.Inherited("/DA") as string) ?? Field.Document.AcroForm?.Elements.GetString("/DA") ?? "")
                 .Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
 
         private int OperatorIndex(params string[] operators)
@@ -351,7 +261,7 @@ namespace TallComponents.PDF.Annotations.Widgets
                 var da = DefaultAppearance;
                 int tf = Array.LastIndexOf(da, "Tf");
                 string resource = tf >= 2 ? da[tf - 2] : "/Helv";
-                var fonts = (Field.Document.Pdf.AcroForm?.Elements.GetDictionary("/DR"))?.Elements.GetDictionary("/Font");
+                var fonts = (Field.Document.AcroForm?.Elements.GetDictionary("/DR"))?.Elements.GetDictionary("/Font");
                 string baseFont = fonts?.Elements.GetDictionary(resource)?.Elements.GetName("/BaseFont");
                 return new Fonts.Font(string.IsNullOrEmpty(baseFont) ? resource.TrimStart('/') : baseFont.TrimStart('/'));
             }

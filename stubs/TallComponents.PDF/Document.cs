@@ -50,7 +50,12 @@ namespace TallComponents.PDF
             Pages = new PageCollection(this);
         }
 
-        public bool IsXfa => Pdf.AcroForm?.Elements.ContainsKey("/XFA") == true;
+        /// <summary>
+        /// The interactive form dictionary, or null.
+        /// </summary>
+        internal PdfDictionary AcroForm => Pdf.Internals.Catalog.Elements.GetDictionary("/AcroForm");
+
+        public bool IsXfa => AcroForm?.Elements.ContainsKey("/XFA") == true;
 
         public void Write(Stream stream)
         {
@@ -119,6 +124,12 @@ namespace TallComponents.PDF
             Pdf.AddEmbeddedFile(name, stream);
         }
 
+        /// <summary>
+        /// The annotation of any page that stands for the dictionary the item points at.
+        /// </summary>
+        internal Annotation AnnotationOf(PdfItem item)
+            => PdfWrapper.Deref(item) is PdfDictionary dict ? Pages.SelectMany(p => p.Annotations).FirstOrDefault(a => a.Dict == dict) : null;
+
         private PdfDictionary Resolve(PdfDictionary dict)
             => dict.Reference == null ? dict : (PdfDictionary)Pdf.Internals.GetObject(dict.Reference.ObjectID);
     }
@@ -134,6 +145,22 @@ namespace TallComponents.PDF
 
         internal PdfItem Get(string key) => Deref(Dict.Elements[key]) as PdfItem;
 
+        internal double Number(string key, double fallback = 0) => Get(key) switch
+        {
+            PdfInteger i => i.Value,
+            PdfReal r => r.Value,
+            _ => fallback
+        };
+
+        /// <summary>
+        /// Sets an entry, or removes it for null.
+        /// </summary>
+        internal void Set(string key, PdfItem value)
+        {
+            if (value == null) Dict.Elements.Remove(key);
+            else Dict.Elements[key] = value;
+        }
+
         internal string GetText(string key) => Get(key) switch
         {
             PdfString s => s.Value,
@@ -144,7 +171,7 @@ namespace TallComponents.PDF
         /// <summary>
         /// A PDF text string, in PDFDocEncoding where the text allows it.
         /// </summary>
-        internal static PdfString Text(string value)
+        internal static PdfString TextString(string value)
             => new PdfString(value, value.All(c => c < 128) ? PdfStringEncoding.PDFDocEncoding : PdfStringEncoding.Unicode);
     }
 
@@ -186,11 +213,47 @@ namespace TallComponents.PDF
                     widget.Page = this;
                     widgets.Add(widget);
                 }
-                else if (dict.Elements.GetName("/Subtype") is not ("/Popup" or "/Widget"))
+                else if (Annotation.Read(dict) is Annotation annotation)
                 {
-                    throw new NotSupportedException("Annotations other than form widgets are not supported yet.");
+                    Add(annotation);
                 }
             }
+        }
+
+        /// <summary>
+        /// The page's annotations other than widgets: markups, popups and links.
+        /// </summary>
+        internal readonly List<Annotation> Annotations = new();
+
+        internal void Add(Annotation annotation)
+        {
+            annotation.Page = this;
+            Annotations.Add(annotation);
+            Document.Wrappers.Add(annotation);
+        }
+
+        /// <summary>
+        /// Puts a new annotation on the page as an indirect object in /Annots.
+        /// </summary>
+        internal void Insert(Annotation annotation)
+        {
+            if (annotation.Dict.Reference == null) Document.Pdf.Internals.AddObject(annotation.Dict);
+            annotation.Dict.Elements["/P"] = Pdf.Reference;
+            var annots = Pdf.Elements.GetArray("/Annots") ?? new PdfArray(Document.Pdf);
+            Pdf.Elements["/Annots"] = annots;
+            annots.Elements.Add(annotation.Dict.Reference);
+            Add(annotation);
+        }
+
+        internal void Delete(Annotation annotation)
+        {
+            var annots = Pdf.Elements.GetArray("/Annots")?.Elements;
+            foreach (var item in annots?.Where(item => PdfWrapper.Deref(item) == annotation.Dict).ToList() ?? new List<PdfItem>())
+            {
+                annots.Remove(item);
+            }
+            Annotations.Remove(annotation);
+            Document.Wrappers.Remove(annotation);
         }
 
         /// <summary>
@@ -252,20 +315,50 @@ namespace TallComponents.PDF
 
     public class MarkupCollection : IEnumerable<Markup>
     {
-        private readonly List<Markup> markups = new();
-        internal MarkupCollection(Page page) { }
-        public void Add(Markup markup) => throw new NotSupportedException();
-        public void Remove(Markup markup) => throw new NotSupportedException();
-        public IEnumerator<Markup> GetEnumerator() => markups.GetEnumerator();
+        private readonly Page page;
+
+        internal MarkupCollection(Page page)
+        {
+            this.page = page;
+        }
+
+        /// <summary>
+        /// Puts the markup on the page, with the popup it was given.
+        /// </summary>
+        public void Add(Markup markup)
+        {
+            page.Insert(markup);
+            if (markup.NewPopup is Popup popup)
+            {
+                page.Insert(popup);
+                markup.JoinPopup();
+            }
+        }
+
+        /// <summary>
+        /// Takes the markup, and its popup, off the page.
+        /// </summary>
+        public void Remove(Markup markup)
+        {
+            if (markup.Popup is Popup popup) page.Delete(popup);
+            page.Delete(markup);
+        }
+
+        public IEnumerator<Markup> GetEnumerator() => page.Annotations.OfType<Markup>().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public class LinkCollection : IEnumerable<Link>
     {
-        private readonly List<Link> links = new();
-        internal LinkCollection(Page page) { }
-        public void Remove(Link link) => throw new NotSupportedException();
-        public IEnumerator<Link> GetEnumerator() => links.GetEnumerator();
+        private readonly Page page;
+
+        internal LinkCollection(Page page)
+        {
+            this.page = page;
+        }
+
+        public void Remove(Link link) => page.Delete(link);
+        public IEnumerator<Link> GetEnumerator() => page.Annotations.OfType<Link>().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 

@@ -56,7 +56,7 @@ namespace TallComponents.PDF.Forms.Fields
 
         internal FieldCollection(Document document)
         {
-            var roots = document.Pdf.AcroForm?.Elements.GetArray("/Fields");
+            var roots = document.AcroForm?.Elements.GetArray("/Fields");
             foreach (var root in roots?.Elements ?? Enumerable.Empty<PdfItem>())
             {
                 Collect(document, PdfWrapper.Deref(root) as PdfDictionary, null);
@@ -170,7 +170,7 @@ namespace TallComponents.PDF.Forms.Fields
             {
                 widget.Dict.Elements.Remove("/AP");
             }
-            Document.Pdf.AcroForm.Elements.SetBoolean("/NeedAppearances", true);
+            Document.AcroForm.Elements.SetBoolean("/NeedAppearances", true);
         }
     }
 
@@ -189,7 +189,7 @@ namespace TallComponents.PDF.Forms.Fields
         public virtual string Value
         {
             get => Inherited("/V") as string;
-            set => StoreValue(value == null ? null : Text(value));
+            set => StoreValue(value == null ? null : TextString(value));
         }
     }
 
@@ -307,7 +307,7 @@ namespace TallComponents.PDF.Forms.Fields
         {
             var names = selection.Select(o => o.ExportName).ToList();
             var options = Options.Select(o => o.ExportName).ToList();
-            StoreValue(names.Count == 1 ? Text(names[0]) : names.Count == 0 ? null : new PdfArray(null, names.Select(n => (PdfItem)Text(n)).ToArray()));
+            StoreValue(names.Count == 1 ? TextString(names[0]) : names.Count == 0 ? null : new PdfArray(null, names.Select(n => (PdfItem)TextString(n)).ToArray()));
             Dict.Elements["/I"] = new PdfArray(null, names.Select(n => (PdfItem)new PdfInteger(options.IndexOf(n))).OrderBy(i => ((PdfInteger)i).Value).ToArray());
         }
     }

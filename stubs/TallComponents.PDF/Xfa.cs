@@ -24,9 +24,9 @@ namespace TallComponents.PDF
         /// The named packet of the AcroForm's /XFA entry: an array of names and streams, or one
         /// stream holding the whole XDP. Null when there is no such packet.
         /// </summary>
-        internal static XElement Packet(PdfDocument pdf, string name)
+        internal static XElement Packet(Document document, string name)
         {
-            var xfa = PdfWrapper.Deref(pdf.AcroForm?.Elements["/XFA"]);
+            var xfa = PdfWrapper.Deref(document.AcroForm?.Elements["/XFA"]);
             if (xfa is PdfArray parts)
             {
                 for (int i = 0; i + 1 < parts.Elements.Count; i += 2)
@@ -65,7 +65,7 @@ namespace TallComponents.PDF
         internal static ShapeCollection Overlay(Page page)
         {
             var overlay = new ShapeCollection { Width = page.Width, Height = page.Height };
-            var root = Packet(page.Document.Pdf, "template").Child("subform");
+            var root = Packet(page.Document, "template").Child("subform");
             var pageSubform = root?.Elements().Where(e => e.Name.LocalName == "subform").ElementAtOrDefault(page.Index);
             if (pageSubform != null)
             {
