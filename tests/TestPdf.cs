@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.Advanced;
 
@@ -211,6 +212,72 @@ public static class TestPdf
         Annot("/Link", 300, 800, ("/A", Action("/URI", "/URI", new PdfString("https://example.org/"))));
         Annot("/Link", 300, 740, ("/A", Action("/GoTo", "/D", new PdfArray(doc, second.Reference, new PdfName("/Fit")))));
         Annot("/Link", 300, 680, ("/A", Action("/Launch", "/F", new PdfString("readme.txt"))));
+        return Save(doc);
+    }
+
+    /// <summary>
+    /// An XFA form of one A4 page: a text, numeric, password, date, image and barcode field, and
+    /// buttons whose click events ask a question and page down, set the focus, import and export
+    /// an attachment, and submit in each format to a mail address and once elsewhere. With a
+    /// broken template, the template packet is not well-formed XML.
+    /// </summary>
+    public static byte[] XfaForm(bool brokenTemplate = false)
+    {
+        const string prefix = "form1[0].page1[0].";
+        var fields = new (string Name, string Type, string Ui, string Extra)[]
+        {
+            ("name", "/Tx", "<textEdit hScrollPolicy='off'/>", ""),
+            ("amount", "/Tx", "<numericEdit/>", ""),
+            ("secret", "/Tx", "<passwordEdit/>", ""),
+            ("when", "/Tx", "<dateTimeEdit/>", "<value><date/></value><format><picture>date{YYYY-MM-DD}</picture></format>"),
+            ("photo", "/Btn", "<imageEdit/>", ""),
+            ("code", "/Tx", "<barcode type='code128' textLocation='above' moduleWidth='0.25mm'/>", ""),
+            ("ask", "/Btn", "<button/>", Click("<script contentType='application/x-javascript'>if (xfa.host.messageBox('Go on?', 'Ask', 2, 2) == 4) xfa.host.pageDown();</script>")),
+            ("focus", "/Btn", "<button/>", Click("<script>xfa.host.setFocus('form1[0].page1[0].name[0]'); xfa.host.setFocus('form1[0].page1[0].later[0]');</script>")),
+            ("attach", "/Btn", "<button/>", Click("<script>event.target.importDataObject('notes.txt');</script>")),
+            ("open", "/Btn", "<button/>", Click("<script>event.target.exportDataObject({ cName: 'notes.txt', nLaunch: 2 });</script>")),
+            ("xml", "/Btn", "<button/>", Click("<submit target='mailto:a@example.org' format='xml'/>")),
+            ("xdp", "/Btn", "<button/>", Click("<submit target='mailto:a@example.org' format='xdp' xdpContent='datasets'/>")),
+            ("pdf", "/Btn", "<button/>", Click("<submit target='mailto:a@example.org' format='pdf'/>")),
+            ("urlencoded", "/Btn", "<button/>", Click("<submit target='mailto:a@example.org' format='urlencoded'/>")),
+            ("web", "/Btn", "<button/>", Click("<submit target='https://example.org/' format='xml'/>")),
+        };
+        static string Click(string action) => "<event activity='click'>" + action + "</event>";
+        var template = "<template xmlns='http://www.xfa.org/schema/xfa-template/3.3/'><subform name='form1'><subform name='page1'>"
+            + string.Concat(fields.Select(f => $"<field name='{f.Name}'><ui>{f.Ui}</ui>{f.Extra}</field>")) + "</subform></subform>" + (brokenTemplate ? "" : "</template>");
+        var datasets = "<xfa:datasets xmlns:xfa='http://www.xfa.org/schema/xfa-data/1.0/'><xfa:data><form1><page1><name>Ann</name></page1></form1></xfa:data></xfa:datasets>";
+
+        var doc = new PdfDocument();
+        var page = doc.AddPage();
+        var annots = new PdfArray(doc);
+        page.Elements["/Annots"] = annots;
+        var acroFields = new PdfArray(doc);
+        PdfDictionary Packet(string xml)
+        {
+            var packet = new PdfDictionary(doc);
+            packet.CreateStream(System.Text.Encoding.UTF8.GetBytes(xml));
+            doc.Internals.AddObject(packet);
+            return packet;
+        }
+        for (int i = 0; i < fields.Length; i++)
+        {
+            var field = new PdfDictionary(doc);
+            field.Elements["/Type"] = new PdfName("/Annot");
+            field.Elements["/Subtype"] = new PdfName("/Widget");
+            field.Elements["/FT"] = new PdfName(fields[i].Type);
+            field.Elements["/Ff"] = new PdfInteger(fields[i].Type == "/Btn" ? 1 << 16 : 0);
+            field.Elements["/T"] = new PdfString(prefix + fields[i].Name + "[0]");
+            field.Elements["/Rect"] = new PdfArray(doc, new PdfReal(72), new PdfReal(800 - 30 * i), new PdfReal(272), new PdfReal(820 - 30 * i));
+            if (fields[i].Name == "name") field.Elements["/V"] = new PdfString("Ann");
+            doc.Internals.AddObject(field);
+            annots.Elements.Add(field.Reference);
+            acroFields.Elements.Add(field.Reference);
+        }
+        doc.Internals.Catalog.Elements["/AcroForm"] = new PdfDictionary(doc)
+        {
+            Elements = { ["/Fields"] = acroFields, ["/DA"] = new PdfString("/Helv 10 Tf 0 g"),
+                ["/XFA"] = new PdfArray(doc, new PdfString("template"), Packet(template).Reference, new PdfString("datasets"), Packet(datasets).Reference) }
+        };
         return Save(doc);
     }
 

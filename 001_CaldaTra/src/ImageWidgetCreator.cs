@@ -46,7 +46,7 @@ public class ImageWidgetCreator : WidgetCreator
         var imageField = (field as ImageField)!;
         imageField.EmbedImageData = true;
 
-        var image = new Bitmap(memoryStream);
+        var image = new Bitmap(new MemoryStream(array));
         // This is a reference comparison on a freshly built bitmap, so the field is in practice
         // always replaced.
         if (image == imageField.ImageValue)

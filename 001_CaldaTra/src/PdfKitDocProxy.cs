@@ -33,7 +33,7 @@ namespace CaldaTra
         }
 
         public DocumentType DocumentType => document == null ? DocumentType.Unknown
-            : document.IsXfa ? DocumentType.XfaForm
+            : document.IsXfa ? (document.XfaIsWellFormed ? DocumentType.XfaForm : DocumentType.Unknown)
             : document.Fields.Count > 0 ? DocumentType.AcroForm
             : DocumentType.Pdf;
 
@@ -54,7 +54,7 @@ namespace CaldaTra
         /// </summary>
         public bool LoadBinary(byte[] data, bool reload)
         {
-            document = new Document(new MemoryStream(data), password);
+            document = new Document(new MemoryStream(data), password) { JavaScriptFactory = javaScriptFactoryProvider.Create() };
             DocumentLoaded?.Invoke(this, new DocumentLoadedEventArgs());
             return true;
         }

@@ -6,6 +6,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Xml.Linq;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.Advanced;
 using PdfSharp.Pdf.IO;
@@ -46,6 +47,17 @@ namespace TallComponents.PDF
         {
             this.password = password;
             Pdf = PdfReader.Open(stream, password, PdfDocumentOpenMode.Modify);
+            if (IsXfa)
+            {
+                try
+                {
+                    XfaForm = new XfaForm(this);
+                }
+                catch (System.Xml.XmlException)
+                {
+                    XfaForm = null;
+                }
+            }
             Fields = new FieldCollection(this);
             Pages = new PageCollection(this);
         }
@@ -54,6 +66,19 @@ namespace TallComponents.PDF
         /// The interactive form dictionary, or null.
         /// </summary>
         internal PdfDictionary AcroForm => Pdf.Internals.Catalog.Elements.GetDictionary("/AcroForm");
+
+        /// <summary>
+        /// The XFA packets; null for a document without XFA or with packets that are not
+        /// well-formed.
+        /// </summary>
+        internal XfaForm XfaForm { get; }
+
+        public bool XfaIsWellFormed => XfaForm != null;
+
+        /// <summary>
+        /// Creates what the form's scripts reach.
+        /// </summary>
+        public JavaScript.Scripting.JavaScriptFactory JavaScriptFactory { get; set; }
 
         public bool IsXfa => AcroForm?.Elements.ContainsKey("/XFA") == true;
 
@@ -75,7 +100,19 @@ namespace TallComponents.PDF
             }
         }
 
-        public void Write(Stream stream, WriteOptions options) => throw new NotSupportedException();
+        /// <summary>
+        /// Writes the document; in the static XFA mode without its XFA packets, so that what is
+        /// left is the AcroForm with the current values.
+        /// </summary>
+        public void Write(Stream stream, WriteOptions options)
+        {
+            if (options.Xfa.XfaWriteOptions?.DocumentMode == XfaDocumentMode.Static)
+            {
+                AcroForm?.Elements.Remove("/XFA");
+                Pdf.Internals.Catalog.Elements.Remove("/NeedsRendering");
+            }
+            Write(stream);
+        }
 
         /// <summary>
         /// Draws every widget's value into its page and removes the form.
@@ -89,7 +126,23 @@ namespace TallComponents.PDF
             Pdf.Internals.Catalog.Elements.Remove("/AcroForm");
         }
 
-        public Forms.Data.FormData Export(Actions.SubmitFormat format, bool includeEmpty) => throw new NotSupportedException();
+        /// <summary>
+        /// The fields' values by full name: as XML data, or as XDP with the template and the data
+        /// in its datasets.
+        /// </summary>
+        public Forms.Data.FormData Export(Actions.SubmitFormat format, bool includeEmpty)
+        {
+            var values = Fields.Select(f => (f.FullName, Value: f.ExportValue)).Where(v => includeEmpty || !string.IsNullOrEmpty(v.Value)).ToList();
+            var form = XfaForm ?? new XfaForm(this);
+            var data = form.Data(values);
+            var root = format == Actions.SubmitFormat.Xdp
+                ? new XElement(XdpNamespace + "xdp", new XAttribute(XNamespace.Xmlns + "xdp", XdpNamespace.NamespaceName), new XElement(form.Template),
+                    new XElement(XfaForm.DataNamespace + "datasets", new XAttribute(XNamespace.Xmlns + "xfa", XfaForm.DataNamespace.NamespaceName), data))
+                : data.Elements().FirstOrDefault() ?? data;
+            return new Forms.Data.FormData(new XDocument(root), values);
+        }
+
+        private static readonly XNamespace XdpNamespace = "http://ns.adobe.com/xdp/";
 
         /// <summary>
         /// The file stored under a name in the document's /EmbeddedFiles name tree, or null.

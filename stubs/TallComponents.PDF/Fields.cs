@@ -1,11 +1,13 @@
 // Stand-in for the TallComponents.PDF library (see Document.cs): the AcroForm fields of a document,
-// read from and written to the PDF's field dictionaries.
+// read from and written to the PDF's field dictionaries, with the kinds, events and data that an
+// XFA template gives them.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
+using System.Xml.Linq;
 using PdfSharp.Pdf;
 using TallComponents.PDF.Annotations.Widgets;
 
@@ -26,24 +28,78 @@ namespace TallComponents.PDF.Forms.Fields
         public string XdpContent { get; internal set; }
     }
 
+    /// <summary>
+    /// The script and submit actions of one event of a template field.
+    /// </summary>
     public class XfaActionCollection
     {
-        public void Execute() => throw new NotSupportedException();
+        private readonly Field field;
+        private readonly List<XElement> actions;
+
+        internal XfaActionCollection(Field field, List<XElement> actions)
+        {
+            this.field = field;
+            this.actions = actions;
+        }
+
+        /// <summary>
+        /// Runs each script with the document's JavaScriptFactory and raises XfaSubmit for each
+        /// submit, in order.
+        /// </summary>
+        public void Execute()
+        {
+            foreach (var action in actions)
+            {
+                if (action.Name.LocalName == "script")
+                {
+                    field.Document.JavaScriptFactory.Run(field.Document, action.Value);
+                    continue;
+                }
+                string format = ((string)action.Attribute("format") ?? "xdp").ToLowerInvariant();
+                field.Document.Fields.RaiseXfaSubmit(new XfaSubmitEventArgs
+                {
+                    Target = (string)action.Attribute("target") ?? "",
+                    Format = format switch { "xml" => XfaSubmitFormat.Xml, "pdf" => XfaSubmitFormat.Pdf, "urlencoded" or "formdata" => XfaSubmitFormat.UrlEncoded, _ => XfaSubmitFormat.Xdp },
+                    TextEncoding = ((string)action.Attribute("textEncoding"))?.ToUpperInvariant() is "UTF-16" or "UTF16" ? XfaTextEncoding.UTF16 : XfaTextEncoding.UTF8,
+                    XdpContent = (string)action.Attribute("xdpContent") ?? ""
+                });
+            }
+        }
     }
 
     /// <summary>
-    /// What an XFA form adds to a field. AcroForm fields have none.
+    /// What the template of an XFA form adds to a field: its event actions, scroll policies and
+    /// display picture.
     /// </summary>
     public class XfaFieldInfo
     {
-        public XfaActionCollection ClickActions { get; internal set; }
-        public XfaActionCollection MouseEnterActions { get; internal set; }
-        public XfaActionCollection MouseExitActions { get; internal set; }
-        public XfaActionCollection MouseUpActions { get; internal set; }
-        public XfaActionCollection MouseDownActions { get; internal set; }
-        public ScrollPolicy VScrollPolicy { get; internal set; }
-        public ScrollPolicy HScrollPolicy { get; internal set; }
-        public string DisplayPattern { get; internal set; }
+        internal XfaFieldInfo(Field field, XElement template)
+        {
+            XfaActionCollection Actions(string activity)
+            {
+                var actions = template.Elements().Where(e => e.Name.LocalName == "event" && (string)e.Attribute("activity") == activity)
+                    .SelectMany(e => e.Elements().Where(a => a.Name.LocalName is "script" or "submit")).ToList();
+                return actions.Count == 0 ? null : new XfaActionCollection(field, actions);
+            }
+            ScrollPolicy Policy(string name) => Enum.TryParse((string)Xfa.Ui(template)?.Attribute(name), true, out ScrollPolicy policy) ? policy : ScrollPolicy.Auto;
+            ClickActions = Actions("click");
+            MouseEnterActions = Actions("mouseEnter");
+            MouseExitActions = Actions("mouseExit");
+            MouseUpActions = Actions("mouseUp");
+            MouseDownActions = Actions("mouseDown");
+            HScrollPolicy = Policy("hScrollPolicy");
+            VScrollPolicy = Policy("vScrollPolicy");
+            DisplayPattern = template.Child("format")?.Child("picture")?.Value;
+        }
+
+        public XfaActionCollection ClickActions { get; }
+        public XfaActionCollection MouseEnterActions { get; }
+        public XfaActionCollection MouseExitActions { get; }
+        public XfaActionCollection MouseUpActions { get; }
+        public XfaActionCollection MouseDownActions { get; }
+        public ScrollPolicy VScrollPolicy { get; }
+        public ScrollPolicy HScrollPolicy { get; }
+        public string DisplayPattern { get; }
     }
 
     /// <summary>
@@ -92,6 +148,8 @@ namespace TallComponents.PDF.Forms.Fields
         public Field this[string fullName] => fields.FirstOrDefault(f => f.FullName == fullName);
         public bool Contains(string fullName) => this[fullName] != null;
         public event XfaSubmitEventHandler XfaSubmit;
+
+        internal void RaiseXfaSubmit(XfaSubmitEventArgs args) => XfaSubmit?.Invoke(this, args);
         public IEnumerator<Field> GetEnumerator() => fields.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -116,9 +174,21 @@ namespace TallComponents.PDF.Forms.Fields
                 ("Sig", _) => new SignatureField(),
                 var (type, _) => throw new NotSupportedException("Unknown field type " + type)
             };
+            var template = document.XfaForm?.Field(fullName);
+            field = Xfa.Ui(template ?? new XElement("field"))?.Name.LocalName switch
+            {
+                "numericEdit" => new NumericField(),
+                "passwordEdit" => new PasswordField(),
+                "dateTimeEdit" => new DateTimeField(),
+                "imageEdit" => new ImageField(),
+                "barcode" => new Barcodes.BarcodeField(),
+                _ => field
+            };
             field.Document = document;
             field.Dict = dict;
             field.FullName = fullName;
+            field.Template = template;
+            field.XfaInfo = template == null ? null : new XfaFieldInfo(field, template);
             return field;
         }
 
@@ -156,7 +226,17 @@ namespace TallComponents.PDF.Forms.Fields
         public string FullName { get; private set; }
         public string ToolTip => GetText("/TU");
         public bool ReadOnly => (Flags & ReadOnlyFlag) != 0;
-        public XfaFieldInfo XfaInfo => null;
+        public XfaFieldInfo XfaInfo { get; private set; }
+
+        /// <summary>
+        /// The field's node in the XFA template, or null.
+        /// </summary>
+        internal XElement Template { get; private set; }
+
+        /// <summary>
+        /// The value the form's data holds for the field; null for none.
+        /// </summary>
+        internal virtual string ExportValue => null;
         public WidgetCollection Widgets { get; } = new();
 
         /// <summary>
@@ -186,6 +266,8 @@ namespace TallComponents.PDF.Forms.Fields
 
     public abstract class ValueField : Field
     {
+        internal override string ExportValue => Value;
+
         public virtual string Value
         {
             get => Inherited("/V") as string;
@@ -336,10 +418,20 @@ namespace TallComponents.PDF.Forms.Fields
         }
     }
 
+    /// <summary>
+    /// An XFA date/time field; its template value element (date, time or dateTime) gives its
+    /// format.
+    /// </summary>
     public class DateTimeField : ValueField
     {
-        public string FormattedValue => throw new NotSupportedException();
-        public DateTimeFormat Format => throw new NotSupportedException();
+        public string FormattedValue => Value;
+
+        public DateTimeFormat Format => Template?.Child("value")?.Elements().FirstOrDefault()?.Name.LocalName switch
+        {
+            "time" => DateTimeFormat.TimeOnly,
+            "dateTime" => DateTimeFormat.DateTime,
+            _ => DateTimeFormat.DateOnly
+        };
     }
 
     public class PushButtonField : Field
@@ -349,12 +441,27 @@ namespace TallComponents.PDF.Forms.Fields
         internal override Widget CreateWidget(PdfDictionary dict) => new PushButtonWidget(this, dict);
     }
 
+    /// <summary>
+    /// An XFA image field. A picture given to it is held as PNG in its value; without one, the
+    /// template's image is shown.
+    /// </summary>
     public class ImageField : Field
     {
+        internal override string ExportValue => GetText("/V");
+
         public Bitmap ImageValue
         {
-            get => throw new NotSupportedException();
-            set => throw new NotSupportedException();
+            get
+            {
+                var data = GetText("/V") ?? Template?.Child("value")?.Child("image")?.Value;
+                return string.IsNullOrWhiteSpace(data) ? null : new Bitmap(new MemoryStream(Convert.FromBase64String(data.Trim())));
+            }
+            set
+            {
+                var png = new MemoryStream();
+                value?.Save(png, Bitmap.FileFormat.Png, 100);
+                StoreValue(value == null ? null : TextString(Convert.ToBase64String(png.ToArray())));
+            }
         }
 
         public bool EmbedImageData { get; set; }
@@ -398,40 +505,80 @@ namespace TallComponents.PDF.Forms.Fields.Barcodes
 
     public class BarcodeProperties
     {
-        public Properties.TextLocation TextLocation { get; internal set; }
-        public string Type { get; internal set; }
-        public Properties.CharEncoding CharEncoding { get; internal set; }
-        public Properties.Checksum Checksum { get; internal set; }
-        public Properties.DataPreprocessing DataPreprocessing { get; internal set; }
-        public Properties.UpsMode UpsMode { get; internal set; }
-        public int DataColumnCount { get; internal set; }
-        public int DataLength { get; internal set; }
-        public int DataRowCount { get; internal set; }
-        public string EndChar { get; internal set; }
-        public string StartChar { get; internal set; }
-        public string RowColumnRatio { get; internal set; }
-        public string WideNarrowRatio { get; internal set; }
-        public string ErrorCorrectionLeven { get; internal set; }
-        public double ModuleHeight { get; internal set; }
-        public double ModuleWidth { get; internal set; }
-        public bool PrintCheckDigit { get; internal set; }
-        public bool Truncate { get; internal set; }
+        private readonly XElement barcode;
+
+        internal BarcodeProperties(XElement barcode)
+        {
+            this.barcode = barcode;
+        }
+
+        private string Text(string name) => (string)barcode.Attribute(name);
+        private T Choice<T>(string name, T fallback) where T : struct => Enum.TryParse(Text(name), true, out T value) ? value : fallback;
+        private double Number(string name, double fallback) => Text(name) is string text ? Xfa.Measure(text) : fallback;
+        private int Count(string name) => int.TryParse(Text(name), out int count) ? count : 0;
+
+        public Properties.TextLocation TextLocation => Choice("textLocation", Properties.TextLocation.Below);
+        public string Type => Text("type");
+        public Properties.CharEncoding CharEncoding => Choice("charEncoding", Properties.CharEncoding.Auto);
+        public Properties.Checksum Checksum => Choice("checksum", Properties.Checksum.None);
+        public Properties.DataPreprocessing DataPreprocessing => Choice("dataPrep", Properties.DataPreprocessing.None);
+        public Properties.UpsMode UpsMode => Choice("upsMode", Properties.UpsMode.None);
+        public int DataColumnCount => Count("dataColumnCount");
+        public int DataLength => Count("dataLength");
+        public int DataRowCount => Count("dataRowCount");
+        public string EndChar => Text("endChar");
+        public string StartChar => Text("startChar");
+        public string RowColumnRatio => Text("rowColumnRatio");
+        public string WideNarrowRatio => Text("wideNarrowRatio");
+        public string ErrorCorrectionLeven => Text("errorCorrectionLevel");
+        public double ModuleHeight => Number("moduleHeight", 3);
+        public double ModuleWidth => Number("moduleWidth", 60);
+        public bool PrintCheckDigit => Text("printCheckDigit") == "1";
+        public bool Truncate => Text("truncate") == "1";
     }
 
+    /// <summary>
+    /// An XFA barcode field; its properties are the attributes of the template's barcode element.
+    /// </summary>
     public class BarcodeField : Field
     {
-        public string Value { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
-        public BarcodeProperties Properties => throw new NotSupportedException();
-        public BarcodeTextLocation TextLocation => throw new NotSupportedException();
+        internal override string ExportValue => Value;
+
+        public string Value { get => GetText("/V"); set => StoreValue(value == null ? null : TextString(value)); }
+
+        public BarcodeProperties Properties => Xfa.Ui(Template) is XElement barcode ? new BarcodeProperties(barcode) : null;
+
+        public BarcodeTextLocation TextLocation
+            => Enum.TryParse((string)Xfa.Ui(Template)?.Attribute("textLocation"), true, out BarcodeTextLocation location) ? location : BarcodeTextLocation.Below;
     }
 }
 
 namespace TallComponents.PDF.Forms.Data
 {
+    /// <summary>
+    /// Exported form data: the XML, and each field's value by full name.
+    /// </summary>
     public class FormData
     {
-        public IEnumerable<string> FullNames => throw new NotSupportedException();
-        public string this[string fullName] => throw new NotSupportedException();
-        public void Write(Stream stream) => throw new NotSupportedException();
+        private readonly XDocument xml;
+        private readonly List<(string Name, string Value)> values;
+
+        internal FormData(XDocument xml, List<(string Name, string Value)> values)
+        {
+            this.xml = xml;
+            this.values = values;
+        }
+
+        public IEnumerable<string> FullNames => values.Select(v => v.Name);
+        public string this[string fullName] => values.FirstOrDefault(v => v.Name == fullName).Value;
+
+        /// <summary>
+        /// The XML in UTF-8 without a byte order mark.
+        /// </summary>
+        public void Write(Stream stream)
+        {
+            using var writer = System.Xml.XmlWriter.Create(stream, new System.Xml.XmlWriterSettings { Encoding = new System.Text.UTF8Encoding(false) });
+            xml.Save(writer);
+        }
     }
 }

@@ -1,5 +1,5 @@
 // Stand-in for the TallComponents.PDF library (see Document.cs): shapes, transforms, brushes,
-// bitmaps (through SkiaSharp), form scripting and digital signatures, as far as CaldaTra calls them.
+// bitmaps (through SkiaSharp) and digital signatures, as far as CaldaTra calls them.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -315,48 +315,6 @@ namespace TallComponents.PDF.Transforms
         public void Translate(double x, double y) => Prepend(new MatrixTransform(1, 0, 0, 1, x, y));
         public void Scale(double x, double y) => Prepend(new MatrixTransform(x, 0, 0, y, 0, 0));
         public void Shear(double x, double y, MatrixOrder order) => Prepend(new MatrixTransform(1, y, x, 1, 0, 0));
-    }
-}
-
-namespace TallComponents.PDF.JavaScript.Scripting
-{
-    public enum AlertResult { Ok, Cancel, No, Yes }
-    public enum AlertIcon { Error, Warning, Question, Status }
-    public enum AlertButtons { Ok, OkCancel, YesNo, YesNoCancel }
-
-    public abstract class JavaScriptFactory
-    {
-        protected abstract XFAHost CreateXFAHost();
-        protected abstract Doc CreateDoc(Document document);
-    }
-
-    public abstract class XFAHost
-    {
-        protected abstract void PageUp();
-        protected abstract void PageDown();
-        protected abstract void SetFocus(string somExpression);
-        protected abstract AlertResult MessageBox(string message, string title, AlertIcon icon, AlertButtons buttons);
-    }
-
-    public class Doc
-    {
-        private readonly Document document;
-
-        protected Doc(Document document)
-        {
-            this.document = document;
-        }
-
-        /// <summary>
-        /// Embeds the file at the path under the name; a missing file throws.
-        /// </summary>
-        protected virtual bool ImportDataObject(string name, string path, string cryptFilter)
-        {
-            document.AddEmbeddedFile(name, path);
-            return true;
-        }
-
-        protected virtual void ExportDataObject(EmbeddedFile embeddedFile, bool allowAuthorization, int launchType) => throw new NotSupportedException();
     }
 }
 

@@ -1,7 +1,9 @@
-// Stand-in for the TallComponents.PDF library (see Document.cs): the XFA packets of a form, and a
-// plain stand-in for the XFA layout engine, which is a renderer: it places the positioned draw
-// elements of each page's subform on that page's overlay. There is no flowing layout.
+// Stand-in for the TallComponents.PDF library (see Document.cs): the XFA packets of a form, its
+// template fields by SOM name, the form's data as XDP, and a plain stand-in for the XFA layout
+// engine, which is a renderer: it places the positioned draw elements of each page's subform on
+// that page's overlay. There is no flowing layout.
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -18,8 +20,85 @@ using TallComponents.PDF.Transforms;
 
 namespace TallComponents.PDF
 {
+    /// <summary>
+    /// The template and datasets packets of an XFA form; reading a packet that is not well-formed
+    /// XML throws.
+    /// </summary>
+    internal class XfaForm
+    {
+        private readonly Dictionary<string, XElement> fields = new();
+
+        internal XfaForm(Document document)
+        {
+            Template = Xfa.Packet(document, "template") ?? new XElement("template");
+            Datasets = Xfa.Packet(document, "datasets");
+            Index(Template, "", new Dictionary<string, int>());
+        }
+
+        internal XElement Template { get; }
+        internal XElement Datasets { get; }
+
+        /// <summary>
+        /// The template's field or exclusion group of a SOM name such as
+        /// "form1[0].page1[0].name[0]", or null.
+        /// </summary>
+        internal XElement Field(string somName) => fields.GetValueOrDefault(somName ?? "");
+
+        /// <summary>
+        /// Names each named subform, field and exclusion group by its name and its index among
+        /// the same-named nodes of its parent; unnamed subforms and areas add no level.
+        /// </summary>
+        private void Index(XElement container, string path, Dictionary<string, int> counts)
+        {
+            foreach (var child in container.Elements())
+            {
+                string kind = child.Name.LocalName, name = (string)child.Attribute("name");
+                if (kind is not ("subform" or "field" or "exclGroup" or "area")) continue;
+                if (kind == "area" || string.IsNullOrEmpty(name))
+                {
+                    if (kind is "subform" or "area") Index(child, path, counts);
+                    continue;
+                }
+                int index = counts.GetValueOrDefault(name);
+                counts[name] = index + 1;
+                string som = (path.Length > 0 ? path + "." : "") + name + "[" + index + "]";
+                if (kind == "subform") Index(child, som, new Dictionary<string, int>());
+                else fields[som] = child;
+            }
+        }
+
+        /// <summary>
+        /// The form's data: for each field with a value, an element on the path of its SOM name
+        /// without indexes.
+        /// </summary>
+        internal XElement Data(IEnumerable<(string Name, string Value)> values)
+        {
+            var data = new XElement(DataNamespace + "data");
+            foreach (var (name, value) in values)
+            {
+                var node = data;
+                foreach (var part in name.Split('.').Select(p => Regex.Replace(p, @"\[\d+\]$", "")))
+                {
+                    var child = node.Element(part);
+                    if (child == null) node.Add(child = new XElement(part));
+                    node = child;
+                }
+                node.Value = value ?? "";
+            }
+            return data;
+        }
+
+        internal static readonly XNamespace DataNamespace = "http://www.xfa.org/schema/xfa-data/1.0/";
+    }
+
     internal static class Xfa
     {
+        /// <summary>
+        /// A template field's user interface element, such as textEdit or numericEdit.
+        /// </summary>
+        internal static XElement Ui(XElement field)
+            => field.Child("ui")?.Elements().FirstOrDefault(e => e.Name.LocalName is not ("picture" or "extras"));
+
         /// <summary>
         /// The named packet of the AcroForm's /XFA entry: an array of names and streams, or one
         /// stream holding the whole XDP. Null when there is no such packet.
@@ -65,7 +144,7 @@ namespace TallComponents.PDF
         internal static ShapeCollection Overlay(Page page)
         {
             var overlay = new ShapeCollection { Width = page.Width, Height = page.Height };
-            var root = Packet(page.Document, "template").Child("subform");
+            var root = page.Document.XfaForm?.Template.Child("subform");
             var pageSubform = root?.Elements().Where(e => e.Name.LocalName == "subform").ElementAtOrDefault(page.Index);
             if (pageSubform != null)
             {

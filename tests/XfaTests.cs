@@ -1,0 +1,165 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using PdfSharp.Pdf.IO;
+using Xunit;
+
+namespace CaldaTra.Tests;
+
+/// <summary>
+/// XFA forms through the hub: field kinds, scripts, attachments, submission and the static form.
+/// </summary>
+[Collection("service")]
+public class XfaTests
+{
+    private const string Prefix = "form1[0].page1[0].";
+    private readonly Service service;
+
+    public XfaTests(Service service)
+    {
+        this.service = service;
+    }
+
+    private static async Task<JToken> Open(Viewer viewer, byte[] pdf)
+    {
+        await viewer.Send("OpenDocument", "data:application/pdf;base64," + Convert.ToBase64String(pdf));
+        var info = viewer.Next("ReceiveInfo");
+        await viewer.Send("GetDocumentPages", 0, 1);
+        viewer.Next("ReceivePagesRequested");
+        return info;
+    }
+
+    private static async Task<JToken> Page(Viewer viewer)
+    {
+        await viewer.Send("GetDocumentPages", 0, 1);
+        return viewer.Next("ReceivePagesRequested")["pages"][0];
+    }
+
+    private static Task Click(Viewer viewer, string button) => viewer.Send("UpdateDocument", Prefix + button + "[0]", "", false, "click");
+
+    private static async Task<JToken> Update(Viewer viewer, string field, string value)
+    {
+        await viewer.Send("UpdateDocument", Prefix + field + "[0]", value, false, "update");
+        return viewer.Next("ReceiveUpdated")["pages"][0]["widgets"]["updated"].Single();
+    }
+
+    [Fact]
+    public async Task GetDocumentPages_ShowsEachXfaFieldKind_AndUpdateDocumentSetsEach()
+    {
+        await using var viewer = await Viewer.Connect(service);
+        Assert.Equal("XfaForm", (string)(await Open(viewer, TestPdf.XfaForm()))["docType"]);
+        var widgets = (await Page(viewer))["widgets"]["added"].ToDictionary(w => ((string)w["name"])[Prefix.Length..^3]);
+        Assert.Equal(("text", "Ann", "off"), ((string)widgets["name"]["type"], (string)widgets["name"]["value"], (string)widgets["name"]["visuals"]["hScrollPolicy"]));
+        Assert.Equal(("numeric", "password", "image", "pushButton"), ((string)widgets["amount"]["type"], (string)widgets["secret"]["type"], (string)widgets["photo"]["type"], (string)widgets["ask"]["type"]));
+        Assert.Equal(("dateTime", "date{YYYY-MM-DD}", "date"), ((string)widgets["when"]["type"], (string)widgets["when"]["pattern"], (string)widgets["when"]["format"]));
+        Assert.Equal(("barcode", "code128", "above"), ((string)widgets["code"]["type"], (string)widgets["code"]["barcodeType"], (string)widgets["code"]["textLocation"]));
+
+        await viewer.Send("UpdateDocument", Prefix + "amount[0]", "not a number", false, "update");
+        Assert.Equal("12.5", (string)(await Update(viewer, "amount", "12.5"))["value"]);
+        Assert.Equal("2026-12-14", (string)(await Update(viewer, "when", "2026-12-14"))["value"]);
+        Assert.Equal("ABC-1", (string)(await Update(viewer, "code", "ABC-1"))["value"]);
+        var picture = "data:image/png;base64," + Convert.ToBase64String(TestPdf.Picture(3, 2, SkiaSharp.SKEncodedImageFormat.Png));
+        string imageData = (string)(await Update(viewer, "photo", picture))["imageData"];
+        Assert.StartsWith("data:image/png;base64,", imageData);
+        var image = SkiaSharp.SKBitmap.Decode(Convert.FromBase64String(imageData.Substring(22)));
+        Assert.Equal((3, 2, (uint)SkiaSharp.SKColors.Red), (image.Width, image.Height, (uint)image.GetPixel(1, 1)));
+    }
+
+    [Fact]
+    public async Task AClickScript_AsksTheViewer_AndGoesOnWithTheAnswer()
+    {
+        await using var viewer = await Viewer.Connect(service);
+        await Open(viewer, TestPdf.XfaForm());
+        await Click(viewer, "ask");
+        var question = viewer.Next("ReceiveMessageBoxShow");
+        Assert.Equal(("Go on?", "Ask", "Question", "Yes,No"), ((string)question["description"], (string)question["title"], (string)question["type"], string.Join(",", question["buttons"])));
+        await viewer.Send("MessageBoxResult", "Yes");
+        Assert.Equal("pageDown", (string)viewer.Next("ReceiveNavigation")["navigationParameters"]["navigationType"]);
+    }
+
+    [Fact]
+    public async Task AScriptsSetFocus_NavigatesToAnExistingField_AndNotToAMissingOne()
+    {
+        await using var viewer = await Viewer.Connect(service);
+        await Open(viewer, TestPdf.XfaForm());
+        await Click(viewer, "focus");
+        var focus = viewer.Next("ReceiveNavigation")["navigationParameters"];
+        Assert.Equal(("setFocus", Prefix + "name[0]", 0), ((string)focus["navigationType"], (string)focus["destination"], (int)focus["pageNumber"]));
+        Assert.Equal("Bob", (string)(await Update(viewer, "name", "Bob"))["value"]);
+    }
+
+    [Fact]
+    public async Task ImportDataObject_EmbedsTheChosenFile_AndExportDataObjectOpensACopy()
+    {
+        var path = "attachment-" + Guid.NewGuid() + ".txt";
+        File.WriteAllText(path, "attached bytes");
+        await using var viewer = await Viewer.Connect(service);
+        await Open(viewer, TestPdf.XfaForm());
+        await Click(viewer, "attach");
+        viewer.Next("ReceiveAttachment");
+        await viewer.Send("AttachmentResult", path);
+
+        await Click(viewer, "open");
+        var open = viewer.Next("ReceiveOpenAttachment");
+        Assert.Equal((Path.Combine(Path.GetTempPath(), "notes.txt"), 2), ((string)open["filename"], (int)open["launchType"]));
+        Assert.Equal("attached bytes", File.ReadAllText((string)open["filename"]));
+        await viewer.Send("OpenAttachmentResult", true);
+        File.Delete(path);
+    }
+
+    [Fact]
+    public async Task ASubmitToAMailAddress_SendsTheDataInItsFormat_AndAnotherTargetIsAnError()
+    {
+        await using var viewer = await Viewer.Connect(service);
+        await Open(viewer, TestPdf.XfaForm());
+        string Submitted(string format, string mime)
+        {
+            var submission = viewer.Next("ReceiveEmailSubmission");
+            Assert.Equal(("a@example.org", format), ((string)submission["address"], (string)submission["format"]));
+            var data = (string)submission["data"];
+            Assert.StartsWith("data:" + mime + ";base64,", data);
+            return Encoding.UTF8.GetString(Convert.FromBase64String(data.Substring(data.IndexOf(',') + 1)));
+        }
+        await Click(viewer, "xml");
+        Assert.Matches("^<\\?xml.*\\?>\\s*<form1>\\s*<page1>\\s*<name>Ann</name>", Submitted("xml", "application/xml"));
+        await Click(viewer, "xdp");
+        var xdp = Submitted("xdp", "application/vnd.adobe.xdp+xml");
+        Assert.Contains("<name>Ann</name>", xdp);
+        Assert.DoesNotContain("template", xdp);
+        await Click(viewer, "pdf");
+        Assert.StartsWith("%PDF", Submitted("pdf", "application/pdf"));
+        await Click(viewer, "urlencoded");
+        Assert.Contains("name=Ann", Submitted("urlEncoded", "application/x-www-form-urlencoded"));
+
+        await Click(viewer, "web");
+        Assert.Equal("Submission Error", (string)viewer.Next("ReceiveMessageBoxShow")["title"]);
+        await viewer.Send("MessageBoxResult", "Ok");
+    }
+
+    [Fact]
+    public async Task SaveAsDocument_Flatten_GivesTheStaticForm()
+    {
+        await using var viewer = await Viewer.Connect(service);
+        await Open(viewer, TestPdf.XfaForm());
+        await Update(viewer, "amount", "7");
+        await viewer.Send("SaveAsDocument", true);
+        string data = (string)viewer.Next("ReceiveFetched")["data"];
+        var pdf = PdfReader.Open(new MemoryStream(Convert.FromBase64String(data.Substring(28))), PdfDocumentOpenMode.Import);
+        var form = pdf.Internals.Catalog.Elements.GetDictionary("/AcroForm");
+        Assert.False(form.Elements.ContainsKey("/XFA"));
+        Assert.Contains(form.Elements.GetArray("/Fields").Elements, f => ((PdfSharp.Pdf.PdfDictionary)((PdfSharp.Pdf.Advanced.PdfReference)f).Value).Elements.GetString("/V") == "7");
+    }
+
+    [Fact]
+    public async Task OpenDocument_WithAnXfaPacketThatIsNotXml_WarnsTheViewer_AndOpensAsUnknown()
+    {
+        await using var viewer = await Viewer.Connect(service);
+        await viewer.Send("OpenDocument", "data:application/pdf;base64," + Convert.ToBase64String(TestPdf.XfaForm(brokenTemplate: true)));
+        Assert.Equal("Warning", (string)viewer.Next("ReceiveMessageBoxShow")["type"]);
+        await viewer.Send("MessageBoxResult", "Ok");
+        Assert.Equal("Unknown", (string)viewer.Next("ReceiveInfo")["docType"]);
+    }
+}
