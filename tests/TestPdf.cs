@@ -247,6 +247,15 @@ public static class TestPdf
             + string.Concat(fields.Select(f => $"<field name='{f.Name}'><ui>{f.Ui}</ui>{f.Extra}</field>")) + "</subform></subform>" + (brokenTemplate ? "" : "</template>");
         var datasets = "<xfa:datasets xmlns:xfa='http://www.xfa.org/schema/xfa-data/1.0/'><xfa:data><form1><page1><name>Ann</name></page1></form1></xfa:data></xfa:datasets>";
 
+        return Xfa(template, datasets, fields.Select(f => (prefix + f.Name + "[0]", f.Type)).ToArray());
+    }
+
+    /// <summary>
+    /// An XFA form of one A4 page with the packets and, one under the other, a widget for each
+    /// AcroForm field (buttons are push buttons); the field "form1[0].page1[0].name[0]" holds "Ann".
+    /// </summary>
+    public static byte[] Xfa(string template, string datasets, params (string Name, string Type)[] fields)
+    {
         var doc = new PdfDocument();
         var page = doc.AddPage();
         var annots = new PdfArray(doc);
@@ -266,9 +275,9 @@ public static class TestPdf
             field.Elements["/Subtype"] = new PdfName("/Widget");
             field.Elements["/FT"] = new PdfName(fields[i].Type);
             field.Elements["/Ff"] = new PdfInteger(fields[i].Type == "/Btn" ? 1 << 16 : 0);
-            field.Elements["/T"] = new PdfString(prefix + fields[i].Name + "[0]");
+            field.Elements["/T"] = new PdfString(fields[i].Name);
             field.Elements["/Rect"] = new PdfArray(doc, new PdfReal(72), new PdfReal(800 - 30 * i), new PdfReal(272), new PdfReal(820 - 30 * i));
-            if (fields[i].Name == "name") field.Elements["/V"] = new PdfString("Ann");
+            if (fields[i].Name == "form1[0].page1[0].name[0]") field.Elements["/V"] = new PdfString("Ann");
             doc.Internals.AddObject(field);
             annots.Elements.Add(field.Reference);
             acroFields.Elements.Add(field.Reference);

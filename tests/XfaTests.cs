@@ -163,3 +163,25 @@ public class XfaTests
         Assert.Equal("Unknown", (string)viewer.Next("ReceiveInfo")["docType"]);
     }
 }
+
+/// <summary>
+/// How template fields are joined to AcroForm fields, through XfaDocument.
+/// </summary>
+public class XfaJoinTests
+{
+    [Fact]
+    public void TemplateFields_AreJoinedBySomName_ThroughUnnamedSubforms_AndByIndexAmongNamesakes()
+    {
+        var template = "<template xmlns='http://www.xfa.org/schema/xfa-template/3.3/'><subform name='form1'><subform>"
+            + "<field name='item'><ui><numericEdit/></ui></field><field name='item'><ui><passwordEdit/></ui></field></subform>"
+            + "<subform name='item'><field name='item'><ui><dateTimeEdit/></ui></field></subform></subform></template>";
+        var document = new XfaDocument();
+        Assert.True(document.Open(TestPdf.Xfa(template, "<xfa:datasets xmlns:xfa='http://www.xfa.org/schema/xfa-data/1.0/'/>",
+            ("form1[0].item[0]", "/Tx"), ("form1[0].item[1]", "/Tx"), ("form1[0].item[2].item[0]", "/Tx"), ("form1[0].other[0]", "/Tx"))));
+        var widgets = document.GetContent().Pages[0].Widgets.Added.ToDictionary(w => w.Name);
+        Assert.IsType<NumericWidget>(widgets["form1[0].item[0]"]);
+        Assert.IsType<PasswordWidget>(widgets["form1[0].item[1]"]);
+        Assert.IsType<DateTimeWidget>(widgets["form1[0].item[2].item[0]"]);
+        Assert.IsType<TextWidget>(widgets["form1[0].other[0]"]);
+    }
+}
