@@ -9,6 +9,9 @@ using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
+// Documents share static state (creators, the signing event), so one test runs at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace CaldaTra.Tests;
 
 /// <summary>

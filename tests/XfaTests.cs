@@ -161,6 +161,9 @@ public class XfaTests
         Assert.Equal("Warning", (string)viewer.Next("ReceiveMessageBoxShow")["type"]);
         await viewer.Send("MessageBoxResult", "Ok");
         Assert.Equal("Unknown", (string)viewer.Next("ReceiveInfo")["docType"]);
+        // A signing in any connection reloads every open document, and this one would ask again.
+        await viewer.Send("CloseDocument");
+        viewer.Next("ReceiveClosed");
     }
 }
 

@@ -335,9 +335,14 @@ namespace TallComponents.PDF.Annotations.Widgets
     {
         internal SignatureWidget(Field field, PdfDictionary dict) : base(field, dict) { }
 
+        internal DigitalSignatures.SignatureAppearance Appearance { get; private set; }
+
+        /// <summary>
+        /// What the widget shows once its field is signed.
+        /// </summary>
         public DigitalSignatures.SignatureAppearance SignedAppearance
         {
-            set => throw new NotSupportedException();
+            set => Appearance = value;
         }
     }
 }

@@ -46,7 +46,9 @@ namespace TallComponents.PDF
         public Document(Stream stream, string password = null)
         {
             this.password = password;
-            Pdf = PdfReader.Open(stream, password, PdfDocumentOpenMode.Modify);
+            var data = new MemoryStream();
+            stream.CopyTo(data);
+            Open(data.ToArray());
             if (IsXfa)
             {
                 try
@@ -82,14 +84,39 @@ namespace TallComponents.PDF
 
         public bool IsXfa => AcroForm?.Elements.ContainsKey("/XFA") == true;
 
+        /// <summary>
+        /// The bytes the document was read from, or last written as.
+        /// </summary>
+        internal byte[] Original { get; private set; }
+
+        /// <summary>
+        /// For a document with a signature, each object as PDFsharp writes it unchanged.
+        /// </summary>
+        private Dictionary<int, byte[]> baseline;
+
+        private void Open(byte[] data)
+        {
+            Original = data;
+            Pdf = PdfReader.Open(new MemoryStream(data), password, PdfDocumentOpenMode.Modify);
+            baseline = AcroForm?.Elements.GetInteger("/SigFlags") > 0 ? DigitalSignatures.Signing.Baseline(data, password) : null;
+        }
+
+        /// <summary>
+        /// Writes the document: with a field to sign, signed; with a signature already, as an
+        /// incremental update of the bytes it was read from.
+        /// </summary>
         public void Write(Stream stream)
         {
+            var signing = Fields.OfType<SignatureField>().FirstOrDefault(f => f.Handler != null && !f.IsSigned);
+            if (signing != null) DigitalSignatures.Signing.Prepare(signing, signing.Handler);
             var buffer = new MemoryStream();
             Pdf.Save(buffer, false);
-            buffer.Position = 0;
-            buffer.CopyTo(stream);
-            buffer.Position = 0;
-            Pdf = PdfReader.Open(buffer, password, PdfDocumentOpenMode.Modify);
+            var bytes = buffer.ToArray();
+            bytes = signing != null ? DigitalSignatures.Signing.Fill(bytes, signing.Handler)
+                : baseline != null ? DigitalSignatures.Signing.Append(Original, baseline, bytes)
+                : bytes;
+            stream.Write(bytes);
+            Open(bytes);
             foreach (var wrapper in Wrappers)
             {
                 wrapper.Dict = Resolve(wrapper.Dict);

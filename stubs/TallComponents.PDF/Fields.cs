@@ -6,6 +6,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
 using System.Xml.Linq;
 using PdfSharp.Pdf;
@@ -468,8 +469,8 @@ namespace TallComponents.PDF.Forms.Fields
     }
 
     /// <summary>
-    /// A signature field; the signature dictionary is its value. Verifying and signing are not
-    /// supported yet.
+    /// A signature field; the signature dictionary is its value. Given a handler, it is signed,
+    /// with the reason, location and contact set on it, when the document is next written.
     /// </summary>
     public class SignatureField : Field
     {
@@ -477,16 +478,45 @@ namespace TallComponents.PDF.Forms.Fields
 
         private PdfDictionary Signature => Get("/V") as PdfDictionary;
 
+        private (byte[] Data, SignedCms Cms, int End)? Signed => IsSigned ? DigitalSignatures.Signing.Read(Signature, Document.Original) : null;
+
+        internal DigitalSignatures.SignatureHandler Handler { get; set; }
+        internal string NewReason { get; private set; }
+        internal string NewLocation { get; private set; }
+        internal string NewContactInfo { get; private set; }
+
         public bool IsSigned => Signature != null;
-        public IEnumerable<X509Certificate2> Certificates => IsSigned ? throw new NotSupportedException() : null;
-        public bool Verify() => IsSigned ? throw new NotSupportedException() : false;
-        public bool DocumentModifiedAfterSigning => IsSigned ? throw new NotSupportedException() : false;
-        public string SignedName => Signature?.Elements.GetString("/Name");
+        public IEnumerable<X509Certificate2> Certificates => Signed?.Cms.Certificates.Cast<X509Certificate2>().ToList();
+
+        /// <summary>
+        /// Whether the signature is a valid CMS signature of the bytes its byte range names.
+        /// </summary>
+        public bool Verify()
+        {
+            try
+            {
+                Signed?.Cms.CheckSignature(verifySignatureOnly: true);
+                return Signed != null;
+            }
+            catch (System.Security.Cryptography.CryptographicException)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Whether the file goes on after the bytes the signature covers.
+        /// </summary>
+        public bool DocumentModifiedAfterSigning => Signed is { } signed && signed.End < Document.Original.Length;
+
+        public string SignedName => GetSignatureText("/Name");
         public DateTime SignedDate => Signature?.Elements.GetDateTime("/M", default) ?? default;
-        public string Reason { get => Signature?.Elements.GetString("/Reason"); set => throw new NotSupportedException(); }
-        public string ContactInfo { get => Signature?.Elements.GetString("/ContactInfo"); set => throw new NotSupportedException(); }
-        public string Location { get => Signature?.Elements.GetString("/Location"); set => throw new NotSupportedException(); }
-        public DigitalSignatures.SignatureHandler SignatureHandler { set => throw new NotSupportedException(); }
+        public string Reason { get => GetSignatureText("/Reason"); set => NewReason = value; }
+        public string ContactInfo { get => GetSignatureText("/ContactInfo"); set => NewContactInfo = value; }
+        public string Location { get => GetSignatureText("/Location"); set => NewLocation = value; }
+        public DigitalSignatures.SignatureHandler SignatureHandler { set => Handler = value; }
+
+        private string GetSignatureText(string key) => Signature?.Elements.GetString(key);
     }
 }
 

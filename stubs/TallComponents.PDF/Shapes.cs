@@ -1,5 +1,5 @@
 // Stand-in for the TallComponents.PDF library (see Document.cs): shapes, transforms, brushes,
-// bitmaps (through SkiaSharp) and digital signatures, as far as CaldaTra calls them.
+// and bitmaps (through SkiaSharp), as far as CaldaTra calls them.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -7,7 +7,6 @@ using System.IO;
 using System.Linq;
 using PdfSharp.Pdf;
 using SkiaSharp;
-using System.Security.Cryptography.X509Certificates;
 using TallComponents.PDF.Brushes;
 using TallComponents.PDF.Colors;
 using TallComponents.PDF.Transforms;
@@ -315,45 +314,5 @@ namespace TallComponents.PDF.Transforms
         public void Translate(double x, double y) => Prepend(new MatrixTransform(1, 0, 0, 1, x, y));
         public void Scale(double x, double y) => Prepend(new MatrixTransform(x, 0, 0, y, 0, 0));
         public void Shear(double x, double y, MatrixOrder order) => Prepend(new MatrixTransform(1, y, x, 1, 0, 0));
-    }
-}
-
-namespace TallComponents.PDF.DigitalSignatures
-{
-    [Flags]
-    public enum DisplaySettings
-    {
-        Name = 1,
-        DistinguishedName = 2,
-        Labels = 4,
-        Location = 8,
-        Reason = 16,
-        Date = 32
-    }
-
-    public enum SignatureAppearanceStyle
-    {
-        Graphic,
-        Name,
-        Description
-    }
-
-    public class SignatureAppearance
-    {
-        public SignatureAppearanceStyle Style { get; set; }
-        public DisplaySettings DisplaySettings { get; set; }
-    }
-
-    public abstract class SignatureHandler { }
-
-    public class StandardSignatureHandler : SignatureHandler
-    {
-        public static SignatureHandler Create(X509Chain chain) => throw new NotSupportedException();
-        public static SignatureHandler Create(Pkcs12Store store) => throw new NotSupportedException();
-    }
-
-    public class Pkcs12Store
-    {
-        public Pkcs12Store(Stream stream, string password) => throw new NotSupportedException();
     }
 }
