@@ -162,6 +162,36 @@ namespace TallComponents.PDF.Annotations
         }
     }
 
+    /// <summary>
+    /// A default appearance string such as "/Helv 12 Tf 0 g": its font resource, font size and
+    /// text colour (gray, RGB or CMYK), the last of each.
+    /// </summary>
+    internal class DefaultAppearance
+    {
+        private readonly string[] tokens;
+
+        internal DefaultAppearance(string text)
+        {
+            tokens = (text ?? "").Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+        }
+
+        private int FontOperator => Array.LastIndexOf(tokens, "Tf");
+
+        internal string Font => FontOperator >= 2 ? tokens[FontOperator - 2] : "/Helv";
+
+        internal double? FontSize => FontOperator >= 1 ? double.Parse(tokens[FontOperator - 1], CultureInfo.InvariantCulture) : null;
+
+        internal DeviceColor TextColor
+        {
+            get
+            {
+                int op = Array.FindLastIndex(tokens, t => t is "g" or "rg" or "k");
+                int count = op < 0 ? 0 : tokens[op] switch { "g" => 1, "rg" => 3, _ => 4 };
+                return op < count ? null : DeviceColor.FromComponents(tokens.Skip(op - count).Take(count).Select(t => double.Parse(t, CultureInfo.InvariantCulture)).ToArray());
+            }
+        }
+    }
+
     public class Link : Annotation
     {
         internal Link(PdfDictionary dict) : base(dict) { }
@@ -237,47 +267,23 @@ namespace TallComponents.PDF.Annotations.Widgets
 
         private PdfDictionary Characteristics => Get("/MK") as PdfDictionary;
 
-        internal string[] DefaultAppearance
-            => ((Dict.Elements.GetString("/DA") is { Length: > 0 } da ? da : Field.Inherited("/DA") as string) ?? Field.Document.AcroForm?.Elements.GetString("/DA") ?? "")
-                .Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+        private DefaultAppearance DefaultAppearance
+            => new((Dict.Elements.GetString("/DA") is { Length: > 0 } da ? da : Field.Inherited("/DA") as string) ?? Field.Document.AcroForm?.Elements.GetString("/DA"));
 
-        private int OperatorIndex(params string[] operators)
-            => Array.FindLastIndex(DefaultAppearance, token => operators.Contains(token));
-
-        public double FontSize
-        {
-            get
-            {
-                var da = DefaultAppearance;
-                int tf = Array.LastIndexOf(da, "Tf");
-                return tf >= 1 ? double.Parse(da[tf - 1], CultureInfo.InvariantCulture) : 0;
-            }
-        }
+        public double FontSize => DefaultAppearance.FontSize ?? 0;
 
         public Fonts.Font Font
         {
             get
             {
-                var da = DefaultAppearance;
-                int tf = Array.LastIndexOf(da, "Tf");
-                string resource = tf >= 2 ? da[tf - 2] : "/Helv";
+                string resource = DefaultAppearance.Font;
                 var fonts = (Field.Document.AcroForm?.Elements.GetDictionary("/DR"))?.Elements.GetDictionary("/Font");
                 string baseFont = fonts?.Elements.GetDictionary(resource)?.Elements.GetName("/BaseFont");
                 return new Fonts.Font(string.IsNullOrEmpty(baseFont) ? resource.TrimStart('/') : baseFont.TrimStart('/'));
             }
         }
 
-        public DeviceColor TextColor
-        {
-            get
-            {
-                var da = DefaultAppearance;
-                int op = OperatorIndex("g", "rg", "k");
-                if (op < 0) return null;
-                int count = da[op] switch { "g" => 1, "rg" => 3, _ => 4 };
-                return DeviceColor.FromComponents(da.Skip(op - count).Take(count).Select(t => double.Parse(t, CultureInfo.InvariantCulture)).ToArray());
-            }
-        }
+        public DeviceColor TextColor => DefaultAppearance.TextColor;
 
         public DeviceColor BackgroundColor => DeviceColor.FromArray(Characteristics?.Elements.GetArray("/BG"));
 

@@ -85,16 +85,9 @@ namespace TallComponents.PDF.Shapes
 
         private static MatrixTransform Matrix(PdfArray array)
         {
-            var m = array?.Elements.Select(Number).ToArray();
+            var m = array?.Elements.Select(e => PdfWrapper.Number(e)).ToArray();
             return m?.Length == 6 ? new MatrixTransform(m[0], m[1], m[2], m[3], m[4], m[5]) : new MatrixTransform();
         }
-
-        private static double Number(PdfItem item) => PdfWrapper.Deref(item) switch
-        {
-            PdfInteger i => i.Value,
-            PdfReal r => r.Value,
-            _ => 0
-        };
 
         private static double Number(CObject item) => item switch
         {
@@ -180,8 +173,8 @@ namespace TallComponents.PDF.Shapes
         {
             var parameters = resources?.Elements.GetDictionary("/ExtGState")?.Elements.GetDictionary(name);
             if (parameters == null) return;
-            if (parameters.Elements.ContainsKey("/CA")) state.StrokeAlpha = Number(parameters.Elements["/CA"]) * 255;
-            if (parameters.Elements.ContainsKey("/ca")) state.FillAlpha = Number(parameters.Elements["/ca"]) * 255;
+            if (parameters.Elements.ContainsKey("/CA")) state.StrokeAlpha = PdfWrapper.Number(parameters.Elements["/CA"]) * 255;
+            if (parameters.Elements.ContainsKey("/ca")) state.FillAlpha = PdfWrapper.Number(parameters.Elements["/ca"]) * 255;
             if (parameters.Elements.GetName("/BM") is { Length: > 1 } blendMode
                 && Enum.TryParse(blendMode.Substring(1), out BlendMode mode))
             {
@@ -359,7 +352,7 @@ namespace TallComponents.PDF.Shapes
                 var list = dict.Elements.GetArray("/Widths")?.Elements;
                 for (int i = 0; list != null && i < list.Count; i++)
                 {
-                    widths[first + i] = Number(list[i]);
+                    widths[first + i] = PdfWrapper.Number(list[i]);
                 }
                 var encodingName = dict.Elements.GetName("/Encoding") ?? dict.Elements.GetDictionary("/Encoding")?.Elements.GetName("/BaseEncoding");
                 encoding = encodingName switch
@@ -383,32 +376,25 @@ namespace TallComponents.PDF.Shapes
             Font.BaselineOffset = -Descent / 1000;
         }
 
-        private static double Number(PdfItem item) => PdfWrapper.Deref(item) switch
-        {
-            PdfInteger i => i.Value,
-            PdfReal r => r.Value,
-            _ => 0
-        };
-
         /// <summary>
         /// The /W array: "c [w1 w2 ...]" gives widths from c on, "c1 c2 w" one width for a range.
         /// </summary>
         private void ReadCidWidths(PdfDictionary descendant)
         {
             if (descendant == null) return;
-            defaultWidth = descendant.Elements.ContainsKey("/DW") ? Number(descendant.Elements["/DW"]) : 1000;
+            defaultWidth = descendant.Elements.ContainsKey("/DW") ? PdfWrapper.Number(descendant.Elements["/DW"]) : 1000;
             var w = (PdfWrapper.Deref(descendant.Elements["/W"]) as PdfArray)?.Elements;
             for (int i = 0; w != null && i + 1 < w.Count;)
             {
-                int first = (int)Number(w[i]);
+                int first = (int)PdfWrapper.Number(w[i]);
                 if (PdfWrapper.Deref(w[i + 1]) is PdfArray list)
                 {
-                    for (int j = 0; j < list.Elements.Count; j++) widths[first + j] = Number(list.Elements[j]);
+                    for (int j = 0; j < list.Elements.Count; j++) widths[first + j] = PdfWrapper.Number(list.Elements[j]);
                     i += 2;
                 }
                 else if (i + 2 < w.Count)
                 {
-                    for (int code = first; code <= (int)Number(w[i + 1]); code++) widths[code] = Number(w[i + 2]);
+                    for (int code = first; code <= (int)PdfWrapper.Number(w[i + 1]); code++) widths[code] = PdfWrapper.Number(w[i + 2]);
                     i += 3;
                 }
                 else break;

@@ -160,10 +160,9 @@ namespace TallComponents.PDF
         public Forms.Data.FormData Export(Actions.SubmitFormat format, bool includeEmpty)
         {
             var values = Fields.Select(f => (f.FullName, Value: f.ExportValue)).Where(v => includeEmpty || !string.IsNullOrEmpty(v.Value)).ToList();
-            var form = XfaForm ?? new XfaForm(this);
-            var data = form.Data(values);
+            var data = XfaForm.Data(values);
             var root = format == Actions.SubmitFormat.Xdp
-                ? new XElement(XdpNamespace + "xdp", new XAttribute(XNamespace.Xmlns + "xdp", XdpNamespace.NamespaceName), new XElement(form.Template),
+                ? new XElement(XdpNamespace + "xdp", new XAttribute(XNamespace.Xmlns + "xdp", XdpNamespace.NamespaceName), new XElement(XfaForm?.Template ?? new XElement("template")),
                     new XElement(XfaForm.DataNamespace + "datasets", new XAttribute(XNamespace.Xmlns + "xfa", XfaForm.DataNamespace.NamespaceName), data))
                 : data.Elements().FirstOrDefault() ?? data;
             return new Forms.Data.FormData(new XDocument(root), values);
@@ -225,7 +224,12 @@ namespace TallComponents.PDF
 
         internal PdfItem Get(string key) => Deref(Dict.Elements[key]) as PdfItem;
 
-        internal double Number(string key, double fallback = 0) => Get(key) switch
+        internal double Number(string key, double fallback = 0) => Number(Get(key), fallback);
+
+        /// <summary>
+        /// The value of an integer or real item, or of the one it refers to; otherwise the fallback.
+        /// </summary>
+        internal static double Number(PdfItem item, double fallback = 0) => Deref(item) switch
         {
             PdfInteger i => i.Value,
             PdfReal r => r.Value,
@@ -358,10 +362,7 @@ namespace TallComponents.PDF
             }
             var fonts = Pdf.Resources.Elements.GetDictionary("/Font") ?? new PdfDictionary(Document.Pdf);
             Pdf.Resources.Elements["/Font"] = fonts;
-            fonts.Elements["/CaldaTraHelv"] = new PdfDictionary(Document.Pdf)
-            {
-                Elements = { ["/Type"] = new PdfName("/Font"), ["/Subtype"] = new PdfName("/Type1"), ["/BaseFont"] = new PdfName("/Helvetica"), ["/Encoding"] = new PdfName("/WinAnsiEncoding") }
-            };
+            fonts.Elements["/CaldaTraHelv"] = Helvetica(Document.Pdf);
             Pdf.Contents.AppendContent().CreateStream(System.Text.Encoding.Latin1.GetBytes(content.ToString()));
             var annots = Pdf.Elements.GetArray("/Annots")?.Elements;
             foreach (var item in (annots?.ToList() ?? new List<PdfItem>()).Where(item => Document.Fields.WidgetOf(PdfWrapper.Deref(item) as PdfDictionary) != null))
@@ -371,7 +372,18 @@ namespace TallComponents.PDF
             widgets.Clear();
         }
 
-        private static string Escape(string text)
+        /// <summary>
+        /// The standard Helvetica font in WinAnsi encoding, which drawn values use as /CaldaTraHelv.
+        /// </summary>
+        internal static PdfDictionary Helvetica(PdfDocument pdf) => new PdfDictionary(pdf)
+        {
+            Elements = { ["/Type"] = new PdfName("/Font"), ["/Subtype"] = new PdfName("/Type1"), ["/BaseFont"] = new PdfName("/Helvetica"), ["/Encoding"] = new PdfName("/WinAnsiEncoding") }
+        };
+
+        /// <summary>
+        /// Text for a PDF literal string in WinAnsi: characters beyond it become "?".
+        /// </summary>
+        internal static string Escape(string text)
             => new string(text.Select(c => c > 255 ? '?' : c).ToArray()).Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)").Replace("\r", "");
 
         public int Index { get; }

@@ -85,7 +85,7 @@ namespace TallComponents.PDF.Annotations.Markups
 
         internal Vertex[] GetVertices()
         {
-            var numbers = (Get("/Vertices") as PdfArray)?.Elements.Select(e => Deref(e) switch { PdfInteger i => i.Value, PdfReal r => r.Value, _ => 0.0 }).ToArray() ?? Array.Empty<double>();
+            var numbers = (Get("/Vertices") as PdfArray)?.Elements.Select(e => Number(e)).ToArray() ?? Array.Empty<double>();
             return Enumerable.Range(0, numbers.Length / 2).Select(i => new Vertex { X = numbers[2 * i], Y = numbers[2 * i + 1] }).ToArray();
         }
     }
@@ -167,31 +167,23 @@ namespace TallComponents.PDF.Annotations.Markups
 
         internal FreeText(PdfDictionary dict) : base(dict) { }
 
-        private string[] DefaultAppearance => (Dict.Elements.GetString("/DA") ?? "").Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
-
-        private string Font => DefaultAppearance is var da && Array.IndexOf(da, "Tf") is >= 2 and var tf ? da[tf - 2] : "/Helv";
+        private DefaultAppearance DefaultAppearance => new(Dict.Elements.GetString("/DA"));
 
         private void SetDefaultAppearance(double fontSize, DeviceColor color)
         {
             var c = color?.Convert() ?? System.Drawing.Color.Black;
-            Dict.Elements.SetString("/DA", string.Format(CultureInfo.InvariantCulture, "{0} {1} Tf {2:0.###} {3:0.###} {4:0.###} rg", Font, fontSize, c.R / 255.0, c.G / 255.0, c.B / 255.0));
+            Dict.Elements.SetString("/DA", string.Format(CultureInfo.InvariantCulture, "{0} {1} Tf {2:0.###} {3:0.###} {4:0.###} rg", DefaultAppearance.Font, fontSize, c.R / 255.0, c.G / 255.0, c.B / 255.0));
         }
 
         public double FontSize
         {
-            get => DefaultAppearance is var da && Array.IndexOf(da, "Tf") is >= 1 and var tf ? double.Parse(da[tf - 1], CultureInfo.InvariantCulture) : 12;
+            get => DefaultAppearance.FontSize ?? 12;
             set => SetDefaultAppearance(value, TextColor);
         }
 
         public DeviceColor TextColor
         {
-            get
-            {
-                var da = DefaultAppearance;
-                int op = Array.FindLastIndex(da, t => t is "g" or "rg" or "k");
-                int count = op < 0 ? 0 : da[op] switch { "g" => 1, "rg" => 3, _ => 4 };
-                return op < count ? null : DeviceColor.FromComponents(da.Skip(op - count).Take(count).Select(t => double.Parse(t, CultureInfo.InvariantCulture)).ToArray());
-            }
+            get => DefaultAppearance.TextColor;
             set => SetDefaultAppearance(FontSize, value);
         }
 
@@ -210,7 +202,7 @@ namespace TallComponents.PDF.Annotations.Markups
 
         internal Line(PdfDictionary dict) : base(dict) { }
 
-        private double Coordinate(int index) => Deref((Get("/L") as PdfArray)?.Elements.ElementAtOrDefault(index)) switch { PdfInteger i => i.Value, PdfReal r => r.Value, _ => 0 };
+        private double Coordinate(int index) => Number((Get("/L") as PdfArray)?.Elements.ElementAtOrDefault(index));
 
         public double StartX => Coordinate(0);
         public double StartY => Coordinate(1);

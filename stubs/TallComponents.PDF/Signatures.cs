@@ -161,15 +161,13 @@ namespace TallComponents.PDF.DigitalSignatures
             var content = new StringBuilder();
             for (int i = 0; i < lines.Count; i++)
             {
-                var text = new string(lines[i].Select(c => c > 255 ? '?' : c).ToArray()).Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)");
-                content.Append(FormattableString.Invariant($"BT /CaldaTraHelv {size:0.##} Tf 2 {height - size * 1.2 * (i + 1):0.##} Td ({text}) Tj ET\n"));
+                content.Append(FormattableString.Invariant($"BT /CaldaTraHelv {size:0.##} Tf 2 {height - size * 1.2 * (i + 1):0.##} Td ({Page.Escape(lines[i])}) Tj ET\n"));
             }
-            var font = new PdfDictionary(pdf) { Elements = { ["/Type"] = new PdfName("/Font"), ["/Subtype"] = new PdfName("/Type1"), ["/BaseFont"] = new PdfName("/Helvetica"), ["/Encoding"] = new PdfName("/WinAnsiEncoding") } };
             var form = new PdfDictionary(pdf);
             form.Elements["/Type"] = new PdfName("/XObject");
             form.Elements["/Subtype"] = new PdfName("/Form");
             form.Elements["/BBox"] = new PdfArray(pdf, new PdfReal(0), new PdfReal(0), new PdfReal(width), new PdfReal(height));
-            form.Elements["/Resources"] = new PdfDictionary(pdf) { Elements = { ["/Font"] = new PdfDictionary(pdf) { Elements = { ["/CaldaTraHelv"] = font } } } };
+            form.Elements["/Resources"] = new PdfDictionary(pdf) { Elements = { ["/Font"] = new PdfDictionary(pdf) { Elements = { ["/CaldaTraHelv"] = Page.Helvetica(pdf) } } } };
             form.CreateStream(Encoding.Latin1.GetBytes(content.ToString()));
             pdf.Internals.AddObject(form);
             return form;

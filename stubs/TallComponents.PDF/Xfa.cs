@@ -71,7 +71,7 @@ namespace TallComponents.PDF
         /// The form's data: for each field with a value, an element on the path of its SOM name
         /// without indexes.
         /// </summary>
-        internal XElement Data(IEnumerable<(string Name, string Value)> values)
+        internal static XElement Data(IEnumerable<(string Name, string Value)> values)
         {
             var data = new XElement(DataNamespace + "data");
             foreach (var (name, value) in values)
