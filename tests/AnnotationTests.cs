@@ -24,10 +24,8 @@ public class AnnotationTests
 
     private static async Task<JArray> Open(Viewer viewer)
     {
-        await viewer.Send("OpenDocument", "data:application/pdf;base64," + Convert.ToBase64String(TestPdf.Annotations()));
-        viewer.Next("ReceiveInfo");
-        await viewer.Send("GetDocumentPages", 0, 1);
-        return (JArray)viewer.Next("ReceivePagesRequested")["pages"][0]["annotations"]["added"];
+        await viewer.Open(TestPdf.Annotations());
+        return (JArray)viewer.FirstPage["annotations"]["added"];
     }
 
     private static JToken Of(JToken annotations, string type, int index = 0) => annotations.Where(a => (string)a["type"] == type).ElementAt(index);

@@ -22,10 +22,8 @@ public class ShapeTests
     private async Task<JToken> FirstPage(byte[] pdf)
     {
         await using var viewer = await Viewer.Connect(service);
-        await viewer.Send("OpenDocument", "data:application/pdf;base64," + Convert.ToBase64String(pdf));
-        viewer.Next("ReceiveInfo");
-        await viewer.Send("GetDocumentPages", 0, 1);
-        return viewer.Next("ReceivePagesRequested")["pages"][0];
+        await viewer.Open(pdf);
+        return viewer.FirstPage;
     }
 
     private static (float, float, float, float) Placement(JToken shape)

@@ -89,12 +89,17 @@ public sealed class Viewer : IAsyncDisposable
         return message.Payload;
     }
 
+    /// <summary>
+    /// The first page as the last Open received it.
+    /// </summary>
+    public JToken FirstPage { get; private set; }
+
     public async Task<JToken> Open(byte[] pdf)
     {
         await Send("OpenDocument", "data:application/pdf;base64," + Convert.ToBase64String(pdf));
         var info = Next("ReceiveInfo");
         await Send("GetDocumentPages", 0, 1);
-        Next("ReceivePagesRequested");
+        FirstPage = Next("ReceivePagesRequested")["pages"][0];
         return info;
     }
 

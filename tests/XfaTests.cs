@@ -23,21 +23,6 @@ public class XfaTests
         this.service = service;
     }
 
-    private static async Task<JToken> Open(Viewer viewer, byte[] pdf)
-    {
-        await viewer.Send("OpenDocument", "data:application/pdf;base64," + Convert.ToBase64String(pdf));
-        var info = viewer.Next("ReceiveInfo");
-        await viewer.Send("GetDocumentPages", 0, 1);
-        viewer.Next("ReceivePagesRequested");
-        return info;
-    }
-
-    private static async Task<JToken> Page(Viewer viewer)
-    {
-        await viewer.Send("GetDocumentPages", 0, 1);
-        return viewer.Next("ReceivePagesRequested")["pages"][0];
-    }
-
     private static Task Click(Viewer viewer, string button) => viewer.Send("UpdateDocument", Prefix + button + "[0]", "", false, "click");
 
     private static async Task<JToken> Update(Viewer viewer, string field, string value)
@@ -50,8 +35,8 @@ public class XfaTests
     public async Task GetDocumentPages_ShowsEachXfaFieldKind_AndUpdateDocumentSetsEach()
     {
         await using var viewer = await Viewer.Connect(service);
-        Assert.Equal("XfaForm", (string)(await Open(viewer, TestPdf.XfaForm()))["docType"]);
-        var widgets = (await Page(viewer))["widgets"]["added"].ToDictionary(w => ((string)w["name"])[Prefix.Length..^3]);
+        Assert.Equal("XfaForm", (string)(await viewer.Open(TestPdf.XfaForm()))["docType"]);
+        var widgets = viewer.FirstPage["widgets"]["added"].ToDictionary(w => ((string)w["name"])[Prefix.Length..^3]);
         Assert.Equal(("text", "Ann", "off"), ((string)widgets["name"]["type"], (string)widgets["name"]["value"], (string)widgets["name"]["visuals"]["hScrollPolicy"]));
         Assert.Equal(("numeric", "password", "image", "pushButton"), ((string)widgets["amount"]["type"], (string)widgets["secret"]["type"], (string)widgets["photo"]["type"], (string)widgets["ask"]["type"]));
         Assert.Equal(("dateTime", "date{YYYY-MM-DD}", "date"), ((string)widgets["when"]["type"], (string)widgets["when"]["pattern"], (string)widgets["when"]["format"]));
@@ -72,7 +57,7 @@ public class XfaTests
     public async Task AClickScript_AsksTheViewer_AndGoesOnWithTheAnswer()
     {
         await using var viewer = await Viewer.Connect(service);
-        await Open(viewer, TestPdf.XfaForm());
+        await viewer.Open(TestPdf.XfaForm());
         await Click(viewer, "ask");
         var question = viewer.Next("ReceiveMessageBoxShow");
         Assert.Equal(("Go on?", "Ask", "Question", "Yes,No"), ((string)question["description"], (string)question["title"], (string)question["type"], string.Join(",", question["buttons"])));
@@ -84,7 +69,7 @@ public class XfaTests
     public async Task AScriptsSetFocus_NavigatesToAnExistingField_AndNotToAMissingOne()
     {
         await using var viewer = await Viewer.Connect(service);
-        await Open(viewer, TestPdf.XfaForm());
+        await viewer.Open(TestPdf.XfaForm());
         await Click(viewer, "focus");
         var focus = viewer.Next("ReceiveNavigation")["navigationParameters"];
         Assert.Equal(("setFocus", Prefix + "name[0]", 0), ((string)focus["navigationType"], (string)focus["destination"], (int)focus["pageNumber"]));
@@ -97,7 +82,7 @@ public class XfaTests
         var path = "attachment-" + Guid.NewGuid() + ".txt";
         File.WriteAllText(path, "attached bytes");
         await using var viewer = await Viewer.Connect(service);
-        await Open(viewer, TestPdf.XfaForm());
+        await viewer.Open(TestPdf.XfaForm());
         await Click(viewer, "attach");
         viewer.Next("ReceiveAttachment");
         await viewer.Send("AttachmentResult", path);
@@ -114,7 +99,7 @@ public class XfaTests
     public async Task ASubmitToAMailAddress_SendsTheDataInItsFormat_AndAnotherTargetIsAnError()
     {
         await using var viewer = await Viewer.Connect(service);
-        await Open(viewer, TestPdf.XfaForm());
+        await viewer.Open(TestPdf.XfaForm());
         string Submitted(string format, string mime)
         {
             var submission = viewer.Next("ReceiveEmailSubmission");
@@ -143,7 +128,7 @@ public class XfaTests
     public async Task SaveAsDocument_Flatten_GivesTheStaticForm()
     {
         await using var viewer = await Viewer.Connect(service);
-        await Open(viewer, TestPdf.XfaForm());
+        await viewer.Open(TestPdf.XfaForm());
         await Update(viewer, "amount", "7");
         await viewer.Send("SaveAsDocument", true);
         string data = (string)viewer.Next("ReceiveFetched")["data"];
