@@ -57,7 +57,7 @@ public class AnnotationTests
         Assert.Equal("highlight", (string)Of(annotations, "textMarkup")["appearance"]);
         Assert.Equal(("Approved", "approved"), ((string)Of(annotations, "stamp")["name"], (string)Of(annotations, "stamp")["appearance"]));
         Assert.Equal("Ink", (string)Of(annotations, "unknownMarkup")["name"]);
-        Assert.Equal(new[] { "uri https://example.org/ 0", "gotoPage  1", "launch readme.txt 0" },
+        Assert.Equal(new[] { "uri https://example.org/ 0", "gotoPage  1", "launch readme.txt 0", "gotoPage  1" },
             annotations.Where(a => (string)a["type"] == "link").Select(a => $"{a["navigationType"]} {a["destination"]} {a["pageNumber"]}"));
     }
 
@@ -149,15 +149,52 @@ public class AnnotationTests
         await viewer.Send("AddMarkup", 0, Box(new JObject { ["type"] = "freeText", ["contents"] = "Saved" }, 300, 300), Box(new JObject { ["type"] = "popup" }, 400, 300));
         viewer.Next("ReceiveUpdated");
 
-        await viewer.Send("SaveDocument");
-        string data = (string)viewer.Next("ReceiveFetched")["data"];
-        var saved = PdfReader.Open(new MemoryStream(Convert.FromBase64String(data.Substring(28))), PdfDocumentOpenMode.Import).Pages[0].Elements.GetArray("/Annots").Elements
-            .Select(a => (PdfDictionary)((PdfSharp.Pdf.Advanced.PdfReference)a).Value).ToList();
+        var saved = await Saved(viewer);
         Assert.DoesNotContain(saved, a => a.Elements.GetName("/Subtype") == "/Stamp");
-        Assert.Equal(2, saved.Count(a => a.Elements.GetName("/Subtype") == "/Link"));
+        Assert.Equal(3, saved.Count(a => a.Elements.GetName("/Subtype") == "/Link"));
         var freeText = saved.Single(a => a.Elements.GetString("/Contents") == "Saved");
         Assert.Equal(842 - 320.0, freeText.Elements.GetRectangle("/Rect").Y1);
         Assert.Same(freeText, ((PdfDictionary)freeText.Elements.GetReference("/Popup").Value).Elements.GetReference("/Parent").Value);
+    }
+
+    /// <summary>
+    /// The annotations of the first page of the document that SaveDocument gives.
+    /// </summary>
+    private static async Task<System.Collections.Generic.List<PdfDictionary>> Saved(Viewer viewer)
+    {
+        await viewer.Send("SaveDocument");
+        string data = (string)viewer.Next("ReceiveFetched")["data"];
+        return PdfReader.Open(new MemoryStream(Convert.FromBase64String(data.Substring(28))), PdfDocumentOpenMode.Import).Pages[0].Elements.GetArray("/Annots").Elements
+            .Select(a => (PdfDictionary)((PdfSharp.Pdf.Advanced.PdfReference)a).Value).ToList();
+    }
+
+    [Fact]
+    public async Task AfterAFlattenedSave_DeleteAnnotation_RemovesItFromTheReloadedDocument_AndNothingElseChanges()
+    {
+        await using var viewer = await Viewer.Connect(service);
+        var square = Of(await Open(viewer), "square");
+        await viewer.Send("SaveAsDocument", true);
+        viewer.Next("ReceiveFetched");
+
+        await viewer.Send("DeleteAnnotation", 0, (string)square["uid"]);
+        var annotations = viewer.Next("ReceiveUpdated")["pages"][0]["annotations"];
+        Assert.Equal(((string)square["uid"], 0, 0), ((string)annotations["removed"].Single()["uid"], annotations["added"].Count(), annotations["updated"].Count()));
+        Assert.DoesNotContain(await Saved(viewer), a => a.Elements.GetName("/Subtype") == "/Square");
+    }
+
+    [Fact]
+    public void MarkupsAddedOneAfterAnother_KeepReadingBackAsAdded_ThroughLaterWrites()
+    {
+        var document = new XfaDocument();
+        Assert.True(document.Open(TestPdf.Annotations()));
+        document.AddMarkup(0, new TextMarkupAnnotation { Appearance = TextMarkupAnnotation.TextMarkupAnnotationTypes.Appearance.Underline, Contents = "first", Position = new Position(300, 200), Dimensions = new Dimensions(100, 20) }, null);
+        document.AddMarkup(0, new FreeTextAnnotation { Contents = "plain", Position = new Position(300, 300), Dimensions = new Dimensions(100, 20) }, null);
+        var added = document.GetContent().Pages[0].Annotations.Added;
+        var popup = added.OfType<PopupAnnotation>().Single();
+
+        document.UpdateAnnotation(0, popup with { Open = false });
+        Assert.Equal(popup.UID, document.LastChange().Pages[0].Annotations.Updated.Single().UID);
+        Assert.Equal(added.Where(a => a != popup), document.GetAnnotations(0).Where(a => a.UID != popup.UID));
     }
 
     [Fact]

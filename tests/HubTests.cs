@@ -138,6 +138,8 @@ public class HubTests
     {
         await using var viewer = await Viewer.Connect(service);
         await viewer.Open(TestPdf.Form());
+        await viewer.Send("UpdateDocument", "text", "edited", false, "update");
+        viewer.Next("ReceiveUpdated");
         await viewer.Send("SaveAsDocument", false);
         var saved = viewer.Next("ReceiveFetched");
         Assert.Equal(("saveas", 8), ((string)saved["event"], Fields(saved).Count));
@@ -149,7 +151,7 @@ public class HubTests
         Assert.Null(Pdf(flattened).Internals.Catalog.Elements["/AcroForm"]);
         Assert.Empty(page.Elements.GetArray("/Annots").Elements);
         string content = string.Concat(page.Contents.Elements.Select(c => System.Text.Encoding.Latin1.GetString(((PdfDictionary)((PdfSharp.Pdf.Advanced.PdfReference)c).Value).Stream.UnfilteredValue)));
-        Assert.Contains("(hello) Tj", content);
+        Assert.Contains("(edited) Tj", content);
         Assert.Contains("(Alpha) Tj", content);
         Assert.Contains("(Go) Tj", content);
         Assert.Contains("(X) Tj", content);

@@ -168,7 +168,7 @@ public static class TestPdf
     /// Two A4 pages; the first holds one annotation of each kind: a reviewed note with a popup
     /// and a reply, free text, line, square (with an appearance stream), circle, polygon,
     /// polyline, highlight, stamp, ink (a markup without its own class) and links to a URI, to
-    /// the second page and to a file.
+    /// the second page (by a go-to action, and by a destination only) and to a file.
     /// </summary>
     public static byte[] Annotations()
     {
@@ -212,6 +212,7 @@ public static class TestPdf
         Annot("/Link", 300, 800, ("/A", Action("/URI", "/URI", new PdfString("https://example.org/"))));
         Annot("/Link", 300, 740, ("/A", Action("/GoTo", "/D", new PdfArray(doc, second.Reference, new PdfName("/Fit")))));
         Annot("/Link", 300, 680, ("/A", Action("/Launch", "/F", new PdfString("readme.txt"))));
+        Annot("/Link", 300, 620, ("/Dest", new PdfArray(doc, second.Reference, new PdfName("/XYZ"), new PdfInteger(0), new PdfInteger(800), new PdfInteger(0))));
         return Save(doc);
     }
 

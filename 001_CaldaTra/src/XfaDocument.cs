@@ -348,8 +348,22 @@ namespace CaldaTra
                     s = docProxy.Write(false);
                 }
 
-                // Restore the document from the saved buffer after writing.
+                // Restore the document from the saved buffer after writing. The reloaded
+                // document's annotations keep the ids of the ones they stand for, found at the
+                // same place of the extraction, and its objects replace the extracted references
+                // of the flattened copy.
                 docProxy.LoadBinary(savedContent, true);
+                IList<IList<ExtractedShapeData>> extractedShapes = ExtractShapes();
+                IList<IDictionary<int, ExtractedAnnotationData>> reloadedAnnotations = ExtractAnnotations(extractedShapes);
+                for (int i = 0; i < reloadedAnnotations.Count; ++i)
+                {
+                    foreach (var (id, reloadedID) in contentHandler.ExtractedAnnotations[i].Keys.Zip(reloadedAnnotations[i].Keys))
+                    {
+                        annotationIDProvider.MapID(reloadedID, id);
+                    }
+                }
+                contentHandler.ExtractedShapes = extractedShapes;
+                contentHandler.ExtractedAnnotations = ExtractAnnotations(extractedShapes);
 
                 // Returns null when no document is loaded. Fetch already checks for this before
                 // calling.

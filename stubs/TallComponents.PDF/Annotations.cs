@@ -198,20 +198,22 @@ namespace TallComponents.PDF.Annotations
 
         /// <summary>
         /// The link's action (/A): a URI, a launch or a go-to whose destination is a page of this
-        /// document (otherwise its destination is null).
+        /// document (otherwise its destination is null); without an action, a go-to its
+        /// destination (/Dest).
         /// </summary>
         public IEnumerable<PdfAction> MouseUpActions
         {
             get
             {
                 var action = Get("/A") as PdfDictionary;
+                var destination = action == null ? Dict.Elements["/Dest"] : action.Elements["/D"];
                 string Text(string key) => action.Elements.GetValue(key) switch
                 {
                     PdfString s => s.Value,
                     PdfDictionary file => file.Elements.GetString("/F"),
                     _ => null
                 };
-                switch (action?.Elements.GetName("/S"))
+                switch (action?.Elements.GetName("/S") ?? (destination == null ? null : "/GoTo"))
                 {
                     case "/URI":
                         yield return new UriAction { Uri = Text("/URI") };
@@ -220,7 +222,7 @@ namespace TallComponents.PDF.Annotations
                         yield return new LaunchAction { Path = Text("/F") };
                         break;
                     case "/GoTo":
-                        var target = (Deref(action.Elements["/D"]) as PdfArray)?.Elements.FirstOrDefault() as PdfSharp.Pdf.Advanced.PdfReference;
+                        var target = (Deref(destination) as PdfArray)?.Elements.FirstOrDefault() as PdfSharp.Pdf.Advanced.PdfReference;
                         var page = Page?.Document.Pages.FirstOrDefault(p => target != null && p.Pdf.Reference == target);
                         yield return new GoToAction { Destination = page == null ? null : new Navigation.InternalDestination { Page = page } };
                         break;

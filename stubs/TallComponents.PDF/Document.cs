@@ -28,8 +28,7 @@ namespace TallComponents.PDF
 {
     /// <summary>
     /// A PDF document held by PDFsharp. PDFsharp can save a document only once, so every write
-    /// saves, reopens the written bytes and points the wrappers at the reopened objects, which keep
-    /// their object numbers.
+    /// saves, reopens the written bytes and points the wrappers at the reopened objects.
     /// </summary>
     public class Document
     {
@@ -116,10 +115,12 @@ namespace TallComponents.PDF
                 : baseline != null ? DigitalSignatures.Signing.Append(Original, baseline, bytes)
                 : bytes;
             stream.Write(bytes);
+            var written = Objects(Pdf);
             Open(bytes);
+            var reopened = written.Zip(Objects(Pdf)).ToDictionary(pair => pair.First, pair => pair.Second, ReferenceEqualityComparer.Instance);
             foreach (var wrapper in Wrappers)
             {
-                wrapper.Dict = Resolve(wrapper.Dict);
+                wrapper.Dict = reopened.GetValueOrDefault(wrapper.Dict) as PdfDictionary ?? wrapper.Dict;
             }
             for (int i = 0; i < Pages.Count; i++)
             {
@@ -209,8 +210,36 @@ namespace TallComponents.PDF
         internal Annotation AnnotationOf(PdfItem item)
             => PdfWrapper.Deref(item) is PdfDictionary dict ? Pages.SelectMany(p => p.Annotations).FirstOrDefault(a => a.Dict == dict) : null;
 
-        private PdfDictionary Resolve(PdfDictionary dict)
-            => dict.Reference == null ? dict : (PdfDictionary)Pdf.Internals.GetObject(dict.Reference.ObjectID);
+        /// <summary>
+        /// The indirect objects reachable from the catalog, in the order a walk of it meets them,
+        /// entries by name. PDFsharp numbers the objects anew when it reads a file, so a written
+        /// object and its reopened copy are found at the same place of this walk, not under the
+        /// same number.
+        /// </summary>
+        private static List<PdfObject> Objects(PdfDocument pdf)
+        {
+            var objects = new List<PdfObject>();
+            var seen = new HashSet<PdfObject>(ReferenceEqualityComparer.Instance);
+            void Walk(PdfItem item)
+            {
+                if (item is PdfReference reference)
+                {
+                    if (!seen.Add(reference.Value)) return;
+                    objects.Add(reference.Value);
+                    item = reference.Value;
+                }
+                if (item is PdfDictionary dict)
+                {
+                    foreach (var key in dict.Elements.Keys.OrderBy(key => key, StringComparer.Ordinal)) Walk(dict.Elements[key]);
+                }
+                else if (item is PdfArray array)
+                {
+                    foreach (var element in array.Elements) Walk(element);
+                }
+            }
+            Walk(pdf.Internals.Catalog.Reference);
+            return objects;
+        }
     }
 
     /// <summary>

@@ -109,7 +109,6 @@ namespace TallComponents.PDF.Forms.Fields
     public class FieldCollection : IEnumerable<Field>
     {
         private readonly List<Field> fields = new();
-        private readonly Dictionary<PdfDictionary, Widget> widgets = new(ReferenceEqualityComparer.Instance);
 
         internal FieldCollection(Document document)
         {
@@ -138,12 +137,15 @@ namespace TallComponents.PDF.Forms.Fields
             {
                 var widget = field.CreateWidget(widgetDict);
                 field.Widgets.Add(widget);
-                widgets[widgetDict] = widget;
                 document.Wrappers.Add(widget);
             }
         }
 
-        internal Widget WidgetOf(PdfDictionary dict) => widgets.GetValueOrDefault(dict);
+        /// <summary>
+        /// The widget that stands for the dictionary, which after a write is one of the reopened
+        /// document.
+        /// </summary>
+        internal Widget WidgetOf(PdfDictionary dict) => fields.SelectMany(f => f.Widgets).FirstOrDefault(w => w.Dict == dict);
 
         public int Count => fields.Count;
         public Field this[string fullName] => fields.FirstOrDefault(f => f.FullName == fullName);
