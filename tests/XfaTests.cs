@@ -89,10 +89,29 @@ public class XfaTests
 
         await Click(viewer, "open");
         var open = viewer.Next("ReceiveOpenAttachment");
-        Assert.Equal((Path.Combine(Path.GetTempPath(), "notes.txt"), 2), ((string)open["filename"], (int)open["launchType"]));
+        Assert.Equal((Path.Combine(Path.GetTempPath(), path), 2), ((string)open["filename"], (int)open["launchType"]));
         Assert.Equal("attached bytes", File.ReadAllText((string)open["filename"]));
         await viewer.Send("OpenAttachmentResult", true);
         File.Delete(path);
+    }
+
+    [Fact]
+    public async Task FieldValues_ComeFromTheDatasets_AndASaveWritesThemBack_KeepingUnboundNodes()
+    {
+        var template = "<template xmlns='http://www.xfa.org/schema/xfa-template/3.3/'><subform name='form1'><subform name='page1'><field name='pin'><ui><passwordEdit/></ui></field>"
+            + "<field name='when'><ui><dateTimeEdit/></ui><value><date/></value></field><field name='when'><ui><dateTimeEdit/></ui><value><date/></value></field></subform></subform></template>";
+        var datasets = "<xfa:datasets xmlns:xfa='http://www.xfa.org/schema/xfa-data/1.0/'><xfa:data><form1><page1><pin>secret</pin><when>2026-12-01</when><when>2026-12-02</when><extra>kept</extra></page1></form1></xfa:data></xfa:datasets>";
+        await using var viewer = await Viewer.Connect(service);
+        await viewer.Open(TestPdf.Xfa(template, datasets, (Prefix + "pin[0]", "/Tx"), (Prefix + "when[0]", "/Tx"), (Prefix + "when[1]", "/Tx")));
+        Assert.Equal(new[] { "secret", "2026-12-01", "2026-12-02" }, viewer.FirstPage["widgets"]["added"].Select(w => (string)w["value"]));
+
+        await viewer.Send("UpdateDocument", Prefix + "when[1]", "2026-12-24", false, "update");
+        viewer.Next("ReceiveUpdated");
+        await viewer.Send("SaveDocument");
+        string data = (string)viewer.Next("ReceiveFetched")["data"];
+        var xfa = PdfReader.Open(new MemoryStream(Convert.FromBase64String(data.Substring(28))), PdfDocumentOpenMode.Import).AcroForm.Elements.GetArray("/XFA");
+        Assert.Contains("<page1><pin>secret</pin><when>2026-12-01</when><when>2026-12-24</when><extra>kept</extra></page1>",
+            Encoding.UTF8.GetString(((PdfSharp.Pdf.PdfDictionary)((PdfSharp.Pdf.Advanced.PdfReference)xfa.Elements[3]).Value).Stream.UnfilteredValue));
     }
 
     [Fact]

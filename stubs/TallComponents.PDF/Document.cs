@@ -108,6 +108,7 @@ namespace TallComponents.PDF
         {
             var signing = Fields.OfType<SignatureField>().FirstOrDefault(f => f.Handler != null && !f.IsSigned);
             if (signing != null) DigitalSignatures.Signing.Prepare(signing, signing.Handler);
+            XfaForm?.Store(this);
             var buffer = new MemoryStream();
             Pdf.Save(buffer, false);
             var bytes = buffer.ToArray();
@@ -198,10 +199,14 @@ namespace TallComponents.PDF
             return null;
         }
 
+        /// <summary>
+        /// Embeds the file under the name; the file specification keeps the file's own name.
+        /// </summary>
         internal void AddEmbeddedFile(string name, string path)
         {
             using var stream = File.OpenRead(path);
             Pdf.AddEmbeddedFile(name, stream);
+            GetEmbeddedFile(name).Dict.Elements["/F"] = GetEmbeddedFile(name).Dict.Elements["/UF"] = PdfWrapper.TextString(Path.GetFileName(path));
         }
 
         /// <summary>

@@ -139,6 +139,10 @@ namespace TallComponents.PDF.Forms.Fields
                 field.Widgets.Add(widget);
                 document.Wrappers.Add(widget);
             }
+            if (document.XfaForm?.DataNode(field) is XElement node && node.Value != (field.ExportValue ?? ""))
+            {
+                field.Import(node.Value);
+            }
         }
 
         /// <summary>
@@ -240,6 +244,11 @@ namespace TallComponents.PDF.Forms.Fields
         /// The value the form's data holds for the field; null for none.
         /// </summary>
         internal virtual string ExportValue => null;
+
+        /// <summary>
+        /// Takes the value the form's data holds for the field.
+        /// </summary>
+        internal virtual void Import(string value) => StoreValue(value.Length == 0 ? null : TextString(value));
         public WidgetCollection Widgets { get; } = new();
 
         /// <summary>
@@ -324,6 +333,8 @@ namespace TallComponents.PDF.Forms.Fields
 
         internal override string DisplayText(Widget widget)
             => widget.OnStates.Contains(Value) ? "X" : null;
+
+        internal override void Import(string value) => Value = value;
 
         public string OnValue => Widgets.SelectMany(w => w.OnStates).FirstOrDefault() ?? "Yes";
         public string OffValue => "Off";

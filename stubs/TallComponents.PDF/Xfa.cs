@@ -89,6 +89,47 @@ namespace TallComponents.PDF
         }
 
         internal static readonly XNamespace DataNamespace = "http://www.xfa.org/schema/xfa-data/1.0/";
+
+        /// <summary>
+        /// The data value a field is bound to: the node of its SOM name without indexes under the
+        /// datasets' data, namesakes by their order, that holds no other nodes. Null for a push
+        /// button or a signature, and for a field without such a node.
+        /// </summary>
+        internal XElement DataNode(Forms.Fields.Field field)
+        {
+            if (field is Forms.Fields.PushButtonField or Forms.Fields.SignatureField) return null;
+            var node = Datasets.Child("data");
+            foreach (var part in field.FullName.Split('.').Select(p => Regex.Match(p, @"^(.*?)(?:\[(\d+)\])?$")))
+            {
+                node = node?.Elements().Where(e => e.Name.LocalName == part.Groups[1].Value).ElementAtOrDefault(part.Groups[2].Success ? int.Parse(part.Groups[2].Value) : 0);
+            }
+            return node?.HasElements == false ? node : null;
+        }
+
+        /// <summary>
+        /// Puts the current value of every bound field into its data node and, where one changed,
+        /// the datasets into their packet.
+        /// </summary>
+        internal void Store(Document document)
+        {
+            bool changed = false;
+            foreach (var field in document.Fields)
+            {
+                if (DataNode(field) is XElement node && node.Value != (field.ExportValue ?? ""))
+                {
+                    node.Value = field.ExportValue ?? "";
+                    changed = true;
+                }
+            }
+            if (changed && Xfa.Find(document, "datasets") is var (stream, xml, packet))
+            {
+                if (packet == xml) xml = Datasets;
+                else packet.ReplaceWith(Datasets);
+                stream.Elements.Remove("/Filter");
+                stream.Elements.Remove("/DecodeParms");
+                stream.Stream.Value = System.Text.Encoding.UTF8.GetBytes(xml.ToString(SaveOptions.DisableFormatting));
+            }
+        }
     }
 
     internal static class Xfa
@@ -103,7 +144,12 @@ namespace TallComponents.PDF
         /// The named packet of the AcroForm's /XFA entry: an array of names and streams, or one
         /// stream holding the whole XDP. Null when there is no such packet.
         /// </summary>
-        internal static XElement Packet(Document document, string name)
+        internal static XElement Packet(Document document, string name) => Find(document, name)?.Packet;
+
+        /// <summary>
+        /// The stream that holds the named packet, the XML the stream holds, and the packet in it.
+        /// </summary>
+        internal static (PdfDictionary Stream, XElement Xml, XElement Packet)? Find(Document document, string name)
         {
             var xfa = PdfWrapper.Deref(document.AcroForm?.Elements["/XFA"]);
             if (xfa is PdfArray parts)
@@ -111,16 +157,16 @@ namespace TallComponents.PDF
                 for (int i = 0; i + 1 < parts.Elements.Count; i += 2)
                 {
                     if ((PdfWrapper.Deref(parts.Elements[i]) as PdfString)?.Value == name
-                        && PdfWrapper.Deref(parts.Elements[i + 1]) is PdfDictionary packet)
+                        && PdfWrapper.Deref(parts.Elements[i + 1]) is PdfDictionary stream)
                     {
-                        return XElement.Load(new MemoryStream(packet.Stream.UnfilteredValue));
+                        var packet = XElement.Load(new MemoryStream(stream.Stream.UnfilteredValue));
+                        return (stream, packet, packet);
                     }
                 }
                 return null;
             }
-            return xfa is PdfDictionary xdp
-                ? XElement.Load(new MemoryStream(xdp.Stream.UnfilteredValue)).Elements().FirstOrDefault(e => e.Name.LocalName == name)
-                : null;
+            var xdp = xfa is PdfDictionary whole ? XElement.Load(new MemoryStream(whole.Stream.UnfilteredValue)) : null;
+            return xdp?.Elements().FirstOrDefault(e => e.Name.LocalName == name) is XElement found ? ((PdfDictionary)xfa, xdp, found) : null;
         }
 
         internal static XElement Child(this XElement element, string name)
