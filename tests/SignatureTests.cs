@@ -40,11 +40,30 @@ public class SignatureTests
     private static string Sign(object certData, string certType, string password = null)
         => new JObject { ["certType"] = certType, ["certData"] = JToken.FromObject(certData), ["password"] = password }.ToString();
 
+    private static string Pfx(X509Certificate2 certificate) => "data:application/x-pkcs12;base64," + Convert.ToBase64String(certificate.Export(X509ContentType.Pfx, "secret"));
+
+    [Fact]
+    public async Task ADocumentLeftOpenByAClosedConnection_IsClosed_SoAnotherConnectionsSigningGoesOn()
+    {
+        await using (var left = await Viewer.Connect(service))
+        {
+            await left.Send("OpenDocument", "data:application/pdf;base64," + Convert.ToBase64String(TestPdf.XfaForm(brokenTemplate: true)));
+            left.Next("ReceiveMessageBoxShow");
+            await left.Send("MessageBoxResult", "Ok");
+            left.Next("ReceiveInfo");
+        }
+        await using var viewer = await Viewer.Connect(service);
+        await viewer.Open(TestPdf.Form());
+        await viewer.Send("UpdateDocument", "signature", Sign(Pfx(Certificate("Jane Doe")), "pfx", "secret"), false, "update");
+        var signed = Signature(viewer.Next("ReceiveUpdated")["pages"][0]["widgets"]["updated"])["signatureData"];
+        Assert.Equal((true, true), ((bool)signed["signed"], (bool)signed["valid"]));
+    }
+
     [Fact]
     public async Task UpdateDocument_WithAPfx_SignsTheField_AndTheSavedFileVerifies_UntilBytesAreAppended()
     {
         var certificate = Certificate("Jane Doe");
-        var pfx = "data:application/x-pkcs12;base64," + Convert.ToBase64String(certificate.Export(X509ContentType.Pfx, "secret"));
+        var pfx = Pfx(certificate);
         await using var viewer = await Viewer.Connect(service);
         await viewer.Open(TestPdf.Form());
         await viewer.Send("UpdateDocument", "signature", Sign(pfx, "pfx", "wrong"), false, "update");

@@ -310,7 +310,8 @@ public class XfaDocumentService : IDocumentService
     {
         using var _ = LogContext.PushProperty("ConnectionId", connectionId);
         using var proc = LogContext.PushProperty("ProcessId", Process.GetCurrentProcess().Id);
-        // This only drops the state entry. The document itself is not closed here.
+        // The document is closed as CloseDocument closes it, before the state entry is dropped.
+        CloseDocument(connectionId);
         _connectionStates.Remove(connectionId);
     }
 
