@@ -206,7 +206,8 @@ namespace TallComponents.PDF
         {
             using var stream = File.OpenRead(path);
             Pdf.AddEmbeddedFile(name, stream);
-            GetEmbeddedFile(name).Dict.Elements["/F"] = GetEmbeddedFile(name).Dict.Elements["/UF"] = PdfWrapper.TextString(Path.GetFileName(path));
+            var specification = GetEmbeddedFile(name).Dict;
+            specification.Elements["/F"] = specification.Elements["/UF"] = PdfWrapper.TextString(Path.GetFileName(path));
         }
 
         /// <summary>

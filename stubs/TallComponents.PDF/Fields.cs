@@ -249,6 +249,7 @@ namespace TallComponents.PDF.Forms.Fields
         /// Takes the value the form's data holds for the field.
         /// </summary>
         internal virtual void Import(string value) => StoreValue(value.Length == 0 ? null : TextString(value));
+
         public WidgetCollection Widgets { get; } = new();
 
         /// <summary>

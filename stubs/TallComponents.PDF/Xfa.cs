@@ -165,8 +165,9 @@ namespace TallComponents.PDF
                 }
                 return null;
             }
-            var xdp = xfa is PdfDictionary whole ? XElement.Load(new MemoryStream(whole.Stream.UnfilteredValue)) : null;
-            return xdp?.Elements().FirstOrDefault(e => e.Name.LocalName == name) is XElement found ? ((PdfDictionary)xfa, xdp, found) : null;
+            if (xfa is not PdfDictionary whole) return null;
+            var xdp = XElement.Load(new MemoryStream(whole.Stream.UnfilteredValue));
+            return xdp.Elements().FirstOrDefault(e => e.Name.LocalName == name) is XElement found ? (whole, xdp, found) : null;
         }
 
         internal static XElement Child(this XElement element, string name)
