@@ -357,13 +357,16 @@ namespace CaldaTra
                 IList<IDictionary<int, ExtractedAnnotationData>> reloadedAnnotations = ExtractAnnotations(extractedShapes);
                 for (int i = 0; i < reloadedAnnotations.Count; ++i)
                 {
-                    foreach (var (id, reloadedID) in contentHandler.ExtractedAnnotations[i].Keys.Zip(reloadedAnnotations[i].Keys))
+                    var keptIDs = new Dictionary<int, ExtractedAnnotationData>();
+                    foreach (var (id, reloaded) in contentHandler.ExtractedAnnotations[i].Keys.Zip(reloadedAnnotations[i]))
                     {
-                        annotationIDProvider.MapID(reloadedID, id);
+                        annotationIDProvider.MapID(reloaded.Key, id);
+                        keptIDs[id] = reloaded.Value;
                     }
+                    reloadedAnnotations[i] = keptIDs;
                 }
                 contentHandler.ExtractedShapes = extractedShapes;
-                contentHandler.ExtractedAnnotations = ExtractAnnotations(extractedShapes);
+                contentHandler.ExtractedAnnotations = reloadedAnnotations;
 
                 // Returns null when no document is loaded. Fetch already checks for this before
                 // calling.
