@@ -1,10 +1,7 @@
-using System;
-using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using PdfSharp.Pdf;
-using PdfSharp.Pdf.IO;
 using Xunit;
 
 namespace CaldaTra.Tests;
@@ -163,8 +160,7 @@ public class AnnotationTests
     private static async Task<System.Collections.Generic.List<PdfDictionary>> Saved(Viewer viewer)
     {
         await viewer.Send("SaveDocument");
-        string data = (string)viewer.Next("ReceiveFetched")["data"];
-        return PdfReader.Open(new MemoryStream(Convert.FromBase64String(data.Substring(28))), PdfDocumentOpenMode.Import).Pages[0].Elements.GetArray("/Annots").Elements
+        return HubTests.Pdf(viewer.Next("ReceiveFetched")).Pages[0].Elements.GetArray("/Annots").Elements
             .Select(a => (PdfDictionary)((PdfSharp.Pdf.Advanced.PdfReference)a).Value).ToList();
     }
 

@@ -169,7 +169,10 @@ public class HubTests
         viewer.Next("ReceiveClosed");
     }
 
-    private static PdfDocument Pdf(JToken fetched)
+    /// <summary>
+    /// The PDF a ReceiveFetched message carries.
+    /// </summary>
+    internal static PdfDocument Pdf(JToken fetched)
     {
         string data = (string)fetched["data"];
         Assert.StartsWith("data:application/pdf;base64,", data);

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
-using PdfSharp.Pdf.IO;
 using Xunit;
 
 namespace CaldaTra.Tests;
@@ -108,8 +107,7 @@ public class XfaTests
         await viewer.Send("UpdateDocument", Prefix + "when[1]", "2026-12-24", false, "update");
         viewer.Next("ReceiveUpdated");
         await viewer.Send("SaveDocument");
-        string data = (string)viewer.Next("ReceiveFetched")["data"];
-        var xfa = PdfReader.Open(new MemoryStream(Convert.FromBase64String(data.Substring(28))), PdfDocumentOpenMode.Import).AcroForm.Elements.GetArray("/XFA");
+        var xfa = HubTests.Pdf(viewer.Next("ReceiveFetched")).AcroForm.Elements.GetArray("/XFA");
         Assert.Contains("<page1><pin>secret</pin><when>2026-12-01</when><when>2026-12-24</when><extra>kept</extra></page1>",
             Encoding.UTF8.GetString(((PdfSharp.Pdf.PdfDictionary)((PdfSharp.Pdf.Advanced.PdfReference)xfa.Elements[3]).Value).Stream.UnfilteredValue));
     }
@@ -150,9 +148,7 @@ public class XfaTests
         await viewer.Open(TestPdf.XfaForm());
         await Update(viewer, "amount", "7");
         await viewer.Send("SaveAsDocument", true);
-        string data = (string)viewer.Next("ReceiveFetched")["data"];
-        var pdf = PdfReader.Open(new MemoryStream(Convert.FromBase64String(data.Substring(28))), PdfDocumentOpenMode.Import);
-        var form = pdf.Internals.Catalog.Elements.GetDictionary("/AcroForm");
+        var form = HubTests.Pdf(viewer.Next("ReceiveFetched")).Internals.Catalog.Elements.GetDictionary("/AcroForm");
         Assert.False(form.Elements.ContainsKey("/XFA"));
         Assert.Contains(form.Elements.GetArray("/Fields").Elements, f => ((PdfSharp.Pdf.PdfDictionary)((PdfSharp.Pdf.Advanced.PdfReference)f).Value).Elements.GetString("/V") == "7");
     }
