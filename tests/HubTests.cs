@@ -55,14 +55,17 @@ public class HubTests
     }
 
     [Fact]
-    public async Task OpenDocument_OfBytesThatAreNoPdf_ShowsAMessage_ThenFails()
+    public async Task OpenDocument_OfBytesThatAreNoPdf_OrOfNoBase64_ShowsAMessage_ThenFails()
     {
         await using var viewer = await Viewer.Connect(service);
-        await viewer.Send("OpenDocument", "data:application/pdf;base64," + Convert.ToBase64String(new byte[] { 1, 2, 3 }));
-        var message = viewer.Next("ReceiveMessageBoxShow");
-        Assert.Equal(("The file cannot be opened.", "Error", "Ok"), ((string)message["description"], (string)message["type"], string.Join(",", message["buttons"])));
-        await viewer.Send("MessageBoxResult", "Ok");
-        viewer.Next("ReceiveFailedToOpen");
+        foreach (var data in new[] { Convert.ToBase64String(new byte[] { 1, 2, 3 }), "not base64" })
+        {
+            await viewer.Send("OpenDocument", "data:application/pdf;base64," + data);
+            var message = viewer.Next("ReceiveMessageBoxShow");
+            Assert.Equal(("The file cannot be opened.", "Error", "Ok"), ((string)message["description"], (string)message["type"], string.Join(",", message["buttons"])));
+            await viewer.Send("MessageBoxResult", "Ok");
+            viewer.Next("ReceiveFailedToOpen");
+        }
     }
 
     [Fact]

@@ -48,11 +48,12 @@ public class ShapeTests
         // The y axis is flipped against the page height (842); the triangle is filled and stroked.
         var triangle = paths.Single(s => (string)s["uid"] == "FHS0");
         Assert.Equal("M 100 142 L 200 142 L 150 62 Z", (string)triangle["paths"][0]);
-        Assert.Equal(("#FF0000FF", "#0000FFFF", 2f), ((string)triangle["brush"]["color"], (string)triangle["pen"]["color"], (float)triangle["pen"]["width"]));
+        Assert.Equal(("#FF0000FF", "#0000FFFF", 2f, "nonzero"), ((string)triangle["brush"]["color"], (string)triangle["pen"]["color"], (float)triangle["pen"]["width"], (string)triangle["fillRule"]));
         Assert.Equal("M 300 92 L 400 92 L 400 142 L 300 142 Z", (string)paths.Single(s => (string)s["uid"] == "RS1")["paths"][0]);
         // The form XObject's triangle goes through the form's matrix (scale 2) and the page's
         // translation (300, 400).
-        Assert.Equal("M 320 422 L 360 422 L 340 382 Z", (string)paths.Single(s => (string)s["uid"] == "SC5_FHS0")["paths"][0]);
+        var formTriangle = paths.Single(s => (string)s["uid"] == "SC5_FHS0");
+        Assert.Equal(("M 320 422 L 360 422 L 340 382 Z", "evenodd"), ((string)formTriangle["paths"][0], (string)formTriangle["fillRule"]));
 
         var text = shapes.Single(s => (string)s["type"] == "text");
         Assert.Equal(("Hello", "Helvetica", true, 12.0), ((string)text["text"], (string)text["fontFamily"], (bool)text["bold"], (double)text["fontSize"]));

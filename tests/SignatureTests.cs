@@ -43,10 +43,11 @@ public class SignatureTests
     private static string Pfx(X509Certificate2 certificate) => "data:application/x-pkcs12;base64," + Convert.ToBase64String(certificate.Export(X509ContentType.Pfx, "secret"));
 
     [Fact]
-    public async Task ADocumentLeftOpenByAClosedConnection_IsClosed_SoAnotherConnectionsSigningGoesOn()
+    public async Task ADocumentOpenedTwiceAndLeftOpenByAClosedConnection_IsClosed_SoAnotherConnectionsSigningGoesOn()
     {
         await using (var left = await Viewer.Connect(service))
         {
+            await left.Open(TestPdf.Form());
             await left.Send("OpenDocument", "data:application/pdf;base64," + Convert.ToBase64String(TestPdf.XfaForm(brokenTemplate: true)));
             left.Next("ReceiveMessageBoxShow");
             await left.Send("MessageBoxResult", "Ok");

@@ -101,7 +101,7 @@ public static class TestPdf
             return dict;
         }
         byte[] Text(string content) => System.Text.Encoding.Latin1.GetBytes(content);
-        var form = Stream(Text("0 0 1 rg 10 10 m 30 10 l 20 30 l h f"), ("/Subtype", new PdfName("/Form")), ("/BBox", Numbers(0, 0, 50, 50)), ("/Matrix", Numbers(2, 0, 0, 2, 0, 0)));
+        var form = Stream(Text("0 0 1 rg 10 10 m 30 10 l 20 30 l h f*"), ("/Subtype", new PdfName("/Form")), ("/BBox", Numbers(0, 0, 50, 50)), ("/Matrix", Numbers(2, 0, 0, 2, 0, 0)));
         (string, PdfItem)[] Image(string filter) => new (string, PdfItem)[] { ("/Subtype", new PdfName("/Image")), ("/Width", new PdfInteger(4)), ("/Height", new PdfInteger(3)),
             ("/ColorSpace", new PdfName("/DeviceRGB")), ("/BitsPerComponent", new PdfInteger(8)), ("/Filter", new PdfName(filter)) };
         var jpeg = Stream(Picture(4, 3, SkiaSharp.SKEncodedImageFormat.Jpeg), Image("/DCTDecode"));

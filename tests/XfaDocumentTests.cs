@@ -31,7 +31,7 @@ public class XfaDocumentTests
         Update(document, "check", "TRUE");
         Update(document, "radio", "b");
         Update(document, "combo", "b");
-        Update(document, "list", "y,z");
+        Update(document, "list", "y,q,z");
 
         Assert.Equal("world", Widget<TextWidget>(document, "text").Value);
         Assert.Equal("secret", Widget<PasswordWidget>(document, "password").Value);
@@ -39,11 +39,12 @@ public class XfaDocumentTests
         Assert.Equal((false, true), (Widget<RadioButtonWidget>(document, "radio").Checked, Widget<RadioButtonWidget>(document, "radio", 1).Checked));
         Assert.Equal("b", Widget<DropDownWidget>(document, "combo").Value);
         Assert.Equal(new[] { "y", "z" }, Widget<ListBoxWidget>(document, "list").Value);
+        Update(document, "list", "");
+        Assert.Empty(Widget<ListBoxWidget>(document, "list").Value);
     }
 
     [Theory]
     [InlineData("radio", "c")]
-    [InlineData("list", "x,q")]
     [InlineData("check", "maybe")]
     [InlineData("combo", "Alpha")]
     [InlineData("button", "pressed")]

@@ -79,19 +79,21 @@ public class XfaTests
     public async Task ImportDataObject_EmbedsTheChosenFile_AndExportDataObjectOpensACopy()
     {
         var path = "attachment-" + Guid.NewGuid() + ".txt";
-        File.WriteAllText(path, "attached bytes");
+        Directory.CreateDirectory("attachments");
+        File.WriteAllText(Path.Combine("attachments", path), "attached bytes");
         await using var viewer = await Viewer.Connect(service);
         await viewer.Open(TestPdf.XfaForm());
         await Click(viewer, "attach");
         viewer.Next("ReceiveAttachment");
-        await viewer.Send("AttachmentResult", path);
+        // The viewer may give a path with backslashes.
+        await viewer.Send("AttachmentResult", "attachments\\" + path);
 
         await Click(viewer, "open");
         var open = viewer.Next("ReceiveOpenAttachment");
         Assert.Equal((Path.Combine(Path.GetTempPath(), path), 2), ((string)open["filename"], (int)open["launchType"]));
         Assert.Equal("attached bytes", File.ReadAllText((string)open["filename"]));
         await viewer.Send("OpenAttachmentResult", true);
-        File.Delete(path);
+        File.Delete(Path.Combine("attachments", path));
     }
 
     [Fact]
@@ -135,6 +137,9 @@ public class XfaTests
         Assert.StartsWith("%PDF", Submitted("pdf", "application/pdf"));
         await Click(viewer, "urlencoded");
         Assert.Contains("name=Ann", Submitted("urlEncoded", "application/x-www-form-urlencoded"));
+        await Update(viewer, "name", "A&B=C+D");
+        await Click(viewer, "urlencoded");
+        Assert.Contains("name=A%26B%3DC%2BD", Submitted("urlEncoded", "application/x-www-form-urlencoded"));
 
         await Click(viewer, "web");
         Assert.Equal("Submission Error", (string)viewer.Next("ReceiveMessageBoxShow")["title"]);

@@ -25,7 +25,7 @@ namespace CaldaTra
                 // dropped.
                 if (!DateTime.TryParse(dateTimeField.FormattedValue, out var dateValue))
                 {
-                    Log.Warning("Could not parse date time - missing or malformed formatted value: {dateTimeField.FormattedValue }");
+                    Log.Warning("Could not parse date time - missing or malformed formatted value: {FormattedValue}", dateTimeField.FormattedValue);
                     stringValue = dateTimeField.FormattedValue;
                 }
                 else

@@ -187,17 +187,17 @@ namespace CaldaTra
                 // ignored.
                 if (value.Trim().Replace(" ", string.Empty) == "<value></value>")
                     continue;
-                keyValuePairs.Append(MakeFieldNameReadable(name));
+                // Each name and value is escaped alone, so '&', '=' and '+' in them stay data.
+                keyValuePairs.Append(Uri.EscapeDataString(MakeFieldNameReadable(name)));
                 keyValuePairs.Append("=");
-                keyValuePairs.Append(value);
+                keyValuePairs.Append(Uri.EscapeDataString(value));
                 keyValuePairs.Append("&");
             }
             // remove the last '&' character
             if (keyValuePairs.Length > 0)
                 keyValuePairs.Length -= 1;
 
-            // escape URI unsafe characters (https://stackoverflow.com/a/855154)
-            string retVal = Uri.EscapeUriString(keyValuePairs.ToString());
+            string retVal = keyValuePairs.ToString();
             return retVal;
         }
 

@@ -149,11 +149,11 @@ namespace CaldaTra
                 builder.Clear();
             }
 
-            // Winding becomes "evenodd" and every other rule becomes "nonzero".
+            // Winding becomes "nonzero" and every other rule becomes "evenodd".
             freeHandShape.FillRule = fillRule switch
             {
-                FillRule.Winding => FillRuleEvenOdd,
-                _ => FillRuleNonzeroWindingNumber
+                FillRule.Winding => FillRuleNonzeroWindingNumber,
+                _ => FillRuleEvenOdd
             };
         }
     }

@@ -43,8 +43,8 @@ namespace CaldaTra
 
             byte[] imageData = null;
 
-            // A cache hit reuses the bytes without re-encoding.
-            if(!cachedImages.TryGetValue(shape.GetHashCode(), out CachedImage image))
+            // A cache hit reuses the bytes without re-encoding, when its entry is this shape's.
+            if(!cachedImages.TryGetValue(shape.GetHashCode(), out CachedImage image) || !image.ShapeRef.TryGetTarget(out var cachedShape) || cachedShape != shape)
             {
                 try
                 {

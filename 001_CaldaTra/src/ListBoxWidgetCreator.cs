@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using TallComponents.PDF;
 using TallComponents.PDF.Annotations.Widgets;
 using TallComponents.PDF.Forms.Fields;
@@ -40,7 +41,8 @@ public class ListBoxWidgetCreator : WidgetCreator
     {
         var listBox = (field as ListBoxField)!;
         // The value arrives as comma-joined, URI-escaped export names, so an export name that
-        // itself holds a comma survives the split. An empty string still gives one entry.
+        // itself holds a comma survives the split. An empty string gives one entry, which matches
+        // no option.
         var exportNames = property.Value.Split(',');
         ListOption[] newListBoxValue = new ListOption[exportNames.Length];
 
@@ -51,15 +53,15 @@ public class ListBoxWidgetCreator : WidgetCreator
             {
                 if (option.ExportName != unescapedName)
                     continue;
-                // A name that matches no option leaves a null at that index.
+                // A name that matches no option leaves a null at that index, dropped below.
                 newListBoxValue[i] = option;
                 break;
             }
         }
+        newListBoxValue = Array.FindAll(newListBoxValue, option => option != null);
 
-        // This compares references against a new array, so it is never equal and the field is
-        // always rewritten.
-        if (listBox.ListBoxValue == newListBoxValue)
+        // The selections are compared by their export names, so the same selection is no change.
+        if (listBox.ListBoxValue.Select(option => option.ExportName).SequenceEqual(newListBoxValue.Select(option => option.ExportName)))
             return false;
         listBox.ListBoxValue = newListBoxValue;
         return true;

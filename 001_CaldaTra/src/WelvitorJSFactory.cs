@@ -73,7 +73,7 @@ namespace CaldaTra
                 path = attachmentPathReceivedEvent.Wait();
                 // Leading separators are trimmed and backslashes turned into forward slashes,
                 // giving a slash-separated path.
-                path = path.TrimStart(Path.DirectorySeparatorChar, '/').Replace(Path.DirectorySeparatorChar, '/');
+                path = path.TrimStart('\\', '/').Replace('\\', '/');
                 // A drive letter becomes a lowercase leading segment, for example "C:/x/a.pdf"
                 // becomes "/c/x/a.pdf".
                 if (path.Length >= 2 && path[1] == ':')
@@ -125,9 +125,10 @@ namespace CaldaTra
             catch (Exception ex)
             {
                 Log.Error(ex, "An error occurred.");
+                // The viewer is not asked to open a file that could not be written.
+                return;
             }
 
-            // The viewer is still asked to open the file even if writing it failed.
             doc.OpenAttachment(filePath, allowAuthorization, launchType);
 
             // Blocks until the viewer reports the result, so this must not run on the thread that

@@ -262,8 +262,9 @@ namespace CaldaTra
                     // history's initial state captures contentHandler.NativeContent.
                     contentHandler.UpdateIfDifferent(GenerateContent(false));
 
-                    // Subscribed on every successful open and unsubscribed in Close. Calling Open
-                    // twice without Close adds a second handler.
+                    // Subscribed once on every successful open and unsubscribed in Close, or when the
+                    // open fails after this.
+                    SignatureWidgetCreator.DocumentSigned -= this.OnDocumentSigned;
                     SignatureWidgetCreator.DocumentSigned += this.OnDocumentSigned;
 
                     history = new DocumentHistory<ContentWithBinary>(this, new ContentWithBinary { BinaryState = data, Content = contentHandler.NativeContent });
@@ -278,6 +279,7 @@ namespace CaldaTra
             catch (Exception e)
             {
                 docProxy.Clear();
+                SignatureWidgetCreator.DocumentSigned -= this.OnDocumentSigned;
                 Log.Error(e, "Error opening document");
                 DocumentFailedToOpen?.Invoke(this, new DocumentFailedToOpenEventArgs());
             }

@@ -24,7 +24,7 @@ public class XfaDocumentService : IDocumentService
     }
 
     private readonly IHubContext<XfaHub> _xfaHubContext;
-    private readonly Dictionary<string, ConnectionState> _connectionStates = new();
+    private readonly IDictionary<string, ConnectionState> _connectionStates = new ConcurrentDictionary<string, ConnectionState>();
 
     public XfaDocumentService(IHubContext<XfaHub> xfaHubContext)
     {
@@ -78,13 +78,15 @@ public class XfaDocumentService : IDocumentService
         using var _ = LogContext.PushProperty("ConnectionId", connectionId);
         using var proc = LogContext.PushProperty("ProcessId", Process.GetCurrentProcess().Id);
         Serilog.Log.Information("Document opened");
-        // With no timer, every timing logs as 0.
-        long elapsedTime = _connectionStates[connectionId].PerfTimer?.ElapsedMilliseconds ?? 0;
+        // The state is gone when the connection ended during the open; then, as with no timer,
+        // every timing logs as 0.
+        _connectionStates.TryGetValue(connectionId, out var state);
+        long elapsedTime = state?.PerfTimer?.ElapsedMilliseconds ?? 0;
         Serilog.Log.Information("api.GetContent: {ElapsedMilliseconds} ms", elapsedTime);
         lastContent = api.GetContent();
         // This is the time spent in GetContent alone, measured as the difference from the reading
         // taken before the call.
-        long elapsedTime2 = (_connectionStates[connectionId].PerfTimer?.ElapsedMilliseconds ?? 0) - elapsedTime;
+        long elapsedTime2 = (state?.PerfTimer?.ElapsedMilliseconds ?? 0) - elapsedTime;
         Serilog.Log.Information("api.GetContent: {ElapsedMilliseconds} ms", elapsedTime2);
 
         var message = new DocumentInfoMessage()
@@ -98,7 +100,7 @@ public class XfaDocumentService : IDocumentService
         // GetContent has already filled the snapshot above, so later updates are diffed against
         // it.
         _xfaHubContext.Clients.Client(connectionId).SendAsync("ReceiveInfo", message);
-        Serilog.Log.Information("Sent document to client: {ElapsedMilliseconds} ms", _connectionStates[connectionId].PerfTimer?.ElapsedMilliseconds ?? 0);
+        Serilog.Log.Information("Sent document to client: {ElapsedMilliseconds} ms", state?.PerfTimer?.ElapsedMilliseconds ?? 0);
     }
 
     public void OnDocumentFailedToOpen(string connectionId, INativeXfaAPI api)
@@ -214,7 +216,7 @@ public class XfaDocumentService : IDocumentService
         }
 
         _xfaHubContext.Clients.Client(connectionId).SendAsync("ReceivePagesRequested", message);
-        Serilog.Log.Information("Pages {FirstPage}-{LastPage} requested. {ElapsedMilliseconds} ms", args.FirstPage, lastPage, _connectionStates[connectionId].PerfTimer?.ElapsedMilliseconds ?? 0);
+        Serilog.Log.Information("Pages {FirstPage}-{LastPage} requested. {ElapsedMilliseconds} ms", args.FirstPage, lastPage, _connectionStates.TryGetValue(connectionId, out var state) ? state.PerfTimer?.ElapsedMilliseconds ?? 0 : 0);
     }
 
     public void OnSignaturesListed(string connectionId, INativeXfaAPI api, SignaturesListArgs args)
@@ -331,8 +333,17 @@ public class XfaDocumentService : IDocumentService
             using (var _ = state.Document.GetLock())
             {
                 // Only the exact PDF data URL prefix is removed. Any other prefix is left in and
-                // reaches the Base64 decoder.
-                byte[] fileBytes = System.Convert.FromBase64String(fileStream.Replace("data:application/pdf;base64,", ""));
+                // reaches the Base64 decoder, and what it refuses fails to open.
+                byte[] fileBytes;
+                try
+                {
+                    fileBytes = System.Convert.FromBase64String(fileStream.Replace("data:application/pdf;base64,", ""));
+                }
+                catch (FormatException)
+                {
+                    OnDocumentFailedToOpen(connectionId, state.Document);
+                    return;
+                }
                 long elapsedTime = state.PerfTimer?.ElapsedMilliseconds ?? 0;
                 state.Document.Open(fileBytes);
                 // This is the time spent in Open alone. The next line logs the total since the

@@ -253,12 +253,13 @@ namespace TallComponents.PDF.Forms.Fields
         public WidgetCollection Widgets { get; } = new();
 
         /// <summary>
-        /// Stores a value and drops the widgets' stored appearances, so that a reader draws the
-        /// new value.
+        /// Stores a value, or removes it for null, and drops the widgets' stored appearances, so
+        /// that a reader draws the new value.
         /// </summary>
         internal void StoreValue(PdfItem value)
         {
-            Dict.Elements["/V"] = value;
+            if (value == null) Dict.Elements.Remove("/V");
+            else Dict.Elements["/V"] = value;
             foreach (var widget in Widgets.Where(w => w is not CheckBoxWidget))
             {
                 widget.Dict.Elements.Remove("/AP");
