@@ -86,8 +86,8 @@ public class XfaDocumentService : IDocumentService
         lastContent = api.GetContent();
         // This is the time spent in GetContent alone, measured as the difference from the reading
         // taken before the call.
-        long elapsedTime2 = (state?.PerfTimer?.ElapsedMilliseconds ?? 0) - elapsedTime;
-        Serilog.Log.Information("api.GetContent: {ElapsedMilliseconds} ms", elapsedTime2);
+        long getContentTime = (state?.PerfTimer?.ElapsedMilliseconds ?? 0) - elapsedTime;
+        Serilog.Log.Information("api.GetContent: {ElapsedMilliseconds} ms", getContentTime);
 
         var message = new DocumentInfoMessage()
         {
@@ -348,9 +348,9 @@ public class XfaDocumentService : IDocumentService
                 state.Document.Open(fileBytes);
                 // This is the time spent in Open alone. The next line logs the total since the
                 // timer started, which includes the upload and the decode.
-                long elapsedTime2 = (state.PerfTimer?.ElapsedMilliseconds ?? 0) - elapsedTime;
-                Serilog.Log.Information($"Document.Open: {{ElapsedMilliseconds}} ms", elapsedTime2);
-                Serilog.Log.Information($"Document.Open total time: {{ElapsedMilliseconds}} ms", state.PerfTimer?.ElapsedMilliseconds ?? 0);
+                long openTime = (state.PerfTimer?.ElapsedMilliseconds ?? 0) - elapsedTime;
+                Serilog.Log.Information("Document.Open: {ElapsedMilliseconds} ms", openTime);
+                Serilog.Log.Information("Document.Open total time: {ElapsedMilliseconds} ms", state.PerfTimer?.ElapsedMilliseconds ?? 0);
             }
         });
     }

@@ -79,11 +79,10 @@ namespace CaldaTra
                         if (added == removed)
                         {
                             int addedID, removedID;
-                            // The variable names are crossed: addedID holds the removed (original)
-                            // id and removedID holds the added id, so MapID receives new then old
-                            // and the new object keeps the original id.
-                            if (!Int32.TryParse(originalUid, out addedID)
-                                || !Int32.TryParse(added.UID, out removedID))
+                            // MapID receives the new id, then the original one, so the new object
+                            // keeps the original id.
+                            if (!Int32.TryParse(originalUid, out removedID)
+                                || !Int32.TryParse(added.UID, out addedID))
                             {
                                 Log.Error("Cannot parse annotation ID.");
                                 // On a parse failure the removed entry keeps the added UID and is
@@ -93,7 +92,7 @@ namespace CaldaTra
                             // Removed entries that matched now carry the added UID, so this one
                             // key filters both lists below.
                             alreadyMappedIDs.Add(added.UID);
-                            annotationIDMap.MapID(removedID, addedID);
+                            annotationIDMap.MapID(addedID, removedID);
                         }
                         else
                         {

@@ -3,7 +3,7 @@ using System.Linq;
 using System.Text;
 using System.Xml;
 using TC = TallComponents.PDF;
-using TCFieldsFields = TallComponents.PDF.Forms.Fields;
+using TCFormsFields = TallComponents.PDF.Forms.Fields;
 
 namespace CaldaTra
 {
@@ -45,30 +45,30 @@ namespace CaldaTra
             this.doc = doc;
         }
 
-        private byte[] Encode(string data, TCFieldsFields.XfaTextEncoding encoding)
+        private byte[] Encode(string data, TCFormsFields.XfaTextEncoding encoding)
         {
             switch (encoding)
             {
-                case TCFieldsFields.XfaTextEncoding.UTF8:
+                case TCFormsFields.XfaTextEncoding.UTF8:
                     return Encoding.UTF8.GetBytes(data);
-                case TCFieldsFields.XfaTextEncoding.UTF16:
+                case TCFormsFields.XfaTextEncoding.UTF16:
                     return Encoding.Unicode.GetBytes(data);
                 default:
                     throw new NotImplementedException("Unsupported encoding: " + encoding.ToString());
             }
         }
 
-        private byte[] Encode(XmlDocument xml, TCFieldsFields.XfaTextEncoding encoding)
+        private byte[] Encode(XmlDocument xml, TCFormsFields.XfaTextEncoding encoding)
         {
             Encoding xmlEncoding;
             switch (encoding)
             {
-                case TCFieldsFields.XfaTextEncoding.UTF8:
+                case TCFormsFields.XfaTextEncoding.UTF8:
                     // UTF-8 is written without a byte order mark; UTF-16 uses UnicodeEncoding's
                     // default, which does write one.
                     xmlEncoding = new System.Text.UTF8Encoding(false);
                     break;
-                case TCFieldsFields.XfaTextEncoding.UTF16:
+                case TCFormsFields.XfaTextEncoding.UTF16:
                     xmlEncoding = new System.Text.UnicodeEncoding();
                     break;
                 default:
@@ -169,8 +169,8 @@ namespace CaldaTra
             Func<string, string> MakeFieldNameReadable = (string fullName) =>
                 {
                     int lastSegmentBegin = fullName.LastIndexOf('.') + 1;
-                    int firstClosingBracket = fullName.LastIndexOf('[');
-                    return fullName.Substring(lastSegmentBegin, firstClosingBracket - lastSegmentBegin);
+                    int lastOpeningBracket = fullName.LastIndexOf('[');
+                    return fullName.Substring(lastSegmentBegin, lastOpeningBracket - lastSegmentBegin);
                 };
 
             TC.Forms.Data.FormData xmlData = doc.Export(TC.Actions.SubmitFormat.XmlData, true);
@@ -201,7 +201,7 @@ namespace CaldaTra
             return retVal;
         }
 
-        public SubmitResult ExtractSubmitData(TCFieldsFields.XfaSubmitEventArgs args)
+        public SubmitResult ExtractSubmitData(TCFormsFields.XfaSubmitEventArgs args)
         {
             SubmitResult result = new SubmitResult();
             // Determine target type
@@ -219,7 +219,7 @@ namespace CaldaTra
             // Determine output format
             switch (args.Format)
             {
-                case TCFieldsFields.XfaSubmitFormat.Xml:
+                case TCFormsFields.XfaSubmitFormat.Xml:
                     // Xml output is built from the XDP export with only the data node's content
                     // kept.
                     string xmlData = Export(TC.Actions.SubmitFormat.Xdp);
@@ -227,19 +227,19 @@ namespace CaldaTra
                     result.Data = Encode(document, args.TextEncoding);
                     result.Format = DataFormat.Xml;
                     break;
-                case TCFieldsFields.XfaSubmitFormat.Xdp:
+                case TCFormsFields.XfaSubmitFormat.Xdp:
                     string xdpData = Export(TC.Actions.SubmitFormat.Xdp);
                     XmlDocument filteredDocument = FilterXdp(xdpData, args.XdpContent);
                     result.Data = Encode(filteredDocument, args.TextEncoding);
                     result.Format = DataFormat.Xdp;
                     break;
-                case TCFieldsFields.XfaSubmitFormat.Pdf:
+                case TCFormsFields.XfaSubmitFormat.Pdf:
                     // Pdf output is the whole written document, so TextEncoding is ignored here.
                     System.IO.MemoryStream stream = doc.Write(true);
                     result.Data = stream.ToArray();
                     result.Format = DataFormat.Pdf;
                     break;
-                case TCFieldsFields.XfaSubmitFormat.UrlEncoded:
+                case TCFormsFields.XfaSubmitFormat.UrlEncoded:
                     string urlEncoded = GenerateUrlEncodedSubmitData();
                     result.Data = Encode(urlEncoded, args.TextEncoding);
                     result.Format = DataFormat.UrlEncoded;

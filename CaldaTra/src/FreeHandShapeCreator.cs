@@ -65,11 +65,11 @@ namespace CaldaTra
             switch (tcShape.GetType().Name)
             {
                 case "RectangleShape":
-                    var rectangeShape = tcShape as RectangleShape;
+                    var rectangleShape = tcShape as RectangleShape;
 
                     // Y is negated throughout this file to flip the PDF y-up axis into SVG y-down;
                     // the rectangle's top edge sits at -Height so it spans from -Height to 0.
-                    builder.Rectangle(0, -rectangeShape.Height, rectangeShape.Width, rectangeShape.Height);
+                    builder.Rectangle(0, -rectangleShape.Height, rectangleShape.Width, rectangleShape.Height);
                     builder.Close();
                     break;
                 case "LineShape":

@@ -14,22 +14,22 @@ public class ImageWidgetCreator : WidgetCreator
 {
     public override BaseWidget Create(Page page, Widget widget)
     {
-        var tcTextField = (widget.Field as ImageField)!;
+        var tcImageField = (widget.Field as ImageField)!;
         string data = null;
-        if (tcTextField.ImageValue != null)
+        if (tcImageField.ImageValue != null)
         {
             var memoryStream = new MemoryStream();
             // The image is always re-encoded as PNG, whatever its stored format.
-            tcTextField.ImageValue.Save(memoryStream, Bitmap.FileFormat.Png, 90);
+            tcImageField.ImageValue.Save(memoryStream, Bitmap.FileFormat.Png, 90);
             var arr = memoryStream.ToArray();
             data = "data:image/png;base64," + Convert.ToBase64String(arr);
         }
 
         var field = new ImageWidget
         {
-            Name = tcTextField.FullName,
+            Name = tcImageField.FullName,
             ImageData = data,
-            Tooltip = tcTextField.ToolTip,
+            Tooltip = tcImageField.ToolTip,
             Visuals = new BaseVisualSettings()
         };
         PopulateVisualSettings(field, page, widget);

@@ -12,15 +12,15 @@ namespace CaldaTra
     {
         public override BaseWidget Create(Page page, Widget widget)
         {
-            TallComponents.PDF.Annotations.Widgets.RadioButtonWidget palInputBoxWidget = widget as TallComponents.PDF.Annotations.Widgets.RadioButtonWidget;
+            TallComponents.PDF.Annotations.Widgets.RadioButtonWidget tcRadioButtonWidget = widget as TallComponents.PDF.Annotations.Widgets.RadioButtonWidget;
 
             RadioButtonField rbField = widget.Field as RadioButtonField;
 
             RadioButtonWidget rbWidget = new RadioButtonWidget
             {
                 Name = rbField.FullName,
-                Value = palInputBoxWidget.Option.ExportName,
-                Checked = palInputBoxWidget.Option.ExportName == rbField.Value,
+                Value = tcRadioButtonWidget.Option.ExportName,
+                Checked = tcRadioButtonWidget.Option.ExportName == rbField.Value,
                 Tooltip = rbField.ToolTip,
                 Visuals = new CheckBoxVisualSettings
                 {
@@ -61,10 +61,10 @@ namespace CaldaTra
             // Visuals must be the CheckBoxVisualSettings created in Create. Any other type casts
             // to null here.
             CheckBoxVisualSettings settings = widget.Visuals as CheckBoxVisualSettings;
-            TallComponents.PDF.Annotations.Widgets.RadioButtonWidget checkBoxWidget = tcWidget as TallComponents.PDF.Annotations.Widgets.RadioButtonWidget;
+            TallComponents.PDF.Annotations.Widgets.RadioButtonWidget tcRadioButtonWidget = tcWidget as TallComponents.PDF.Annotations.Widgets.RadioButtonWidget;
 
             // set box
-            switch (checkBoxWidget.CheckMarkAppearance)
+            switch (tcRadioButtonWidget.CheckMarkAppearance)
             {
                 case CheckMarkAppearance.Check:
                     settings.CheckStyle = CheckBoxVisualSettings.CheckMarkStyle.Check;

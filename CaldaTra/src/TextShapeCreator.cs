@@ -31,7 +31,7 @@ namespace CaldaTra
 
             // Baseline is the top plus measured height minus the font's baseline offset scaled by
             // font size.
-            var baselineOffset = (float)(transform.TranslateY + shape.MeasuredHeight - shape.FontSize * shape.Font.BaselineOffset);
+            var baselineY = (float)(transform.TranslateY + shape.MeasuredHeight - shape.FontSize * shape.Font.BaselineOffset);
             // Falls back to the font's Name when there is no family name.
             var fontFamilyName = shape.Font.FamilyName == null ? shape.Font.Name : shape.Font.FamilyName;
 
@@ -43,7 +43,7 @@ namespace CaldaTra
                 FontSize = shape.FontSize,
                 Text = shape.Text,
                 Underline = shape.Underline,
-                BaselineY = baselineOffset,
+                BaselineY = baselineY,
                 Transformation = transform
             };
         }
