@@ -38,7 +38,7 @@ public abstract partial class AnnotationCreator<TCAnnotationType, AnnotationType
         IList<BaseShape>? shapes = null;
         // The appearance shapes are read before the result is built. A null collection leaves
         // CustomAppearance empty rather than null.
-        var shapeCollection = tcAnnotation.CreateShapes(0);
+        var shapeCollection = tcAnnotation.CreateShapes(UserState.Normal);
 
         var id = GenerateID(tcAnnotation);
 
@@ -308,7 +308,7 @@ public abstract class MarkupAnnotationCreator<TCAnnotationType, AnnotationType> 
     }
 
     public Markup? CreateMarkupImplementation(Page page, MarkupAnnotation markup)
-        => (Markup?)this.CreateImplementation(page, markup);
+        => this.CreateImplementation(page, markup);
 
     /// <summary>
     /// Type-specific references come first, followed by the reply parent, the popup, and then every

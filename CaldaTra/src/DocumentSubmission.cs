@@ -113,7 +113,7 @@ namespace CaldaTra
             XmlDocument retVal = new XmlDocument();
             foreach (XmlNode node in xmlData.ChildNodes)
             {
-                XmlNode importNode = retVal.ImportNode(node as XmlNode, true);
+                XmlNode importNode = retVal.ImportNode(node, true);
                 retVal.AppendChild(importNode);
             }
 
@@ -197,8 +197,7 @@ namespace CaldaTra
             if (keyValuePairs.Length > 0)
                 keyValuePairs.Length -= 1;
 
-            string retVal = keyValuePairs.ToString();
-            return retVal;
+            return keyValuePairs.ToString();
         }
 
         public SubmitResult ExtractSubmitData(TCFormsFields.XfaSubmitEventArgs args)

@@ -21,8 +21,7 @@ public class ImageWidgetCreator : WidgetCreator
             var memoryStream = new MemoryStream();
             // The image is always re-encoded as PNG, whatever its stored format.
             tcImageField.ImageValue.Save(memoryStream, Bitmap.FileFormat.Png, 90);
-            var arr = memoryStream.ToArray();
-            data = "data:image/png;base64," + Convert.ToBase64String(arr);
+            data = "data:image/png;base64," + Convert.ToBase64String(memoryStream.ToArray());
         }
 
         var field = new ImageWidget
@@ -40,8 +39,6 @@ public class ImageWidgetCreator : WidgetCreator
     {
         var data = Regex.Replace(property.Value, "data:image/[a-z]*;base64,", "");
         var array = Convert.FromBase64String(data);
-        var memoryStream = new MemoryStream();
-        memoryStream.Write(array, 0, array.Length);
 
         var imageField = (field as ImageField)!;
         imageField.EmbedImageData = true;

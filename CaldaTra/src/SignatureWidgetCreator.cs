@@ -281,8 +281,7 @@ namespace CaldaTra
             {
                 // The certificate is re-created from its DER encoding, so the result carries no
                 // private key.
-                var cert = new X509Certificate2((p as Org.BouncyCastle.X509.X509Certificate).GetEncoded());
-                return cert;
+                return new X509Certificate2((p as Org.BouncyCastle.X509.X509Certificate).GetEncoded());
             }
 
             return null;
@@ -433,8 +432,7 @@ namespace CaldaTra
 
                 if (store is not null)
                 {
-                    SignatureHandler sigHandler = StandardSignatureHandler.Create(store);
-                    field.SignatureHandler = sigHandler;
+                    field.SignatureHandler = StandardSignatureHandler.Create(store);
                     return true;
                 }
                 return false;

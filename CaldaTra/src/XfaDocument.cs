@@ -52,7 +52,7 @@ namespace CaldaTra
             // attachment requests block until the front end answers through the matching On...
             // method.
             docProxy = new PdfKitDocProxy(new JavaScriptFactoryProvider(this, alertResultReceivedEvent, attachmentPathReceivedEvent, openAttachmentEvent), null);
-            docProxy.DocumentLoaded += new EventHandler<PdfKitDocProxy.DocumentLoadedEventArgs>((object sender, PdfKitDocProxy.DocumentLoadedEventArgs args) =>
+            docProxy.DocumentLoaded += (sender, args) =>
             {
                 // An unknown type only triggers a warning. Loading and the submission wiring
                 // continue.
@@ -64,8 +64,8 @@ namespace CaldaTra
                 // Created again on every load, because the fields collection belongs to the newly
                 // loaded document.
                 documentSubmission = new DocumentSubmission(docProxy);
-                docProxy.Fields.XfaSubmit += new XfaSubmitEventHandler(SubmitDocument);
-            });
+                docProxy.Fields.XfaSubmit += SubmitDocument;
+            };
             contentHandler = new ContentHandler(annotationIDProvider);
             RegisterShapeCreators();
             RegisterWidgetCreators();
@@ -268,11 +268,11 @@ namespace CaldaTra
                     SignatureWidgetCreator.DocumentSigned += this.OnDocumentSigned;
 
                     history = new DocumentHistory<ContentWithBinary>(this, new ContentWithBinary { BinaryState = data, Content = contentHandler.NativeContent });
-                    history.DocumentHistoryChanged += new EventHandler<DocumentHistoryChangedEventArgs<ContentWithBinary>>(OnHistoryChanged);
+                    history.DocumentHistoryChanged += OnHistoryChanged;
                     DocumentOpened?.Invoke(this, new DocumentOpenedEventArgs());
                     // Subscription happens after DocumentOpened is raised. Any pending update that
                     // finishes is applied again through UpdateWidgets.
-                    history.PendingUpdate().PendingUpdateFinished += new EventHandler<PendingUpdateFinishedEventArgs>((object o, PendingUpdateFinishedEventArgs args) => { UpdateWidgets(args.Property); });
+                    history.PendingUpdate().PendingUpdateFinished += (o, args) => { UpdateWidgets(args.Property); };
                 }
                 return success;
             }
