@@ -31,7 +31,7 @@ namespace CaldaTra
     }
 
     /// <summary>
-    /// Undo and redo history of a document; Undo and Redo return a bool that the shown code does
+    /// Undo and redo history of a document; Undo and Redo return a bool that the service does
     /// not use.
     /// </summary>
     public interface INativeXfaHistory
